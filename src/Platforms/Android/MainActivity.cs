@@ -1,0 +1,239 @@
+using Android.App;
+using Android.Content;
+using Android.Content.PM;
+using Android.Graphics;
+using Android.OS;
+using Android.Runtime;
+using Android.Views;
+using Android.Widget;
+using AndroidX.Core.View;
+using CommunityToolkit.Maui.Core;
+using CommunityToolkit.Mvvm.Messaging;
+
+using Google.Android.Material.BottomSheet; 
+using Microsoft.Maui;
+using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Controls.PlatformConfiguration;
+using NameSpaceTools;
+using TorteFen;
+using Java.Lang.Invoke;
+using AndroidX.CoordinatorLayout.Widget;
+using Android.App;
+
+namespace QuadeTec;
+
+  [IntentFilter(new[] { DeviceServices.PACKAGE_INSTALLED_ACTION })]
+  [Activity(Theme = "@style/Maui.SplashTheme", MainLauncher = true, ConfigurationChanges = ConfigChanges.ScreenSize | ConfigChanges.Orientation | ConfigChanges.UiMode | ConfigChanges.ScreenLayout | ConfigChanges.SmallestScreenSize | ConfigChanges.Density , LaunchMode = LaunchMode.SingleTop, ScreenOrientation = ScreenOrientation.Portrait)]
+  public class MainActivity : MauiAppCompatActivity
+{
+      public static MainActivity? Current;
+  public event EventHandler<DeviceServices.ActivityResultEventArgs> ActivityResult;
+  
+      public MainActivity()
+  { 
+    Current = this;
+	  AndroidEnvironment.UnhandledExceptionRaiser += (sender, e) => App.LogCrash("AndroidEnvironment", e.Exception);
+	} 
+    protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent? data)
+      {
+          base.OnActivityResult(requestCode, resultCode, data);
+		  ActivityResult?.Invoke(this, new DeviceServices.ActivityResultEventArgs(requestCode, resultCode, data));
+      }
+
+      public override bool OnKeyDown([GeneratedEnum] Keycode keyCode, KeyEvent? e)
+      {
+          try
+          {
+              var c = (char)e.UnicodeChar;
+              if (char.IsLetterOrDigit(c))
+              {
+				  WeakReferenceMessenger.Default.Send(new KeyPressMessage(c));
+              }
+              else 
+              {
+                if (keyCode == Keycode.Tab)
+                {
+					WeakReferenceMessenger.Default.Send(new KeyPressMessage('\t'));
+                    return true;
+				}
+                else if (keyCode.IsInSetOfValues(new[] { Keycode.Enter, Keycode.DpadCenter }))
+                {
+					WeakReferenceMessenger.Default.Send(new KeyPressMessage('\n'));
+                    return true;
+                }
+                else if (keyCode == Keycode.Back && (int)global::Android.OS.Build.VERSION.SdkInt > 30)
+                {
+                    OnBackPressed();
+                    return true;
+                }
+              }
+          }
+          catch
+          {
+          }
+          return base.OnKeyDown(keyCode, e);
+      }
+
+  protected override void OnNewIntent(Intent? intent)
+  {
+    base.OnNewIntent(intent);
+
+    // Получаем данные от усановщика, чтобы проверить результат работы сессионной установки
+    var extras = intent.Extras;
+
+    // Если получили такие данные значит пришли с усановщика и нужно проверить результат
+    if (DeviceServices.PACKAGE_INSTALLED_ACTION.Equals(intent.Action))
+    {
+      var status = extras.GetInt(PackageInstaller.ExtraStatus);
+      var message = extras.GetString(PackageInstaller.ExtraStatusMessage);
+      switch (status)
+      {
+        case (int)PackageInstallStatus.PendingUserAction: //-1
+          // данная ситуация бывает когда нужно подтвердить обновление пользователем
+          // https://developer.android.com/reference/android/content/pm/PackageInstaller#STATUS_PENDING_USER_ACTION
+          // this handles the user action being required
+          if (extras.Get(Intent.ExtraIntent) is Intent confirmIntent)
+          {
+            base.StartActivity(confirmIntent);
+          }
+          break;
+        // если все прошло успешно 
+        case (int)PackageInstallStatus.Success: //0
+          {
+            CommunityToolkit.Maui.Alerts.Toast.Make("Aktualizace proběhla úspěšně.", ToastDuration.Short).Show();
+            break;
+          }
+          // dispay errors
+        case (int)PackageInstallStatus.FailureAborted: //3
+        case (int)PackageInstallStatus.FailureBlocked:  //2
+        case (int)PackageInstallStatus.FailureConflict: // 5
+        case (int)PackageInstallStatus.FailureIncompatible:  //7
+        case (int)PackageInstallStatus.FailureInvalid: // 4
+        case (int)PackageInstallStatus.FailureStorage: //6
+        case (int)PackageInstallStatus.Failure: //1
+          {
+            CommunityToolkit.Maui.Alerts.Toast.Make("Aktualizace ze NEZDAŘILA!", ToastDuration.Long).Show();
+            break;
+          }
+        default:
+          break;
+
+      }
+    }
+  }
+  }
+
+  public class DeviceServices
+{
+  #region Constants
+
+  /// <summary>
+  /// Слушатель событий от установщика
+  /// Вначале нужно написать имя пакета + добавить суффикс используем при его создании 
+  /// </summary>
+  public const string PACKAGE_INSTALLED_ACTION = "QuadeTecSkot.SESSION_API_PACKAGE_INSTALLED";
+
+  #endregion
+  #region Methods
+
+  /// <summary>
+  /// Check permission to install unknown apps
+  /// 
+  /// <para>
+  /// Проверка разрешения на установку приложения
+  /// </para>
+  /// 
+  /// </summary>
+  /// <returns></returns>
+  public static bool CheckInstallPremissions()
+  {
+    return MainActivity.Current.PackageManager.CanRequestPackageInstalls();
+  }
+
+  /// <summary>
+  /// Request permission to install unknown apps
+  /// 
+  /// <para>
+  /// Запрос разрешения на установку приложения
+  /// </para>
+  /// 
+  /// </summary>
+  public static void RequestInstallPremissions()
+  {
+    Intent intent = new Intent(Android.Provider.Settings.ActionManageUnknownAppSources,
+        Android.Net.Uri.Parse("package:" + Microsoft.Maui.ApplicationModel.AppInfo.PackageName));
+    MainActivity.Current?.StartActivityForResult(intent, 998);
+    var permissions =new string[] { "android.permission.REQUEST_INSTALL_PACKAGES", "android.permission.INSTALL_PACKAGES" };
+    MainActivity.Current?.RequestPermissions(permissions, 998);
+	}
+
+	/// <summary>
+	/// Method for installing update on androud Q (10) and above
+	/// <para>
+	/// Метод для установки обновления на андроид версии Q (10) и выше
+	/// </para>
+	/// </summary>
+	/// <param name="filePath"></param>
+	public static async Task InstallPackageAndroidQAndAbove(string filePath)
+  {
+    if (!CheckInstallPremissions())
+    {
+      RequestInstallPremissions();
+      return;
+    }
+    //получение установщика
+    var packageInstaller = MainActivity.Current?.PackageManager?.PackageInstaller;
+    var sessionInt = packageInstaller.CreateSession(new PackageInstaller.SessionParams(PackageInstallMode.FullInstall));
+    var session = packageInstaller.OpenSession(sessionInt);//получение сессии установщика
+                                                           //Создание потока передачи
+                                                           //Create a stream to transfer
+    var packageInSession = session.OpenWrite("package", 0, -1);
+    var apkStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);//открытие файла
+    if (apkStream != null)
+    {
+			apkStream.CopyTo(packageInSession);//чтение и отправка потока чтения в поток передачи в сессию
+        }
+			  else throw new Exception("Inputstream is null");
+    packageInSession?.Close();
+    apkStream?.Close();
+
+    //попытаться вызвать GC, чтобы освободить файл который занят, чтобы избежать ошибки установки
+    GC.Collect();
+    GC.WaitForPendingFinalizers();
+    GC.Collect();
+    //создание и запуск сессии установщика с передачей событий в данное приложение
+    var i = new Intent(MainActivity.Current.ApplicationContext, typeof(MainActivity));
+    i.SetAction(PACKAGE_INSTALLED_ACTION);
+    var intentsender = PendingIntent.GetActivity(MainActivity.Current.ApplicationContext, 0, i, PendingIntentFlags.Mutable | PendingIntentFlags.UpdateCurrent).IntentSender;
+    session.Commit(intentsender);
+	}
+	#endregion
+	#region Event
+
+	public class ActivityResultEventArgs : EventArgs
+		{
+	  public int requestCode { get; }
+	  public Result resultCode { get; }
+	  public Intent? data { get; }
+
+	  public ActivityResultEventArgs(int requestCode, Result resultCode, Intent? data)
+	  {
+		this.requestCode = requestCode;
+		this.resultCode = resultCode;
+		this.data = data;
+	  }
+	}
+  #endregion
+}
+
+[Application]
+public class MainApplication : MauiApplication
+{
+  public MainApplication(IntPtr handle, Android.Runtime.JniHandleOwnership ownership)
+    : base(handle, ownership)
+  {
+	}
+
+  protected override MauiApp CreateMauiApp() => MauiProgram.CreateMauiApp();
+}

@@ -1,0 +1,52 @@
+using QuadeTec.ViewModel;
+using System.Linq;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
+using Microsoft.Maui.Layouts;
+using QuadeTecCommon;
+using CommunityToolkit.Maui.Views;
+using CommunityToolkit.Mvvm.Input;
+using System.Collections.Generic;
+using Microsoft.Extensions.Logging;
+
+
+namespace QuadeTec.Pages;
+
+public partial class dlgKooperace : Popup
+{
+
+    public long OtevrenaStaj { get; set; }
+    public int KoopPocet => Kooperace.Count;
+    public int KoopPolozek => Kooperace.BaseSource.FirstOrDefault(x => x.JeSumarizace)?.PocetPolozek ?? 0;
+
+    public FiltredObservableCollection<MLKoop> Kooperace { get; } = new();
+
+
+    public dlgKooperace(long AOtevrenaStaj, List<MLKoop> AData)
+    {
+        InitializeComponent();
+        OtevrenaStaj = AOtevrenaStaj;
+
+        Kooperace.BaseSource = AData;
+
+        Kooperace.Filter(x => !x.JeSumarizace, 0);
+
+
+
+        BindingContext = this;
+
+    }
+
+    [RelayCommand]
+    private void Odeslat()
+    {
+        Close(1);
+    }
+
+    [RelayCommand]
+    private void Stahnout()
+    {
+        Close(2);
+    }
+
+}

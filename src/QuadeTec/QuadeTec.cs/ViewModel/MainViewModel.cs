@@ -1,0 +1,126 @@
+using QuadeTec.Converters;
+using QuadeTec.Model;
+using QuadeTec.Pages;
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace QuadeTec.ViewModel
+{
+    public partial class MainViewModel : cBaseViewModel
+    {
+		private enum FormatImportu
+		{
+			Unknown = -1,
+			QuadeTec,
+			oCNN,
+			CxNN,
+			CPDxN,
+			xxCxxN,
+			oCND,
+			CoxVpNNN,
+		}
+
+        public async Task StahnoutZvirata()
+		{
+			if (OtevrenaStaj.JeSpojena)
+			{
+                await DoLogError("StahnoutZvirata", "Spojené stáje - seznam nelze stáhnout!", LogMessageType.Dialog);
+                return;
+			}
+
+			bool connection = await App.CheckConnection(true);
+			if (connection && OtevrenaStaj != null && !(Kontrola?.JeStaraKontrola == false && Kontrola?.Uzavreno == true))
+			{
+				if (Kontrola != null && Kontrola.JeStaraKontrola)
+				{
+					var count = await PocetZaznamuKontroly();
+					if (DialogResult.Ano != await App.DoLogQuestion("StahnoutZvirata", $"Byla nalezena stará kontrola obsahující několik záznamů ({count}) a tato akce data VYMAŽE! Opravdu pokračovat?"))
+						return;
+				}
+
+				if (Kontrola != null)
+				{
+					var count = await PocetZaznamuKontroly();
+					if (count > 0 && !Kontrola.JeStaraKontrola)
+					{
+						if (DialogResult.Ano != await App.DoLogQuestion("StahnoutZvirata", $"Rozpracovaná kontrola obsahuje několik záznamů ({count}), stáhnout nová data a sloučit?"))
+							return;
+					}
+				}
+
+				try
+				{
+					Working = true;
+
+					var javKrav = new List<dbZvire>();
+
+					App.DoLogDebug("StahnoutZvirata", $"Stahovani krav staje {OtevrenaStaj.ID}...");
+
+					WorkingText = await MyFuncs.WaitText(cSyncStaj, 10, "StahnoutZvirata");
+
+					var data = await App.Comm.DownloadZvirataAsync(OtevrenaStaj.ID.ToString(), QuadeTecCommon.MLTypZvirat.Kravy);
+
+					if (App.IsNewApkAvailable)
+						return;
+
+					var zvirata = data.Select(x => new dbZvire(x.cislo, x.zmena, OtevrenaStaj, x.obojek, x.nadoj, x.laktacniDny == 0 ? null : x.laktacniDny, false) { OverrideJeKrava = true }).ToList();
+
+					WorkingText = await MyFuncs.WaitText("Ukládání dat...", 10, "StahnoutZvirata");
+
+					var kpol = await OtevrenaStaj.GetKontrolaPol(null, 0);
+
+					if ((Kontrola?.JeStaraKontrola ?? true) || (kpol?.Count ?? 0) == 0)
+					{
+						SQLdatabase.ClearTableType typMazat = SQLdatabase.ClearTableType.Odeslani;
+						if (Kontrola?.JeStaraKontrola ?? false)
+							typMazat |= SQLdatabase.ClearTableType.Hzop;
+
+						await SQLdatabase.Current.ClearTablesAsync(OtevrenaStaj.ID, typMazat);
+						await OtevritKontrolu();
+					}
+					else
+					{
+						javKrav.AddRange(Zvirata.Where(x => { return kpol.Exists(y => y.ZvireID == x.ID); }));
+					}
+
+					if (javKrav.Count() > 0)
+					{
+                        foreach (dbZvire zvire in javKrav.Where(z => !zvirata.Exists(x => x.EartagNum == z.EartagNum)))
+						{
+							zvire.ID = -1;
+							zvirata.Add(zvire);
+						}
+					}
+
+					await SQLdatabase.Current.ClearTablesAsync(OtevrenaStaj.ID, SQLdatabase.ClearTableType.Zvirata);
+					Kontrola = null;
+
+					await SQLdatabase.Current.InsertAllAsync(zvirata, true);
+
+					OtevrenaStaj.DatumSync = DateTime.Now;
+					OtevrenaStaj.DatumObo = null;
+					OtevrenaStaj.OboZdroj = ObojkyZdroj.Server;
+					OtevrenaStaj.DatumImportZHOP = null;
+					await OtevrenaStaj.SaveAsync(false);
+					OnPropertyChanged("OtevrenaStajLastSync");
+					OnPropertyChanged("OtevrenaStajLastSyncColor");
+
+					await OtevritStaj();
+				}
+				catch (Exception ex)
+				{
+					App.DoLogError(ex, "StahnoutZvirata", "", LogMessageType.Toast);
+				}
+				finally
+				{
+					Working = false;
+				}
+			}
+		}
+
+    }
+}

@@ -1,0 +1,9 @@
+namespace QuadeTecCommon
+{
+    public class MLSvozovaLinka
+    {
+        public string Kod { get; set; }
+
+        public string Nazev { get; set; }
+    }
+}

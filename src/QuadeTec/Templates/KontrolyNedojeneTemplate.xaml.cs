@@ -1,0 +1,9 @@
+namespace QuadeTec.Templates;
+
+public partial class KontrolyNedojeneTemplate : Grid
+{
+	public KontrolyNedojeneTemplate()
+	{
+		InitializeComponent();
+	}
+}

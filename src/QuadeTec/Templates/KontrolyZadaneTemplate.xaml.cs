@@ -1,0 +1,11 @@
+using QuadeTec.Model;
+
+namespace QuadeTec.Templates;
+
+public partial class KontrolyZadaneTemplate : Grid
+{
+	public KontrolyZadaneTemplate()
+    {
+        InitializeComponent();
+    }
+}
