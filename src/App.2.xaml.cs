@@ -1,18 +1,11 @@
 using System.Runtime.CompilerServices;
 using Microsoft.Maui.Controls;
-using NameSpaceConsLib;
-using NameSpaceDAL;
-using NameSpaceBindings;
-using QuadeTec.Service;
 using QuadeTec.Pages;
-using NameSpaceTools;
 using Microsoft.Maui.Accessibility;
 using CommunityToolkit.Maui;
-using NameSpaceLocalization;
 using Microsoft.Maui.Platform;
 using CommunityToolkit.Maui.Core;
 using Microsoft.Maui;
-using static NameSpace_DataDefinition.TStructs;
 using static QuadeTec.Pages.HZOP;
 using Microsoft.Maui.Media;
 

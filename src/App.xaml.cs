@@ -539,7 +539,7 @@ namespace QuadeTec
                         ACallback?.Invoke(aFiles.Count, i);
 
                         var oBackup = new cBackup(sDeviceID, AAppName.ToStringDef(AppInfo.Name));
-                        oBackup.AddFileOrDir(aFiles[i], fnBackup: GetBackupCategory(aFiles[i], ALogsType));
+                        oBackup.AddFileOrDir(aFiles[i], ADirectory: GetBackupCategory(aFiles[i], ALogsType));
                         var sErr = await oBackup.BackupAsync();
                         if (sErr != "")
                         {

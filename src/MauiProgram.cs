@@ -1,9 +1,7 @@
 using Microsoft.Extensions.Logging;
 using QuadeTec.ViewModel;
 using QuadeTec.Pages;
-using NameSpaceTools;
 using CommunityToolkit.Maui;
-using NameSpaceConsLib;
 using Microsoft.Maui.LifecycleEvents;
 #if ANDROID
 using Android.Graphics;
@@ -112,7 +110,7 @@ namespace QuadeTec
       {
         fonts.AddFont("OpenSans-Regular.ttf", "OpenSansRegular");
         fonts.AddFont("OpenSans-Semibold.ttf", "OpenSansSemibold");
-        fonts.AddFont("FontAwesome6Solid", "ico");
+        fonts.AddFont("FontAwesome6Solid.ttf", "ico");
       });
       builder.ConfigureLifecycleEvents(events =>
       {

@@ -17,6 +17,9 @@ using Newtonsoft.Json;
 namespace QuadeTec.ViewModel {
     public partial class MainViewModel : cBaseViewModel {
 
+        private void BednyViewModel_ScanCode(BednyViewModel ABind, string AKod) => ABind.PridatBednuCommand.Execute(AKod);
+
+        [RelayCommand]
         public async Task OtevritDetail(string APageName) {
 
             App.DoLogDebug(nameof(OtevritDetail), APageName);
@@ -48,7 +51,7 @@ namespace QuadeTec.ViewModel {
                         if (vysl == DialogResult.Ne)
                             return;
                     }
-                    await KontrolaDat();
+                    await ZkontrolovatDuplicity();
                     await Kontrola.SaveAsync();
 
                     if(Kontrola.JeSpojenaStaj) {
@@ -67,7 +70,7 @@ namespace QuadeTec.ViewModel {
                                 }
                             }
                             else
-                                await VytvoritKontroluStaje(iStaj);
+                                await UlozitSpojenouKontrolu(iStaj);
 
                         }
                     }
@@ -542,7 +545,7 @@ namespace QuadeTec.ViewModel {
                                             if (oSber.krava.StartsWith("OBO")) {
                                                 DoLogDebug($"{nameof(OtevritDetail)}.Koop", $"pridani noveho 'jen' obojku: {oSber.krava}");
                                                 obo = oSber.krava.Replace("OBO", "").ParseAsInt(-1);
-                                                if (!Zvirata.Any(x => x.ObojekCislo == obo)) {
+                                                if (!Zvirata.Any(x => x.Obojek == obo)) {
                                                     await new dbZvire(OtevrenaStaj, obo.Value).SaveAsync();
                                                 }
                                             }
@@ -560,7 +563,7 @@ namespace QuadeTec.ViewModel {
                                                 DatSave = dnesDatum, OboCislo = obo, Vazba = obo == null ? 0 : 1
                                             });
 
-                                            var pol2del = polozky.FirstOrDefault(x => x.CisloProDB == oSber.krava);
+                                            var pol2del = polozky.FirstOrDefault(x => x.ZvireKontrolaProDB == oSber.krava);
                                             if (pol2del != null) {
                                                 DoLogDebug($"{nameof(OtevritDetail)}.Koop", $"mazani stareho zaznamu z pozice {oSber.pozice}: {JsonConvert.SerializeObject(pol2del)}");
                                                 polozky.Remove(pol2del);
@@ -588,7 +591,7 @@ namespace QuadeTec.ViewModel {
                                         await DoLogError($"{nameof(OtevritDetail)}.Koop", $"Při slučování došlo k několika ({errCount}) chybám! Zkuste stažení opakovat, popř. kontaktujte technickou podporu.", LogMessageType.Dialog);
                                     }
                                     else {
-                                        if(!await KontrolaDat()) {
+                                        if(!await ZkontrolovatDuplicity()) {
                                             DoLogInfo($"{nameof(OtevritDetail)}.Koop", "Stažení a sloučení dat kooperace proběhlo úspěšně.");
                                         }
                                     }

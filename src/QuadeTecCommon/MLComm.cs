@@ -365,7 +365,7 @@ namespace QuadeTecCommon
 
             //### Provedení požadavku
             //## Připojení
-            alnenexClient oClient = alnenexSocketConnection.CreateClient(FConf.MLServer, FConf.MLPort, FConf.MLServerVersion);
+            alnenexSocketConnection oClient = alnenexSocketConnection.CreateClient(FConf.MLServer, FConf.MLPort, FConf.MLServerVersion);
 
 
             //## Požadavek
@@ -669,7 +669,7 @@ namespace QuadeTecCommon
 
 
             //### Nemůžeme odesílat data pro skot (to není zde řešeno)
-            if (ATypZvirat == MLTypZvirat.Skot)
+            if (ATypZvirat == MLTypZvirat.Kravy)
                 throw new NotSupportedException("Tato metoda nepodporuje skot, použijte novou asynchronní metodu!");
 
 
@@ -916,7 +916,7 @@ namespace QuadeTecCommon
 
             //### Provedení požadavku
             //## Připojení
-            alnenexClient oClient = alnenexSocketConnection.CreateClient(FConf.MLServer, FConf.MLPort, FConf.MLServerVersion);
+            alnenexSocketConnection oClient = alnenexSocketConnection.CreateClient(FConf.MLServer, FConf.MLPort, FConf.MLServerVersion);
 
 
             //## Požadavek

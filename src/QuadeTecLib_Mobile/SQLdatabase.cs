@@ -28,6 +28,7 @@ namespace QuadeTec
     public const String cPrazdneMisto = " --- XXX ---";
     public const String cWarnZvireVyrazenoFmt = "Zvíře bylo vyřazeno ({0})! Opravdu smazat předchozí záznam?";
     public const String cErrOtevreniStaraKontrola = "Kontrola je starší než 20 dní a nelze ji otevřít!";
+    public const String cHesloKonfigurace = "quadetec";
 
     // Intent message keys
     public const String cKeyPress = "KeyPress";

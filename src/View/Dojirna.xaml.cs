@@ -1,7 +1,4 @@
 using CommunityToolkit.Mvvm.Input;
-using QuadeTec.Extensions;
-using QuadeTec.Utils.Models;
-using QuadeTec.Utils.SharpStream;
 using System.ComponentModel;
 
 
@@ -13,7 +10,6 @@ namespace QuadeTec.Pages;
 public partial class Dojirna : ContentPage
 {
     #region Fields
-    readonly Config config = App.Config;
     #endregion
     private sealed class fr
     {

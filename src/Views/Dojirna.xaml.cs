@@ -50,11 +50,11 @@ public partial class Dojirna : ContentPage
                 {
                     if (edtVzorek.IsEnabled && edtVzorek.IsVisible && !edtVzorek.InputTransparent)
                     {
-                        KeyPress(edtVzorek, AChar.Value);
+                        PridejZnak(edtVzorek, AChar.Value);
                     }
                     else if (edtNadoj.IsEnabled && edtNadoj.IsVisible && !edtNadoj.InputTransparent)
                     {
-                        KeyPress(edtNadoj, AChar.Value);
+                        PridejZnak(edtNadoj, AChar.Value);
                     }
                 }
             }
@@ -62,7 +62,7 @@ public partial class Dojirna : ContentPage
             {
                 if (!edtFilter.InputTransparent)
                 {
-                    KeyPress(edtFilter, AChar.Value);
+                    PridejZnak(edtFilter, AChar.Value);
                 }
             }
         });

@@ -3,8 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Maui;
 using Microsoft.Maui.Storage;
-using QuadeTec.MsgBox;
-using QuadeTec.Services;
 namespace QuadeTec.Pages;
 
 public partial class dlgImportNadoju : Popup

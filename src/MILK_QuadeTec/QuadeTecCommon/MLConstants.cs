@@ -28,7 +28,7 @@ public static class MLConstants
 
         public static double MinNadojEku( MLTypZvirat ATypZvirat ) => (ATypZvirat == MLTypZvirat.KozyOvce) ? 0.2 : 0.3;
 
-        public static bool JeNadojEkuOK(double ANadoj, MLTypZvirat ATypZvirat ) => ANadoj > MinNadojEku(ATypZvirat) && ANadoj <= MaxNadojEku(ATypZvirat);
+        public static bool JeNadojEkuOK(this double ANadoj, MLTypZvirat ATypZvirat ) => ANadoj > MinNadojEku(ATypZvirat) && ANadoj <= MaxNadojEku(ATypZvirat);
     #endregion
        
 
@@ -74,7 +74,7 @@ public static class MLConstants
     public static bool CheckJeBazenovyVzorek(string ACislo, MLTypZvirat ATypZvirat= MLTypZvirat.Kravy) => Regex.IsMatch(ACislo.ToStringDef(""), "^([A-Z]{2})?0{0," + (MaxDelkaCisla - MinDelkaCisla(ATypZvirat)).ToString() + "}7{" + (MinDelkaCisla(ATypZvirat) - 5).ToString() + "}\\d{3}$");
 
 
-    public static bool JeStara(DateTime? ADatum, int AMaxDays= 20) => (DateTime.Today - (ADatum ?? DateTime.MinValue)).TotalDays >= AMaxDays;
+    public static bool JeStara(this DateTime? ADatum, int AMaxDays= 20) => (DateTime.Today - (ADatum ?? DateTime.MinValue)).TotalDays >= AMaxDays;
 
     public static int[] cHzopPohlaviKravy = new int[] {1,2,11,22,31,32,41,42,51,52,61,62,63,64,65,64,65,71 } ;
 

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using System.Runtime.Versioning;
 using Microsoft.Maui.ApplicationModel;
 using System.Xml.XPath;
-using static ClientInterface.ClientIndexes;
 using Plugin.Maui.Audio;
 
 namespace ixvaRo

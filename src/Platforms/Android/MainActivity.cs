@@ -15,7 +15,6 @@ using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Controls.PlatformConfiguration;
-using NameSpaceTools;
 using TorteFen;
 using Java.Lang.Invoke;
 using AndroidX.CoordinatorLayout.Widget;

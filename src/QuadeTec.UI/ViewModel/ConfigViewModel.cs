@@ -126,7 +126,7 @@ namespace QuadeTec.ViewModel
 									await SQLdatabase.Current.Disconnect();
 									
 									WorkingText = await MyFuncs.WaitText("Obnova DB...");
-									if (await App.RestoreDatabase(oDbFile, true) == App.RestoreStatus.OK)
+									if (await App.RestoreDatabase(oDbFile, true) == App.RestoreStatus.Success)
 										DoLogInfo("Restore", "Obnova úspěšně dokončena.");
 									else
 										DoLogError("Restore", "Obnova databáze selhala!");

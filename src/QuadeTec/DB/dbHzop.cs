@@ -1,6 +1,6 @@
 using System;
 using System.Threading.Tasks;
-using static QuadeTec.Model.SQLdatabase;
+using static QuadeTec.SQLdatabase;
 using SQLite;
 using Newtonsoft.Json;
 using Microsoft.Maui.Graphics;
@@ -107,6 +107,8 @@ namespace QuadeTec.Model
             __Tele = null;
             return base.SaveAsync(AForceNew);
         }
+
+        public bool PlatiPro(dbKontrolaPol APol) => Zmena >= 25 && Zmena <= 39 && DatOteleni.HasValue && APol.ZvireCislo == ZvireCislo;
 
         public MLHzop ToMLHzop() => new MLHzop()
         {

@@ -5,7 +5,6 @@ using System.Linq.Expressions;
 using System.Threading.Tasks;
 using TorteFen;
 using Microsoft.Maui.ApplicationModel;
-using QuadeTec.Dabase;
 
 namespace QuadeTec.Model
 {

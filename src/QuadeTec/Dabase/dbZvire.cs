@@ -1,5 +1,5 @@
 using System;using System.Collections.Generic;using System.Linq;
-using System.Text;using System.Threading.Tasks;using TorteFen; using QuadeTec.Dabase;
+using System.Text;using System.Threading.Tasks;using TorteFen;
 using QuadeTecCommon;
 namespace QuadeTec.Model
 {

@@ -37,12 +37,12 @@ public partial class Kontroly : ContentPage
 	private void InitializeComponent()
 	{
 		// šablony položek
-		var zadaneTemplate = new DataTemplate(LoadZadaneTemplate);
-		var zadaneVyrazeneTemplate = new DataTemplate(LoadZadaneVyrazeneTemplate);
-		var nedojeneTemplate = new DataTemplate(LoadNedojeneTemplate);
-		var prepisyTemplate = new DataTemplate(LoadPrepisyTemplate);
-		var souhrnTemplate = new DataTemplate(LoadSouhrnTemplate);
-		var souhrnVyrazeneTemplate = new DataTemplate(LoadSouhrnVyrazeneTemplate);
+		var zadaneTemplate = new DataTemplate(typeof(KontrolyZadaneTemplate));
+		var zadaneVyrazeneTemplate = new DataTemplate(typeof(KontrolyZadaneVyrazeneTemplate));
+		var nedojeneTemplate = new DataTemplate(typeof(KontrolyNedojeneTemplate));
+		var prepisyTemplate = new DataTemplate(typeof(KontrolyPrepisyTemplate));
+		var souhrnTemplate = new DataTemplate(typeof(KontrolySouhrnTemplate));
+		var souhrnVyrazeneTemplate = new DataTemplate(typeof(KontrolySouhrnVyrazeneTemplate));
 		Resources.Add("ZadaneTemplate", zadaneTemplate);
 		Resources.Add("ZadaneVyrazeneTemplate", zadaneVyrazeneTemplate);
 		Resources.Add("NedojeneTemplate", nedojeneTemplate);

@@ -71,7 +71,7 @@ public partial class dlgUpdate : CommunityToolkit.Maui.Views.Popup
 
             byte[] data = await App.Comm.GetSkotApkData((oType, oVal)=>
             {
-                if (oType == QuadeTecCommon.MLComm.MLResponseCallbackType.PayloadLenght)
+                if (oType == QuadeTecCommon.MLComm.MLResponseCallbackType.PayloadTotalLength)
                     FTotalLenght = oVal.ParseAsInt(-1);
                 if (oType == QuadeTecCommon.MLComm.MLResponseCallbackType.PayloadCurrentSize)
                 {

@@ -706,7 +706,7 @@ namespace QuadeTec.ViewModel
         else if (VybranaZalozka == 3)
         {
           dbKontrolaPol oKont = (dbKontrolaPol)AArgs;
-          Object? oVyber = await ((Page)Shell.Current).ShowPopupAsync(new dlgCustomVyber(OtevrenaStaj.GetStaje().OfType<Object>(), oKont.ZvireKontrola + " - Stáj", defSel: oKont.RefStaj));
+          Object? oVyber = await ((Page)Shell.Current).ShowPopupAsync(new dlgCustomVyber(OtevrenaStaj.GetStaje().OfType<Object>(), oKont.ZvireKontrola + " - Stáj", ASelectedItem: oKont.RefStaj));
           if (oVyber is not null && oVyber is Int64 iStaj)
           {
             DoLogDebug($"{nameof(VybratPolozku)}.Presun", $"presun kontroly Z:{oKont.ZvireKontrola} do staje S:{iStaj}...");

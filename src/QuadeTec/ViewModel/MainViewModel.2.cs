@@ -2,10 +2,8 @@ using CommunityToolkit.Maui;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using AlnenexStaj.Models;
 using TorteFen;
 using QuadeTec.Model;
-using QuadeTec.Model.cb;
 using QuadeTec.Pages;
 using QuadeTecCommon;
 using System.Linq;
@@ -34,7 +32,7 @@ namespace QuadeTec.ViewModel
                         }
                     }
 
-                    if (this.JsouDataHzopPrenos && await coq($"V HZOP byly zadány změny a nebyly načteny do seznamu krav, pokračovat?") != DialogResult.Ano)
+                    if (this.JsouDataHzopPrenos && await DotazUzavritOtevrit($"V HZOP byly zadány změny a nebyly načteny do seznamu krav, pokračovat?") != DialogResult.Ano)
                     {
                         return;
                     }
@@ -42,7 +40,7 @@ namespace QuadeTec.ViewModel
                     if (Kontrola.DenniDoba < 0 || Kontrola.Interval < 0 || !MLConstants.CheckKombinaceDennidobaInterval(Kontrola.DenniDoba, Kontrola.Interval))
                     {
                         await OtevritKontrolu();
-                        await cor($"Není vyplněna povolená kombinace DD/INT, stáj nelze uzavřít!");
+                        await ChybaUzavritOtevrit($"Není vyplněna povolená kombinace DD/INT, stáj nelze uzavřít!");
                         return;
                     }
 
@@ -60,12 +58,12 @@ namespace QuadeTec.ViewModel
                             aKontrolaPol.Any(x => x.ID != oPol.ID && x.Vzorkovnice.ToStringDef("") == oPol.Vzorkovnice)
                         )
                         {
-                            await cor($"Duplictitní vzorkovnice ({oPol.Vzorkovnice}) u krávy ({oPol.ZvireKontrola}), stáj nelze uzavřít!");
+                            await ChybaUzavritOtevrit($"Duplictitní vzorkovnice ({oPol.Vzorkovnice}) u krávy ({oPol.ZvireKontrola}), stáj nelze uzavřít!");
                             return;
                         }
                         if (aKontrolaPol.Any(x => x.ID != oPol.ID && x.ZvireKontrolaProDB == oPol.ZvireKontrolaProDB))
                         {
-                            await cor($"Duplictitní kráva ({oPol.ZvireKontrola}), stáj nelze uzavřít!");
+                            await ChybaUzavritOtevrit($"Duplictitní kráva ({oPol.ZvireKontrola}), stáj nelze uzavřít!");
                             return;
                         }
 
@@ -82,7 +80,7 @@ namespace QuadeTec.ViewModel
                     if (aKontrolaPol.Where(x => x.LastZmena.ToStringDef("") == "!!!").Select(x => x.ZvireCislo).Distinct().Count() > 0)
                     {
                         var oJenCk = aKontrolaPol.Where(x => x.LastZmena.ToStringDef("") == "!!!").Select(x => x.ZvireCislo).Distinct();
-                        if (await coq($"K několika vzorkům ({oJenCk.Count()}) nebyla nalezena kráva (červená Změna s kódem '!!!' v kontrolách). Pokračovat?" +
+                        if (await DotazUzavritOtevrit($"K několika vzorkům ({oJenCk.Count()}) nebyla nalezena kráva (červená Změna s kódem '!!!' v kontrolách). Pokračovat?" +
                                     Environment.NewLine + oJenCk.Limit(6).ToList().JoinToString(", ")) != DialogResult.Ano)
                         {
                             return;
@@ -99,7 +97,7 @@ namespace QuadeTec.ViewModel
                     }
                     if (bMaloNadoju)
                     {
-                        if (await coq($"V kontrole užitkovosti zřejmě nejsou zadány/naimportovány nádoje. Pokračovat?") != DialogResult.Ano)
+                        if (await DotazUzavritOtevrit($"V kontrole užitkovosti zřejmě nejsou zadány/naimportovány nádoje. Pokračovat?") != DialogResult.Ano)
                         {
                             return;
                         }
@@ -107,26 +105,26 @@ namespace QuadeTec.ViewModel
 
                     if (aKontrolaPol.Where(x => x.ZvireJenObojek).Select(x => x.ZvireCislo).Distinct().Count() > 0)
                     {
-                        await cor($"Několik vzorků ({aKontrolaPol.Where(x => x.ZvireJenObojek).Select(x => x.ZvireCislo).Distinct().Count()}) má zadány pouze obojky BEZ čísla krav, stáj nelze uzavřít!");
+                        await ChybaUzavritOtevrit($"Několik vzorků ({aKontrolaPol.Where(x => x.ZvireJenObojek).Select(x => x.ZvireCislo).Distinct().Count()}) má zadány pouze obojky BEZ čísla krav, stáj nelze uzavřít!");
                         return;
                     }
 
 
                     if (aKontrolaPol.Where(x => x.GetNadoj(0) > MLConstants.MaxNadojEku(MLTypZvirat.Kravy)).Select(x => x.ZvireCislo).Distinct().Count() > 0)
                     {
-                        await cor($"Několik krav ({aKontrolaPol.Where(x => x.GetNadoj(0) > MLConstants.MaxNadojEku(MLTypZvirat.Kravy)).Select(x => x.ZvireCislo).Distinct().Count()}) má součet nádojů vyšší než {MLConstants.MaxNadojEku(MLTypZvirat.Kravy)} litrů, stáj nelze uzavřít!");
+                        await ChybaUzavritOtevrit($"Několik krav ({aKontrolaPol.Where(x => x.GetNadoj(0) > MLConstants.MaxNadojEku(MLTypZvirat.Kravy)).Select(x => x.ZvireCislo).Distinct().Count()}) má součet nádojů vyšší než {MLConstants.MaxNadojEku(MLTypZvirat.Kravy)} litrů, stáj nelze uzavřít!");
                         return;
                     }
 
                     if (aKontrolaPol.Where(x => x.JeVyrazena() && x.NovaZmena.IsInSetOfValues("H20", "H21", "H39")).Select(x => x.ZvireCislo).Distinct().Count() > 0)
                     {
-                        await cor($"U nově otelených krav H20, H21 a H39 ({aKontrolaPol.Where(x => x.JeVyrazena() && x.NovaZmena.IsInSetOfValues("H20", "H21", "H39")).Select(x => x.ZvireCislo).Distinct().Count()}) jsou zadány vyřazovací znaky, stáj nelze uzavřít!");
+                        await ChybaUzavritOtevrit($"U nově otelených krav H20, H21 a H39 ({aKontrolaPol.Where(x => x.JeVyrazena() && x.NovaZmena.IsInSetOfValues("H20", "H21", "H39")).Select(x => x.ZvireCislo).Distinct().Count()}) jsou zadány vyřazovací znaky, stáj nelze uzavřít!");
                         return;
                     }
 
                     if (aKontrolaPol.Where(x => x.LastZmena.ToStringDef("").EndsWith("H99")).Select(x => x.ZvireCislo).Distinct().Count() > 0)
                     {
-                        if (await coq($"Několik krav ({aKontrolaPol.Where(x => x.LastZmena.ToStringDef("").EndsWith("H99")).Select(x => x.ZvireCislo).Distinct().Count()}) nemá zadáno HZOP (mají kód H99), pokračovat?") != DialogResult.Ano)
+                        if (await DotazUzavritOtevrit($"Několik krav ({aKontrolaPol.Where(x => x.LastZmena.ToStringDef("").EndsWith("H99")).Select(x => x.ZvireCislo).Distinct().Count()}) nemá zadáno HZOP (mají kód H99), pokračovat?") != DialogResult.Ano)
                         {
                             return;
                         }
@@ -135,7 +133,7 @@ namespace QuadeTec.ViewModel
                     if (aKontPolLst.Where(x => aKontPolLst.Any(y => y.Key != x.Key && y.Value == x.Value)).Select(x => x.Value).Distinct().Count() > 0)
                     {
                         var aUzitky = aKontPolLst.Where(x => aKontPolLst.Any(y => y.Key != x.Key && y.Value == x.Value)).Select(x => x.Value).Distinct();
-                        await cor($"Několik krav ({aUzitky.Count()}) má více řádků obděrů, stáj nelze uzavřít!" +
+                        await ChybaUzavritOtevrit($"Několik krav ({aUzitky.Count()}) má více řádků obděrů, stáj nelze uzavřít!" +
                                     Environment.NewLine + aUzitky.Limit(6).ToList().JoinToString(", "));
                         return;
                     }
@@ -143,7 +141,7 @@ namespace QuadeTec.ViewModel
                     if (aKontrolaPol.Count(x => x.Vzorkovnice.ToStringDef("") != "") > Kontrola.SeznamBeden.Count * 100)
                     {
                         var iTmp2 = aKontrolaPol.Count(x => x.Vzorkovnice.ToStringDef("") != "");
-                        await cor($"Je zadáno málo beden ({Kontrola.SeznamBeden.Count}) na odebraný počet vzorků ({iTmp2}), stáj nelze uzavřít!");
+                        await ChybaUzavritOtevrit($"Je zadáno málo beden ({Kontrola.SeznamBeden.Count}) na odebraný počet vzorků ({iTmp2}), stáj nelze uzavřít!");
                         return;
                     }
 
@@ -167,11 +165,11 @@ namespace QuadeTec.ViewModel
 
                         if (Kontrola.DatumKontroly > DateTime.Today)
                         {
-                            await cor("Datum kontroly nemůže být v budoucnosti!");
+                            await ChybaUzavritOtevrit("Datum kontroly nemůže být v budoucnosti!");
                         }
                         else if (Math.Abs((DateTime.Today - Kontrola.DatumKontroly.Value).TotalDays) > 40)
                         {
-                            await cor("Datum kontroly nemůže být starší než 40 dnů!");
+                            await ChybaUzavritOtevrit("Datum kontroly nemůže být starší než 40 dnů!");
                         }
                         else if(Math.Abs((DateTime.Today - Kontrola.DatumKontroly.Value).TotalDays) >= 20)
                         {
@@ -188,7 +186,7 @@ namespace QuadeTec.ViewModel
                         }
                     }
 
-                    if (await coq($"Uzavřít kontrolu stáje {Kontrola.RefStaj} s datem {Kontrola.DatumKontroly:dd.MM.yyyy}?") != DialogResult.Ano)
+                    if (await DotazUzavritOtevrit($"Uzavřít kontrolu stáje {Kontrola.RefStaj} s datem {Kontrola.DatumKontroly:dd.MM.yyyy}?") != DialogResult.Ano)
                     {
                         return;
                     }
@@ -199,7 +197,7 @@ namespace QuadeTec.ViewModel
                     {
                         if (Math.Abs((DateTime.Today - Kontrola.DatumKontroly.Value).TotalDays) >= 20)
                         {
-                            await cor($"Kontrola je starší než 20 dní a nelze ji otevřít!");
+                            await ChybaUzavritOtevrit($"Kontrola je starší než 20 dní a nelze ji otevřít!");
                             return;
                         }
                     }
@@ -211,7 +209,7 @@ namespace QuadeTec.ViewModel
                         return;
                     }
 
-                    if (await coq($"Opravdu chcete OTEVŘÍT KU? Po otevření je možné přidat/opravit vzorky; otevřené KU NEBUDOU odeslány, je potřeba je nejprve opět uzavřít.")
+                    if (await DotazUzavritOtevrit($"Opravdu chcete OTEVŘÍT KU? Po otevření je možné přidat/opravit vzorky; otevřené KU NEBUDOU odeslány, je potřeba je nejprve opět uzavřít.")
                                         != DialogResult.Ano)
                     {
                         return;

@@ -6,7 +6,6 @@ using Microsoft.Maui.ApplicationModel.Communication;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Media;
 using Microsoft.Maui.Platform;
-using QuadeTec.Database;
 using QuadeTec.Model;
 using QuadeTec.Pages;
 using QuadeTecCommon;
@@ -58,7 +57,7 @@ namespace QuadeTec.ViewModel
                     if (System.IO.Directory.GetFiles(TorteFen.Logger.logDir).Any(x => x.ToLower().EndsWith(".err")))
                     {
                         WorkingText = await MyFuncs.WaitText("Odesílání protokolů o pádu aplikace...", 10, nameof(Init));
-                        await App.SendLogs(ltype: App.LogTypes.Crash);
+                        await App.SendLogs(ALogsType: App.LogTypes.Crash);
                     }
                 }
                 catch { }
@@ -109,11 +108,11 @@ namespace QuadeTec.ViewModel
                             {
                                 await DoLogError(nameof(Init), "Interní databáze je poškozená a bude nyní odeslána k analýze; je zapotřebí připojení k internetu!", LogMessageType.Dialog);
                                 WorkingText = await MyFuncs.WaitText("Odesílání DB...", 10, nameof(Init));
-                                await App.SendLogs(ltype: App.LogTypes.CorruptedDB);
+                                await App.SendLogs(ALogsType: App.LogTypes.CorruptedDB);
                                 WorkingText = await MyFuncs.WaitText("Záloha DB...", 10, nameof(Init));
                                 try { await App.BackupDatabase(true); } catch { }
                                 WorkingText = await MyFuncs.WaitText("Probíhá pokus o obnovu...", 10, nameof(Init));
-                                App.RestoreStatus oRestoreStatus = await App.RestoreDatabase(showProgress: false, showDialogs: true);
+                                App.RestoreStatus oRestoreStatus = await App.RestoreDatabase(ASilent: false);
                                 switch (oRestoreStatus)
                                 {
                                     case App.RestoreStatus.Success:
@@ -285,29 +284,5 @@ namespace QuadeTec.ViewModel
             FLoading = false;
         }
 
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(JeOtevrenaStaj)), NotifyPropertyChangedFor(nameof(OtevrenaStajCislo)), NotifyPropertyChangedFor(nameof(OtevrenaStajLastSync)), NotifyPropertyChangedFor(nameof(OtevrenaStajLastSyncColor)), NotifyPropertyChangedFor(nameof(OtevrenaStajJsouData)), NotifyPropertyChangedFor(nameof(KoopVisible)), NotifyPropertyChangedFor(nameof(ZvirataEnabled)), NotifyPropertyChangedFor(nameof(ZobrazitNeSpojeneStaje)), NotifyPropertyChangedFor(nameof(ZobrazitSberDat)), NotifyPropertyChangedFor(nameof(OtevrenaStajVeSpojeni))]
-        private dbStaj otevrenaStaj;
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(ZvirataCount)), NotifyPropertyChangedFor(nameof(ObojkyCount)), NotifyPropertyChangedFor(nameof(OtevrenaStajJsouData)), NotifyPropertyChangedFor(nameof(KoopVisible))]
-        private List<dbZvire> zvirata;
-        [ObservableProperty]
-        private dbKontrola kontrola;
-        [ObservableProperty]
-        private List<int> intervalValues;
-        [ObservableProperty]
-        private int denniDoba;
-        [ObservableProperty]
-        private int interval;
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(Vz1)), NotifyPropertyChangedFor(nameof(Vz2)), NotifyPropertyChangedFor(nameof(Vz3))]
-        private int poradiVzorku;
-        [ObservableProperty]
-        private int pocetVzorku1;
-        [ObservableProperty]
-        private int pocetVzorku2;
-        [ObservableProperty]
-        private int pocetVzorku3;
-        [ObservableProperty]
-        private bool bezRad;
-        [ObservableProperty, NotifyPropertyChangedFor(nameof(BezNadojuEnabled))]
-        private bool bezVzorku;
     }
 }

@@ -10,13 +10,7 @@ using CommunityToolkit.Mvvm.Input;
 
 using QuadeTec;
 using QuadeTec.Model;
-using QuadeTec.Messages;
-using QuadeTec.Data;
-using QuadeTec.Sync;
-using QuadeTec.Nastroje;
 using QuadeTec.Pages;
-using QuadeTec.Common;
-using QuadeTec.ML;
 using QuadeTecCommon;
 
 using Microsoft.Maui.Controls;
@@ -137,7 +131,7 @@ namespace QuadeTec.ViewModel
 				case "KontrolyViewModel":
 					if (OtevrenaStaj.Help_Visible)
 					{
-						if (await DoLogQuestion(AContext: nameof(ParamsDictChanged), AMessage: "Smazat soubor ze serveru?", ATitle: "Dotaz") == DialogResult.Ano)
+						if (await DoLogQuestion(AMethodName: nameof(ParamsDictChanged), AText: "Smazat soubor ze serveru?", ACaption: "Dotaz") == DialogResult.Ano)
 						{
 							await App.Comm.Help_Delete(OtevrenaStaj.FHelpFileName);
 						}
@@ -183,7 +177,7 @@ namespace QuadeTec.ViewModel
 			{
 				Kontrola.DenniDoba = DenniDoba;
 				Kontrola.Interval = Interval;
-				Kontrola.SaveAsync(AInsert: false);
+				Kontrola.SaveAsync(AForceNew: false);
 			}
 		}
 
@@ -232,7 +226,7 @@ namespace QuadeTec.ViewModel
 		{
 			if (Working == true) return;
 
-			if (await App.DoLogQuestion(AContext: nameof(Konec), AMessage: "Opravdu chcete ukončit aplikaci?", ATitle: "Ukončit aplikaci") == DialogResult.Ano)
+			if (await App.DoLogQuestion(AMethodName: nameof(Konec), AText: "Opravdu chcete ukončit aplikaci?", ACaption: "Ukončit aplikaci") == DialogResult.Ano)
 			{
 				Microsoft.Maui.Controls.Application.Current.Quit();
 			}
@@ -242,33 +236,10 @@ namespace QuadeTec.ViewModel
 
 		#region Open Detail command
 
-		[RelayCommand]
-		private async Task OtevritDetail(String APageName)
-		{
-			Dictionary<string, object> dict = new Dictionary<string, object>();
-			dict["to"] = "detail";
-			dict["Detail"] = APageName;
-			dict["Staj"] = OtevrenaStaj;
-			dict["Kontrola"] = Kontrola;
-			Zvirata.ForEach(x => MLConstants.DetachLogicalParent(x));
-			App.OpenPage(APageName, dict);
-		}
-
 		[RelayCommand(CanExecute = nameof(JeOdemceno))]
 		private async Task OtevritDetailLockable(String APageName)
 		{
 			OtevritDetail(APageName);
-		}
-
-		#endregion
-
-		#region Stahnout zvirata command
-
-		[RelayCommand]
-		private async Task StahnoutZvirata()
-		{
-			if (await DoLogQuestion(AContext: nameof(StahnoutZvirata), AMessage: Constants.cStahnoutZvileAllDotaz) == DialogResult.Ano)
-				await App.StahnoutData(AAll: true);
 		}
 
 		#endregion
@@ -280,7 +251,7 @@ namespace QuadeTec.ViewModel
 		[RelayCommand(CanExecute = nameof(JeOdemceno))]
 		async Task PrenosHzop()
 		{
-			if (FLoadingKoop == true || await DoLogQuestion(AContext: nameof(PrenosHzop), AMessage: "Načíst potvrzené záznamy HZOP do seznamu krav?", ATitle: "Dotaz") == DialogResult.Ano)
+			if (FLoadingKoop == true || await DoLogQuestion(AMethodName: nameof(PrenosHzop), AText: "Načíst potvrzené záznamy HZOP do seznamu krav?", ACaption: "Dotaz") == DialogResult.Ano)
 			{
 				try
 				{
@@ -306,11 +277,11 @@ namespace QuadeTec.ViewModel
 						}
 						if (dbZvire.JeVyrazovaciZnakProVymazObojku(rec.Zmena)) // vyrazovaci znak
 						{
-							DoLogInfoSilent(AContext: nameof(PrenosHzop), AMessage: $"detekovan vyrazovaci znak ({rec.Zmena}) -> krave ({oZvire}) mazu obojek ({oZvire.Obojek})...");
+							DoLogInfoSilent(AMethodName: nameof(PrenosHzop), AText: $"detekovan vyrazovaci znak ({rec.Zmena}) -> krave ({oZvire}) mazu obojek ({oZvire.Obojek})...");
 							List<dbKontrolaPol> koopLs = await SQLdatabase.Current.GetTableAsync<dbKontrolaPol>(x => x.Uzavreno == false && x.RefStaj == OtevrenaStaj.ID && x.Vazba == 1 && x.OboCislo == oZvire.Obojek);
 							if (koopLs?.Count > 0)
 							{
-								DoLogDebug(AContext: nameof(PrenosHzop), AMessage: $"provadim opravu vazby u kontroly ({koopLs[0]})...");
+								DoLogDebug(AMethodName: nameof(PrenosHzop), AText: $"provadim opravu vazby u kontroly ({koopLs[0]})...");
 								koopLs[0].Vazba = 0;
 								koopLs[0].ZvireCislo = oZvire.Cislo;
 								await koopLs[0].SaveAsync();
@@ -320,7 +291,7 @@ namespace QuadeTec.ViewModel
 						}
 						else if (dbZvire.JeVyrazovaciZnakProVymazLaktace(rec.Zmena))
 						{
-							DoLogInfoSilent(AContext: nameof(PrenosHzop), AMessage: $"detekovan vyrazovaci znak ({rec.Zmena}) -> krave ({oZvire}) mazu laktacni dny a minuly nadoj...");
+							DoLogInfoSilent(AMethodName: nameof(PrenosHzop), AText: $"detekovan vyrazovaci znak ({rec.Zmena}) -> krave ({oZvire}) mazu laktacni dny a minuly nadoj...");
 							oZvire.PosledniNadoj = null;
 							oZvire.LaktacniDny = null;
 						}

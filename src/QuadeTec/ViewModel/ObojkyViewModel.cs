@@ -4,7 +4,6 @@ using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using TorteFen;
-using TorteFen.Logger;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
 using QuadeTec.Model;

@@ -8,6 +8,8 @@ namespace QuadeTec.Model;
 [Table("KontrolaPol")]
 public class dbKontrolaPol : cBaseSqlTable
 {
+    public enum VazbaZvirete { PodleCisla = 0, PodleObojku = 1 }
+
     MLCisloKravy __Krava = null;
     dbZvire FZvire = null;
 

@@ -26,7 +26,7 @@ namespace QuadeTec.ViewModel
         [ObservableProperty] private int? prubeh;
         [ObservableProperty] private string teleCislo;
         public DateTime? DatOteleni { 
-            get { return Datum.ParseAsDateTime(formatData: "ddMMyy"); }
+            get { return Datum.ParseAsDateTime(ACustomFormat: "ddMMyy"); }
             set { Datum = value == null ? null : value.Value.ToString("ddMMyy"); }
         }
         public bool IsVyraditVisible { get; set; }
@@ -169,7 +169,7 @@ namespace QuadeTec.ViewModel
             } //Data
             if (ErrMsg != "")
             {
-                _ = DoLogErrorSilent("Potvrdit", ErrMsg);
+                DoLogErrorSilent("Potvrdit", ErrMsg);
                 ErrMessage = ErrMsg;
                 return;
             }

@@ -8,8 +8,6 @@ using QuadeTec.Pages;
 using System.Threading.Tasks;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using static QuadeTec.Zmeny;
-using QuadeTec.Class;
 using QuadeTec.ViewModel;
 
 namespace QuadeTec.ViewModel;

@@ -735,7 +735,7 @@ public static class cExtensions
     private static string QuoteValue(string AValue, CSVExportSettings AExportSettings)
     {
         string result = AValue;
-        if (AExportSettings.QuottingBehavior == CSVExportValueQuotting.IfRequired && AValue.Contains(AExportSettings.ValuesDivider) || AExportSettings.QuottingBehavior == CSVExportValueQuotting.Yes)
+        if (AExportSettings.QuottingBehavior == CSVExportValueQuotting.IfRequired && AValue.Contains(AExportSettings.ValuesDivider) || AExportSettings.QuottingBehavior == CSVExportValueQuotting.Always)
         {
             result = AExportSettings.QuotingChar.ToStringDef() + AValue.Replace(AExportSettings.QuotingChar.ToStringDef(), AExportSettings.QuotingChar.ToStringDef() + AExportSettings.QuotingChar.ToStringDef()) + AExportSettings.QuotingChar.ToStringDef();
         }

@@ -1,4 +1,4 @@
-using QuadeTec.Converters;
+using CommunityToolkit.Mvvm.Input;
 using QuadeTec.Model;
 using QuadeTec.Pages;
 using Newtonsoft.Json;
@@ -24,6 +24,7 @@ namespace QuadeTec.ViewModel
 			CoxVpNNN,
 		}
 
+        [RelayCommand]
         public async Task StahnoutZvirata()
 		{
 			if (OtevrenaStaj.JeSpojena)
@@ -37,14 +38,14 @@ namespace QuadeTec.ViewModel
 			{
 				if (Kontrola != null && Kontrola.JeStaraKontrola)
 				{
-					var count = await PocetZaznamuKontroly();
+					var count = await PocetKontrolaPol();
 					if (DialogResult.Ano != await App.DoLogQuestion("StahnoutZvirata", $"Byla nalezena stará kontrola obsahující několik záznamů ({count}) a tato akce data VYMAŽE! Opravdu pokračovat?"))
 						return;
 				}
 
 				if (Kontrola != null)
 				{
-					var count = await PocetZaznamuKontroly();
+					var count = await PocetKontrolaPol();
 					if (count > 0 && !Kontrola.JeStaraKontrola)
 					{
 						if (DialogResult.Ano != await App.DoLogQuestion("StahnoutZvirata", $"Rozpracovaná kontrola obsahuje několik záznamů ({count}), stáhnout nová data a sloučit?"))
@@ -84,12 +85,12 @@ namespace QuadeTec.ViewModel
 					}
 					else
 					{
-						javKrav.AddRange(Zvirata.Where(x => { return kpol.Exists(y => y.ZvireID == x.ID); }));
+						javKrav.AddRange(Zvirata.Where(x => { return kpol.Exists(y => y.SparovatZvire([x])); }));
 					}
 
 					if (javKrav.Count() > 0)
 					{
-                        foreach (dbZvire zvire in javKrav.Where(z => !zvirata.Exists(x => x.EartagNum == z.EartagNum)))
+                        foreach (dbZvire zvire in javKrav.Where(z => !zvirata.Exists(x => x.Cislo == z.Cislo)))
 						{
 							zvire.ID = -1;
 							zvirata.Add(zvire);

@@ -6,7 +6,6 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Layouts;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
-using QuadeTec.BJ;
 using QuadeTec.Model;
 using QuadeTec.Pages;
 using QuadeTecCommon;

@@ -8,7 +8,6 @@ using CommunityToolkit.Maui.Views;
 using TorteFen;
 using QuadeTec.Model;
 using QuadeTec.Pages;
-using QuadeTec.Base;
 using QuadeTecCommon;
 
 namespace QuadeTec.ViewModel;

@@ -1,0 +1,69 @@
+using System.Globalization;
+using CommunityToolkit.Maui.Alerts;
+using ixvaRo;
+using QuadeTec.Host;
+using QuadeTec.Model;
+using QuadeTec.Server;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace QuadeTec.Tests
+{
+    /// <summary> A device folder, the stand-in server in this process on a free port, and the app started as the host starts it </summary>
+    public sealed class cAplikace : IDisposable
+    {
+        public string Slozka { get; } = Directory.CreateTempSubdirectory("quadetec_test_").FullName;
+        public string DeviceDir => Path.Combine(Slozka, "device");
+        public string ServerDir => Path.Combine(Slozka, "server");
+        public int Port { get; } = cServer.FreePort();
+        public Device Device { get; private set; }
+        public List<string> Toasty { get; } = new();
+        readonly alnenexSocketConnection FServer;
+
+        public cAplikace()
+        {
+            CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = new CultureInfo("cs-CZ");
+            FServer = cServer.Start(Port, ServerDir);
+            Toast.ShownStandIn += Toast_Shown;
+        }
+
+        void Toast_Shown(string AText) { lock (Toasty) Toasty.Add(AText); }
+
+        public dbNastaveni Nastaveni => new() { MLServer = "127.0.0.1", MLPort = Port, MLOpravnenka = 12, MLTechnik = 3 };
+
+        /// <summary> Starts the app; unless ABezServeru, its settings point at the stand-in server </summary>
+        public cAplikace Spustit(bool ABezServeru = false)
+        {
+            Device = new Device();
+            Device.Start(DeviceDir);
+            if (!ABezServeru)
+                Device.OnMain(async () =>
+                {
+                    App.Nastaveni.MLServer = "127.0.0.1";
+                    App.Nastaveni.MLPort = Port;
+                    App.Nastaveni.MLOpravnenka = 12;
+                    App.Nastaveni.MLTechnik = 3;
+                    await App.Nastaveni.SaveAsync();
+                    App.Comm.SetConfig(App.Nastaveni);
+                }).Wait();
+            return this;
+        }
+
+        public void Run(params string[] ALines)
+        {
+            foreach (string sLine in ALines) Device.Run(sLine);
+        }
+
+        public T Na<T>(Func<T> AFunc) => Device.OnMain(AFunc).Result;
+        public T Na<T>(Func<Task<T>> AFunc) => Device.OnMain(AFunc).Result;
+        public object Kontext => Device.Context;
+
+        public void Dispose()
+        {
+            Toast.ShownStandIn -= Toast_Shown;
+            Device?.Stop();
+            FServer.StopServer();
+            try { Directory.Delete(Slozka, true); } catch { }
+        }
+    }
+}
