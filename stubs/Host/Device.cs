@@ -19,6 +19,7 @@ namespace QuadeTec.Host
         static readonly CultureInfo FCulture = new("cs-CZ");
         Thread FMainThread;
         readonly TaskCompletionSource FQuit = new(TaskCreationOptions.RunContinuationsAsynchronously);
+        readonly ManualResetEventSlim FBooted = new();
 
         public MainActivity Activity { get; private set; }
         /// <summary> The app asked to quit </summary>
@@ -34,6 +35,7 @@ namespace QuadeTec.Host
             Popup.DescribeStandIn = Describe;
             FMainThread = new Thread(() => MainThread.Run(Boot)) { Name = "main", IsBackground = true, CurrentCulture = FCulture, CurrentUICulture = FCulture };
             FMainThread.Start();
+            FBooted.Wait();
             Settle(null);
         }
 
@@ -44,6 +46,7 @@ namespace QuadeTec.Host
             Activity = new MainActivity();
             Activity.DoCreate();
             Activity.DoResume();
+            FBooted.Set();
         }
 
         /// <summary> Ends the app: pauses the activity, closes the database, stops the main thread </summary>
@@ -74,7 +77,7 @@ namespace QuadeTec.Host
         public object Context => Screen?.BindingContext ?? Screen;
 
         /// <summary> Waits until the action ended, the page no longer works and the app is idle, or the app waits for the user (popup, file picker) </summary>
-        public void Settle(Task ATask)
+        public void Settle(Task ATask, int AMinIdle = 150)
         {
             var oStart = DateTime.Now;
             var oIdleSince = DateTime.MaxValue;
@@ -86,7 +89,7 @@ namespace QuadeTec.Host
                 if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
                 bool bWaitsForUser = Popup != null || FilePicker.IsOpen;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
-                if ((bWaitsForUser || (ATask?.IsCompleted ?? true) && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(150))
+                if ((bWaitsForUser || (ATask?.IsCompleted ?? true) && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(AMinIdle))
                     break;
             }
             if (ATask?.IsFaulted == true) Console.WriteLine($"[error] {ATask.Exception?.GetBaseException().Message}");
@@ -110,7 +113,8 @@ namespace QuadeTec.Host
                 "back" => OnMain(() => { if (Popup != null) Popup.DismissStandIn(); else Activity.OnBackPressed(); return true; }),
                 _ => Task.FromException(new ArgumentException($"unknown action '{sCmd}' (show, do, set, key, scan, pick, back, quit)")),
             };
-            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap());
+            // typing and scanning start the app's search timers (up to 750 ms): wait them out
+            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap(), sCmd is "set" or "key" or "scan" ? 1000 : 150);
         }
 
         static string Describe(Popup APopup)

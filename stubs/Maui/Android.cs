@@ -19,7 +19,7 @@ namespace Android.Util
         public static int WriteLine(LogPriority APriority, string ATag, string AMsg)
         {
             Written?.Invoke(APriority, ATag, AMsg);
-            if (APriority >= LogPriority.Info) Console.WriteLine($"[log {APriority}] {ATag}: {AMsg}");
+            if (APriority >= LogPriority.Info || Environment.GetEnvironmentVariable("QUADETEC_DEBUG") == "1") Console.WriteLine($"[log {APriority}] {ATag}: {AMsg}");
             return 0;
         }
         public static int Error(string ATag, string AMsg) => WriteLine(LogPriority.Error, ATag, AMsg);

@@ -1,9 +1,9 @@
 using System.Globalization;
 using CommunityToolkit.Maui.Alerts;
-using ixvaRo;
 using QuadeTec.Host;
 using QuadeTec.Model;
 using QuadeTec.Server;
+using QuadeTec.ViewModel;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
@@ -18,12 +18,11 @@ namespace QuadeTec.Tests
         public int Port { get; } = cServer.FreePort();
         public Device Device { get; private set; }
         public List<string> Toasty { get; } = new();
-        readonly alnenexSocketConnection FServer;
 
         public cAplikace()
         {
             CultureInfo.CurrentCulture = CultureInfo.CurrentUICulture = new CultureInfo("cs-CZ");
-            FServer = cServer.Start(Port, ServerDir);
+            cServer.Start(Port, ServerDir);
             Toast.ShownStandIn += Toast_Shown;
         }
 
@@ -34,6 +33,8 @@ namespace QuadeTec.Tests
         /// <summary> Starts the app; unless ABezServeru, its settings point at the stand-in server </summary>
         public cAplikace Spustit(bool ABezServeru = false)
         {
+            // each start backs the database up into a file named by the second: a restart waits for the next second
+            if (Device != null) Thread.Sleep(1100);
             Device = new Device();
             Device.Start(DeviceDir);
             if (!ABezServeru)
@@ -49,10 +50,20 @@ namespace QuadeTec.Tests
             return this;
         }
 
-        public void Run(params string[] ALines)
+        public cAplikace Run(params string[] ALines)
         {
             foreach (string sLine in ALines) Device.Run(sLine);
+            return this;
         }
+
+        /// <summary> Synchronizace: stables and collection places from the server, back to the main page </summary>
+        public cAplikace StahnoutCiselniky() => Run("do OtevritDetail Synchronizace", "do Akce Stahnout", "back");
+
+        /// <summary> Chooses the stable that the filter names alone (dlgVyberStaj picks a single match by itself) </summary>
+        public cAplikace OtevritStaj(string AFiltr) => Run("do OtevritDetail dlgVyberStaj", $"set Filter {AFiltr}");
+
+        public MainViewModel Hlavni => Assert.IsType<MainViewModel>(Kontext);
+        public string Dialog => (Device.Popup as QuadeTec.Pages.dlgCustomDialog)?.Text;
 
         public T Na<T>(Func<T> AFunc) => Device.OnMain(AFunc).Result;
         public T Na<T>(Func<Task<T>> AFunc) => Device.OnMain(AFunc).Result;
@@ -61,8 +72,8 @@ namespace QuadeTec.Tests
         public void Dispose()
         {
             Toast.ShownStandIn -= Toast_Shown;
+            // the server keeps listening until the process ends: the protocol's StopServer can race its own accept callback
             Device?.Stop();
-            FServer.StopServer();
             try { Directory.Delete(Slozka, true); } catch { }
         }
     }

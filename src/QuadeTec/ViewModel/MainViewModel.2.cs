@@ -145,7 +145,7 @@ namespace QuadeTec.ViewModel
                         return;
                     }
 
-                    dMaxDateVzorek = (dMaxDateVzorek ?? DateTime.Today).ToDateMSSQL().ParseAsDateTime();
+                    dMaxDateVzorek = (dMaxDateVzorek ?? DateTime.Today).ToDateMSSQL(false).ParseAsDateTime();
 
                     while (true)
                     {
