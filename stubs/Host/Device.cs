@@ -20,6 +20,7 @@ namespace QuadeTec.Host
         Thread FMainThread;
         readonly TaskCompletionSource FQuit = new(TaskCreationOptions.RunContinuationsAsynchronously);
         readonly ManualResetEventSlim FBooted = new();
+        readonly List<Task> FPending = new();
 
         public MainActivity Activity { get; private set; }
         /// <summary> The app asked to quit </summary>
@@ -56,6 +57,7 @@ namespace QuadeTec.Host
             {
                 Activity?.DoPause();
                 App.StopDatabaseAutobackup();
+                App.Logger?.Dispose();
                 return SQLdatabase.Current.Disconnect();
             }).Wait();
             WeakReferenceMessenger.Default.Reset();
@@ -76,24 +78,35 @@ namespace QuadeTec.Host
         public Element Screen => (Element)Popup ?? Page;
         public object Context => Screen?.BindingContext ?? Screen;
 
-        /// <summary> Waits until the action ended, the page no longer works and the app is idle, or the app waits for the user (popup, file picker) </summary>
+        /// <summary> Waits until the app is idle (main thread, armed search timers, a working popup) and then either the action
+        /// ended and the page no longer works, or the app waits for the user (popup, file picker, a page's own dialog) </summary>
         public void Settle(Task ATask, int AMinIdle = 150)
         {
+            if (ATask != null) FPending.Add(ATask);
             var oStart = DateTime.Now;
             var oIdleSince = DateTime.MaxValue;
             while (DateTime.Now - oStart < Timeout && !FQuit.Task.IsCompleted)
             {
                 Thread.Sleep(25);
-                bool bIdle = MainThread.IsIdle;
-                if (!bIdle) { oIdleSince = DateTime.MaxValue; continue; }
+                bool bBusy = !MainThread.IsIdle || new[] { Page?.BindingContext, Popup?.BindingContext }.Any(HasArmedTimer)
+                    || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
+                if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
                 if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
-                bool bWaitsForUser = Popup != null || FilePicker.IsOpen;
+                // the user is asked: a popup, the file picker, or a page's own dialog (Dojírna's DialogVisible)
+                bool bWaitsForUser = Popup != null || FilePicker.IsOpen || Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
-                if ((bWaitsForUser || (ATask?.IsCompleted ?? true) && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(AMinIdle))
+                // an action that waited for the user (a popup) may still go on after the user answered
+                FPending.RemoveAll(x => x.IsCompleted);
+                if ((bWaitsForUser || FPending.Count == 0 && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(AMinIdle))
                     break;
             }
             if (ATask?.IsFaulted == true) Console.WriteLine($"[error] {ATask.Exception?.GetBaseException().Message}");
         }
+
+        /// <summary> A screen whose short timer is armed (the app's search timers, 400-750 ms) is still going to act </summary>
+        static bool HasArmedTimer(object AContext) => AContext != null && AContext.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+            .Where(x => x.FieldType == typeof(System.Timers.Timer)).Select(x => x.GetValue(AContext) as System.Timers.Timer)
+            .Any(x => x != null && x.Enabled && x.Interval <= 1000);
 
         /// <summary> Runs one user action and returns what it prints </summary>
         public void Run(string ALine)
@@ -113,8 +126,7 @@ namespace QuadeTec.Host
                 "back" => OnMain(() => { if (Popup != null) Popup.DismissStandIn(); else Activity.OnBackPressed(); return true; }),
                 _ => Task.FromException(new ArgumentException($"unknown action '{sCmd}' (show, do, set, key, scan, pick, back, quit)")),
             };
-            // typing and scanning start the app's search timers (up to 750 ms): wait them out
-            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap(), sCmd is "set" or "key" or "scan" ? 1000 : 150);
+            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap(), sCmd == "show" ? 150 : 300);
         }
 
         static string Describe(Popup APopup)
@@ -164,14 +176,19 @@ namespace QuadeTec.Host
             return oWriter.ToString();
         }
 
-        /// <summary> An argument as the user names it: Name[i] is item i of a list of the screen, @popup the open popup, else text </summary>
+        /// <summary> An argument as the user names it: Name[i] is item i of a list of the screen (Name[i].Prop one of its values), @popup the open popup, else text </summary>
         object Argument(string AArg, Type AType)
         {
             if (AArg == null) return null;
             if (AArg == "@popup") return Popup;
-            var oMatch = System.Text.RegularExpressions.Regex.Match(AArg, @"^(\w+)\[(\d+)\]$");
+            var oMatch = System.Text.RegularExpressions.Regex.Match(AArg, @"^(\w+)\[(\d+)\]((?:\.\w+)*)$");
             if (oMatch.Success && Context.GetType().GetProperty(oMatch.Groups[1].Value)?.GetValue(Context) is IEnumerable oList)
-                return oList.Cast<object>().ElementAt(int.Parse(oMatch.Groups[2].Value));
+            {
+                object oItem = oList.Cast<object>().ElementAt(int.Parse(oMatch.Groups[2].Value));
+                foreach (string sPart in oMatch.Groups[3].Value.Split('.', StringSplitOptions.RemoveEmptyEntries))
+                    oItem = oItem?.GetType().GetProperty(sPart)?.GetValue(oItem);
+                return oItem;
+            }
             return Convert(AArg, AType);
         }
 

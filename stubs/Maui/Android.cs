@@ -118,7 +118,7 @@ namespace Android.Views
         public bool DispatchKeyEvent(KeyEvent AEvent)
         {
             if (KeyPress == null) return false;
-            var oArgs = new KeyEventArgs(true, AEvent.KeyCode, AEvent);
+            var oArgs = new KeyEventArgs(false, AEvent.KeyCode, AEvent);
             KeyPress(this, oArgs);
             return oArgs.Handled;
         }

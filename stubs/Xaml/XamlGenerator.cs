@@ -220,17 +220,35 @@ namespace QuadeTec.XamlStandIn
             foreach (var a in e.Attributes())
             {
                 if (a.IsNamespaceDeclaration || a.Name.Namespace != XNamespace.None || a.Name.LocalName.Contains(".")) continue;
+                var r = Regex.Match(a.Value.Trim(), @"^\{Binding\s+Source=\{x:Reference\s+(\w+)\}\s*,\s*Path=([\w.]+)\s*\}$");
+                var field0 = r.Success ? FindBindable(type.Symbol, a.Name.LocalName) : null;
+                if (field0 != null)
+                {
+                    cls.Statements.Add(target + ".SetBinding(" + field0.ContainingType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + "." + field0.Name
+                        + ", new global::Microsoft.Maui.Controls.Binding(" + SymbolDisplay.FormatLiteral(r.Groups[2].Value, true) + ", source: " + Identifier(r.Groups[1].Value) + "));");
+                    continue;
+                }
                 var m = Regex.Match(a.Value.Trim(), @"^\{Binding\s*(?:Path=)?([\w.]*)\s*(?:,(.*))?\}$");
                 if (!m.Success) continue;
-                IFieldSymbol field = null;
-                for (var t = type.Symbol; t != null && field == null; t = t.BaseType)
-                    field = t.GetMembers(a.Name.LocalName + "Property").OfType<IFieldSymbol>().FirstOrDefault(f => f.IsStatic);
+                var field = FindBindable(type.Symbol, a.Name.LocalName);
                 if (field == null) continue;
                 var mode = Regex.Match(m.Groups[2].Value, @"Mode\s*=\s*(\w+)");
+                var nullValue = Regex.Match(m.Groups[2].Value, @"TargetNullValue\s*=\s*'?([^',}]*)'?");
                 cls.Statements.Add(target + ".SetBinding(" + field.ContainingType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + "." + field.Name
                     + ", new global::Microsoft.Maui.Controls.Binding(" + SymbolDisplay.FormatLiteral(m.Groups[1].Value == "" ? "." : m.Groups[1].Value, true)
-                    + (mode.Success ? ", global::Microsoft.Maui.Controls.BindingMode." + mode.Groups[1].Value : "") + "));");
+                    + (mode.Success ? ", global::Microsoft.Maui.Controls.BindingMode." + mode.Groups[1].Value : "") + ")"
+                    + (nullValue.Success ? " { TargetNullValue = " + SymbolDisplay.FormatLiteral(nullValue.Groups[1].Value, true) + " }" : "") + ");");
             }
+        }
+
+        static IFieldSymbol FindBindable(INamedTypeSymbol type, string name)
+        {
+            for (var t = type; t != null; t = t.BaseType)
+            {
+                var field = t.GetMembers(name + "Property").OfType<IFieldSymbol>().FirstOrDefault(f => f.IsStatic);
+                if (field != null) return field;
+            }
+            return null;
         }
 
         public static IEventSymbol FindEvent(INamedTypeSymbol type, string name)

@@ -1002,7 +1002,7 @@ namespace QuadeTec.ViewModel
                     {
                         throw new Exception($"Bedna {Vzorkovnice} je již vložena!");
                     }
-                    var bBednaLzeZadat = await BednyViewModel.KontrolaPouzitiBedny(Vzorkovnice, DialogModel.KontrolaPol?.ID ?? -1);
+                    var bBednaLzeZadat = await BednyViewModel.KontrolaPouzitiBedny(Vzorkovnice, Kontrola.ID);
                     if (bBednaLzeZadat)
                     {
                         Kontrola.PridatBednu(Vzorkovnice);
@@ -1307,7 +1307,7 @@ namespace QuadeTec.ViewModel
                                 DoLogDebug("VlozitZvire", $"Ukladam nove zvire ({JsonConvert.SerializeObject(oZvire)})...");
                             }
                             await oZvire.SaveAsync(false);
-                            Zvirata.Add(oZvire);
+                            HledaniData.Add(oZvire);
                             if (oZvire != null)
                             {
                                 DoLogDebug("VlozitZvire", $"Vkladam nove ({oZvire.Cislo})...");
