@@ -169,7 +169,8 @@ namespace QuadeTec.Server
                         string sStaj = Staj(AReq);
                         string sDruh = ATask == "ZVIRATA" ? "zvirata" : "hzop";
                         JArray aData = DataStaje(sSada, sDruh, sStaj);
-                        if (aData.Count == 0)
+                        // a stable's own file, even an empty one, is its list; nothing at all is "no data"
+                        if (aData.Count == 0 && !File.Exists(Cesta(sSada, sDruh, sStaj + ".json")))
                             throw cChyba.NoData($"Pro stáj {sStaj} nejsou žádná data ({sDruh})!");
                         Seznam(ref AResp, aData);
                         break;
