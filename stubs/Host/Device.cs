@@ -66,6 +66,9 @@ namespace QuadeTec.Host
             Popup.ResetStandIn();
             FilePicker.ResetStandIn();
             VisualElement.FocusedStandIn = null;
+            // the app's process ends: its static state (App's settings, connection, update flag...) goes with it
+            foreach (var oField in typeof(App).GetFields(BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Where(x => !x.IsLiteral && !x.IsInitOnly))
+                oField.SetValue(null, oField.FieldType.IsValueType ? Activator.CreateInstance(oField.FieldType) : null);
         }
 
         public Task<T> OnMain<T>(Func<T> AFunc) => MainThread.InvokeOnMainThreadAsync(AFunc);
@@ -93,11 +96,13 @@ namespace QuadeTec.Host
                 if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
                 if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
                 // the user is asked: a popup, the file picker, or a page's own dialog (Dojírna's DialogVisible)
-                bool bWaitsForUser = Popup != null || FilePicker.IsOpen || Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
+                bool bPageDialog = Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
+                bool bWaitsForUser = Popup != null || FilePicker.IsOpen || bPageDialog;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
                 // an action that waited for the user (a popup) may still go on after the user answered
                 FPending.RemoveAll(x => x.IsCompleted);
-                if ((bWaitsForUser || FPending.Count == 0 && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(AMinIdle))
+                // a page's own dialog does its saving without marking the page busy: give it longer
+                if ((bWaitsForUser || FPending.Count == 0 && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(bPageDialog && Popup == null ? Math.Max(AMinIdle, 1000) : AMinIdle))
                     break;
             }
             if (ATask?.IsFaulted == true) Console.WriteLine($"[error] {ATask.Exception?.GetBaseException().Message}");

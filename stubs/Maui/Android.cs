@@ -66,8 +66,15 @@ namespace Android.OS
     public static class Environment
     {
         public const string DirectoryDownloads = "Download";
-        /// <summary> The device's shared storage: a folder of the device folder </summary>
-        public static Java.IO.File ExternalStorageDirectory => new(Path.Combine(FileSystem.DeviceDirectory, "sdcard"));
+        /// <summary> The device's shared storage: a folder of the device folder, with the usual Download folder </summary>
+        public static Java.IO.File ExternalStorageDirectory
+        {
+            get
+            {
+                Directory.CreateDirectory(Path.Combine(FileSystem.DeviceDirectory, "sdcard", DirectoryDownloads));
+                return new(Path.Combine(FileSystem.DeviceDirectory, "sdcard"));
+            }
+        }
         public static bool IsExternalStorageRemovable(Java.IO.File AFile) => false;
     }
 }

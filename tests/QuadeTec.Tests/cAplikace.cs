@@ -13,7 +13,7 @@ namespace QuadeTec.Tests
     public sealed class cAplikace : IDisposable
     {
         public string Slozka { get; } = Directory.CreateTempSubdirectory("quadetec_test_").FullName;
-        public string DeviceDir => Path.Combine(Slozka, "device");
+        public string DeviceDir { get; private set; }
         public string ServerDir => Path.Combine(Slozka, "server");
         public int Port { get; } = cServer.FreePort();
         public Device Device { get; private set; }
@@ -30,9 +30,10 @@ namespace QuadeTec.Tests
 
         public dbNastaveni Nastaveni => new() { MLServer = "127.0.0.1", MLPort = Port, MLOpravnenka = 12, MLTechnik = 3 };
 
-        /// <summary> Starts the app; unless ABezServeru, its settings point at the stand-in server </summary>
-        public cAplikace Spustit(bool ABezServeru = false)
+        /// <summary> Starts the app (AZarizeni: another device folder, as a second technician's handheld) </summary>
+        public cAplikace Spustit(bool ABezServeru = false, string AZarizeni = "device")
         {
+            DeviceDir = Path.Combine(Slozka, AZarizeni);
             // each start backs the database up into a file named by the second: a restart waits for the next second
             if (Device != null) Thread.Sleep(1100);
             Device = new Device();

@@ -324,6 +324,115 @@ namespace QuadeTec.ViewModel
 
         private async Task ImportNadoju(int APocetNadoju, bool AJenAktualizovat)
         {
+			var oFile = await FilePicker.PickAsync(new PickOptions { PickerTitle = "Vyberte soubor s nádoji", FileTypes = MyFuncs.FilePickerFileTypeCSV });
+			if (oFile == null)
+				return;
+
+			Working = true;
+			try
+			{
+				WorkingText = await MyFuncs.WaitText("Načítám soubor...", 10, nameof(ImportNadoju));
+				var aRadky = await System.IO.File.ReadAllLinesAsync(oFile.FullPath);
+				var sOddelovac = MyFuncs.UrciOddelovac(aRadky);
+
+				// formát: export QuadeTec poznáme podle první řádky, ostatní podle počtu a obsahu sloupců první datové řádky
+				// (název formátu je pořadí sloupců: C kráva, o obojek, N nádoj, D datum, P/p pozice, V vzorek, x nepoužito)
+				bool JeKrava(string AText) => AText.Count(char.IsDigit) >= 6 && !AText.Any(x => ".,:".Contains(x));
+				FormatImportu eFormat = FormatImportu.Unknown;
+				string sSloupce = null;
+				if (aRadky.FirstOrDefault().ToStringDef("").StartsWith(Constants.cKontrolyExportString))
+				{
+					eFormat = FormatImportu.QuadeTec;
+					sSloupce = "oCNNNDDDPV";
+				}
+				else
+				{
+					var aPrvni = aRadky.Select(x => x.Split(sOddelovac)).FirstOrDefault(x => x.Any(JeKrava)) ?? [];
+					eFormat = aPrvni.Length switch
+					{
+						8 => FormatImportu.CoxVpNNN,
+						6 => FormatImportu.xxCxxN,
+						5 => FormatImportu.CPDxN,
+						4 when JeKrava(aPrvni[0]) => FormatImportu.CxNN,
+						4 when aPrvni[3].Contains('.') && aPrvni[3].ParseAsDateTime() != null => FormatImportu.oCND,
+						4 => FormatImportu.oCNN,
+						_ => FormatImportu.Unknown
+					};
+					sSloupce = eFormat.ToString();
+				}
+				if (eFormat == FormatImportu.Unknown)
+				{
+					await DoLogError(nameof(ImportNadoju), "Neznámý formát souboru!", LogMessageType.Dialog);
+					return;
+				}
+				DoLogDebug(nameof(ImportNadoju), $"format {eFormat}");
+
+				List<MySberData> aSeznam = new();
+				foreach (var aRadek in aRadky.Select(x => x.Split(sOddelovac)).Where(x => x.Length >= sSloupce.Length))
+				{
+					var oData = new MySberData { Nadoje = new() };
+					int iNadoj = 0, iDatum = 0;
+					for (int i = 0; i < sSloupce.Length; i++)
+					{
+						string sHodnota = aRadek[i].Trim();
+						switch (sSloupce[i])
+						{
+							case 'o': oData.obojek = sHodnota.ParseAsNullableInt(); break;
+							case 'C': oData.OznKravy = sHodnota; break;
+							case 'N':
+								if (sHodnota.ParseAsNullableDouble() is double dNadoj)
+									oData.Nadoje[++iNadoj] = dNadoj;
+								else
+									iNadoj++;
+								break;
+							case 'D':
+								var dDatum = sHodnota.ParseAsDateTime();
+								if (++iDatum == 1) oData.datum = dDatum; else if (iDatum == 2) oData.datum2 = dDatum; else oData.datum3 = dDatum;
+								break;
+							case 'P':
+							case 'p': oData.pozice = sHodnota.ParseAsNullableInt(); break;
+							case 'V': oData.vzorek = sHodnota.ParseAsNullableLong(); break;
+						}
+					}
+					if (JeKrava(oData.OznKravy.ToStringDef("")))
+						aSeznam.Add(oData);
+				}
+
+				TaskCompletionSource<int> tcs = new();
+				StartAsync(aSeznam, eFormat, tcs);
+				int iNalezeno = await tcs.Task;
+
+				WorkingText = await MyFuncs.WaitText("Zapisuji nádoje...", 10, nameof(ImportNadoju));
+				var aKontrolaPol = await OtevrenaStaj.GetKontrolaPol();
+				aKontrolaPol.ForEach(x => x.SparovatZvire(Zvirata));
+				int iZapsano = 0, iNove = 0;
+				foreach (var oData in aSeznam.Where(x => x.Zvire != null && x.Nadoje.Count > 0))
+				{
+					var oPol = aKontrolaPol.FirstOrDefault(x => x.JeStejneZvire(oData.Zvire));
+					if (oPol?.JeVyrazena() == true || (oPol == null && AJenAktualizovat))
+						continue;
+					if (oPol == null)
+					{
+						oPol = AddKontrolaPol(oData, aKontrolaPol);
+						iNove++;
+					}
+					for (int i = 1; i <= APocetNadoju; i++)
+						if (oData.Nadoje.TryGetValue(i, out double dNadoj))
+							oPol.SetNadoj(i, dNadoj);
+					await oPol.SaveAsync();
+					iZapsano++;
+				}
+				await DoLogInfo(nameof(ImportNadoju), $"Načteno {aSeznam.Count} řádků, nalezeno {iNalezeno} zvířat, zapsány nádoje u {iZapsano} ({iNove} nových).", "Informace", LogMessageType.Dialog);
+			}
+			catch (Exception ex)
+			{
+				await DoLogError(ex, nameof(ImportNadoju), "Import nádojů se nezdařil: ", LogMessageType.Dialog);
+			}
+			finally
+			{
+				Working = false;
+			}
+			await OtevritStaj();
         }
 
 		#endregion
