@@ -98,7 +98,26 @@ namespace _Microsoft.Android.Resource.Designer { public class ResourceConstant {
 
 namespace Android.Widget
 {
-    public class TextView : Android.Views.View { }
+    public class TextView : Android.Views.View
+    {
+        /// <summary> Enter that the key listener left goes to the editor-action listener, as Android's TextView does </summary>
+        public event EventHandler<EditorActionEventArgs> EditorAction;
+
+        protected override bool OnKeyStandIn(Android.Views.KeyEvent AEvent)
+        {
+            if (AEvent.KeyCode != Android.Views.Keycode.Enter || EditorAction == null) return false;
+            var oArgs = new EditorActionEventArgs(false, AEvent);
+            EditorAction(this, oArgs);
+            return oArgs.Handled;
+        }
+
+        public class EditorActionEventArgs : EventArgs
+        {
+            public EditorActionEventArgs(bool AHandled, Android.Views.KeyEvent AEvent) { Handled = AHandled; Event = AEvent; }
+            public bool Handled { get; set; }
+            public Android.Views.KeyEvent Event { get; }
+        }
+    }
     public class EditText : TextView { }
 }
 
@@ -124,11 +143,13 @@ namespace Android.Views
         /// <summary> A key reaching the focused view first; true when its listener handled it </summary>
         public bool DispatchKeyEvent(KeyEvent AEvent)
         {
-            if (KeyPress == null) return false;
             var oArgs = new KeyEventArgs(false, AEvent.KeyCode, AEvent);
-            KeyPress(this, oArgs);
-            return oArgs.Handled;
+            KeyPress?.Invoke(this, oArgs);
+            return oArgs.Handled || OnKeyStandIn(AEvent);
         }
+
+        /// <summary> What the view itself does with a key its listener left </summary>
+        protected virtual bool OnKeyStandIn(KeyEvent AEvent) => false;
 
         public class KeyEventArgs : EventArgs
         {

@@ -155,6 +155,13 @@ namespace Microsoft.Maui.Handlers
         {
             var oHandler = new EntryHandler();
             foreach (var oAction in FMapper.Actions) oAction(oHandler, AEntry);
+            // as MAUI's entry handler: Enter completes the entry (ReturnCommand); an entry with nothing to complete leaves the key to the activity
+            oHandler.PlatformView.EditorAction += (_, e) =>
+            {
+                if (AEntry.ReturnCommand == null) return;
+                e.Handled = true;
+                if (e.Event.Action == Android.Views.KeyEventActions.Up) AEntry.SendCompleted();
+            };
             AEntry.Handler = oHandler;
         }
     }
