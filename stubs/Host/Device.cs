@@ -92,7 +92,7 @@ namespace QuadeTec.Host
             {
                 Thread.Sleep(25);
                 bool bBusy = !MainThread.IsIdle || new[] { Page?.BindingContext, Popup?.BindingContext }.Any(HasArmedTimer)
-                    || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
+                    || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true && !FilePicker.IsOpen;
                 if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
                 if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
                 // the user is asked: a popup, the file picker, or a page's own dialog (Dojírna's DialogVisible)
