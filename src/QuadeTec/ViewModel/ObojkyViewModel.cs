@@ -123,6 +123,7 @@ public partial class ObojkyViewModel : cBaseViewModel
                     WorkingText = await MyFuncs.WaitText("Mažu obojky, prosím čekejte...");
                     await SQLdatabase.Current.ExecuteQueryAsync($"update Zvirata set Obojek = null where RefStaj = {FStaj.ID}");
                     FZvirata.ForEach(x => x.Obojek = null);
+                    RefreshView();
                 }
         }
         finally
@@ -279,7 +280,7 @@ public partial class ObojkyViewModel : cBaseViewModel
             if (iOboDupl > 0)
                 sTmp2 = $"  duplicity OBO: {iOboDupl}{Environment.NewLine}";
             if (iNotFound > 0)
-                await DoLogWarning("Import", $@"Import obojků: {aSeznam.Count}{Environment.NewLine}  zapsáno: {iPocetZmen}/{aSeznam.Count - iNotFound}{Environment.NewLine}{sTmp2}  nenalezeno: {iNotFound}!", "Upozornění", "OK");
+                await DoLogWarning("Import", $@"Import obojků: {aSeznam.Count}{Environment.NewLine}  zapsáno: {iPocetZmen}/{iShoda}{Environment.NewLine}{sTmp2}  nenalezeno: {iNotFound}!", "Upozornění", "OK");
             else
                 await DoLogInfo("Import", $"Import obojků ({aSeznam.Count}) proběhl úspěšně (zapsáno {iPocetZmen}).", "Informace", LogMessageType.Dialog);
             RefreshView();
