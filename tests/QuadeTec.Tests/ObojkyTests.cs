@@ -11,7 +11,11 @@ namespace QuadeTec.Tests
         static cAplikace Obojky(cAplikace AApp = null) => (AApp ?? new cAplikace().Spustit().StahnoutCiselniky().OtevritStaj("lhota").Run("do StahnoutZvirata"))
             .Run("do OtevritDetail dlgObojky");
 
+        /// <summary> The ObojkyEditace page opened from dlgObojky </summary>
+        static cAplikace Editace() => Obojky().Run("do Editace @popup");
+
         static ObojkyViewModel Dialog(cAplikace AApp) => Assert.IsType<ObojkyViewModel>(AApp.Kontext);
+        static ObojkyEditViewModel Stranka(cAplikace AApp) => Assert.IsType<ObojkyEditViewModel>(AApp.Kontext);
 
         /// <summary> Cow number → collar of the stable's rows </summary>
         static async Task<Dictionary<string, int?>> Obojky123() =>
@@ -117,6 +121,83 @@ namespace QuadeTec.Tests
             Assert.Equal(["CZ000412345911", "CZ000412346921", "CZ000412347931", "CZ000412348941"], aObojky.Keys);
             Assert.All(aObojky.Values, Assert.Null);
             Assert.Equal(0, Dialog(oApp).PocetObo);
+        }
+
+        [Fact]
+        public async Task Editace_ObojekJineKraveSeZeptaAPrepiseJejiObojek()
+        {
+            using var oApp = Editace().Run("set ObojekHledani 2", "do ObojekPotvrdit");
+            var oModel = Stranka(oApp);
+            Assert.Equal(["CZ000412346921"], oModel.SeznamObojku.Select(x => x.Cislo));
+            oApp.Run("set ZvireHledani 2348");
+            Assert.Equal((true, "CZ000412348941"), (oModel.HledaniZobrazitData, Assert.Single(oModel.SeznamZvirat).Cislo));
+
+            oApp.Run("do ZvirePotvrdit");
+            Assert.Equal("Obojek (2) má již přiřazena CZ 412346 921! Opravdu přepsat?", oApp.Dialog);
+            oApp.Run("do Ano");
+
+            var aObojky = await Obojky123();
+            Assert.Equal((null, 2), (aObojky["CZ000412346921"], aObojky["CZ000412348941"]));
+            var oStaj = await Staj();
+            Assert.Equal((ObojkyZdroj.Rucni, DateTime.Today), (oStaj.OboZdroj, oStaj.DatumObo?.Date));
+            Assert.Equal((true, null, 3), (oModel.ObojekEnable, oModel.ObojekHledani, oModel.SeznamObojku.Count));
+        }
+
+        [Fact]
+        public async Task Editace_KraveSObojkemVybraneZeSeznamuSeZeptaNaZmenu()
+        {
+            using var oApp = Editace().Run("set ObojekHledani 20", "do ObojekPotvrdit", "set ZvireHledani 2345", "do ZvirePotvrdit SeznamZvirat[0]");
+            Assert.Equal("Kráva 412345 911 má již přiřazen obojek 1! Změnit?", oApp.Dialog);
+            oApp.Run("do Ano");
+
+            Assert.Equal(20, (await Obojky123())["CZ000412345911"]);
+            Assert.Equal([2, 3, 20], Stranka(oApp).SeznamObojku.Select(x => x.Obojek));
+        }
+
+        [Fact]
+        public async Task Editace_NeznameCisloZalozeneKravyJenJednou()
+        {
+            using var oApp = Editace().Run("set ObojekHledani 21", "do ObojekPotvrdit", "set ZvireHledani 12X", "do ZvirePotvrdit");
+            Assert.Contains("Chybný formát čísla!", oApp.Toasty);
+
+            oApp.Run("set ZvireHledani 499999911", "do ZvirePotvrdit");
+            Assert.Equal("Kráva 'CZ499999911' neexistuje! Založit?", oApp.Dialog);
+            oApp.Run("do Ano");
+            // the same number for another collar is the cow just made: it is asked about, not made again
+            oApp.Run("set ObojekHledani 22", "do ObojekPotvrdit", "set ZvireHledani 499999911", "do ZvirePotvrdit");
+            Assert.StartsWith("Kráva 499999 911 má již přiřazen obojek 21!", oApp.Dialog);
+            oApp.Run("do Ano", "do Ano");
+
+            var oNova = Assert.Single(await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.Cislo == "CZ000499999911"));
+            Assert.Equal((22, "H99", 123456789L), (oNova.Obojek, oNova.LastZmena, oNova.RefStaj));
+        }
+
+        [Fact]
+        public async Task Vyradit_SejmeObojekVybraneKravyVRazeni()
+        {
+            using var oApp = Editace();
+            var oModel = Stranka(oApp);
+            Assert.False(oModel.VyraditCommand.CanExecute(null));
+            oApp.Run("set Razeni 3");
+            Assert.Equal([3, 2, 1], oModel.SeznamObojku.Select(x => x.Obojek));
+
+            oApp.Run("set VyberObojku SeznamObojku[1]", "do Vyradit");
+
+            Assert.Equal([3, 1], oModel.SeznamObojku.Select(x => x.Obojek));
+            Assert.Null((await Obojky123())["CZ000412346921"]);
+            Assert.Equal(ObojkyZdroj.Rucni, (await Staj()).OboZdroj);
+        }
+
+        [Fact]
+        public void Zpet_NejdrivOdObojkuPakNaHlavniStranu()
+        {
+            using var oApp = Editace().Run("set ObojekHledani 2", "do ObojekPotvrdit", "back");
+            var oModel = Stranka(oApp);
+            Assert.Equal((true, false, 3), (oModel.ObojekEnable, oModel.ZvireEnable, oModel.SeznamObojku.Count));
+
+            oApp.Run("back");
+            Assert.IsType<MainPage>(oApp.Device.Page);
+            Assert.Equal((4, 3), (oApp.Hlavni.ZvirataCount, oApp.Hlavni.ObojkyCount));
         }
     }
 }

@@ -240,6 +240,7 @@ public partial class ObojkyEditViewModel : ObojkyViewModel
                         //Pouze pokud neni stajska trida spojena s centralou, pak se kravy nezaklada.
                         oZvire = new dbZvire(oKrava.GetCeleCisloProDB(), "H99", FStaj);
                         DoLogDebug("ZvirePotvrdit", "Zakladam nove (" + oZvire.Cislo + ")...");
+                        FZvirata.Add(oZvire);
                     }
                     else if (oDup?.Obojek == ObojekHledani)
                     {
