@@ -20,13 +20,10 @@ namespace Plugin.Maui.Audio
         sealed class Player : IAudioPlayer
         {
             readonly string FName;
-            readonly long FLength;
             public Player(Stream AStream)
             {
                 FName = (AStream as FileStream)?.Name is string s ? Path.GetFileName(s) : "stream";
-                using var oCopy = new MemoryStream();
-                AStream.CopyTo(oCopy);
-                FLength = oCopy.Length;
+                AStream.CopyTo(Stream.Null);
                 AStream.Dispose();
             }
             public bool IsPlaying => false;

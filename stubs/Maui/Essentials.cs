@@ -26,7 +26,7 @@ namespace Microsoft.Maui.Storage
     /// <summary> Kept as a JSON file in the device folder </summary>
     public static class SecureStorage
     {
-        public static ISecureStorage Default { get; } = new Store(Path.Combine("secure_storage.json"));
+        public static ISecureStorage Default { get; } = new Store("secure_storage.json");
         public static Task SetAsync(string AKey, string AValue) => Default.SetAsync(AKey, AValue);
         public static Task<string> GetAsync(string AKey) => Default.GetAsync(AKey);
 
