@@ -99,10 +99,11 @@ namespace QuadeTec.Host
                 bool bPageDialog = Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
                 bool bWaitsForUser = Popup != null || FilePicker.IsOpen || bPageDialog;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
-                // an action that waited for the user (a popup) may still go on after the user answered
+                // an action that waited for the user (a popup) may still go on after the user answered, in a command
+                // or in an async void handler of the app (a page's answer to its child page's parameters)
                 FPending.RemoveAll(x => x.IsCompleted);
                 // a page's own dialog does its saving without marking the page busy: give it longer
-                if ((bWaitsForUser || FPending.Count == 0 && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(bPageDialog && Popup == null ? Math.Max(AMinIdle, 1000) : AMinIdle))
+                if ((bWaitsForUser || FPending.Count == 0 && !bWorking && !MainThread.HasOperations) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(bPageDialog && Popup == null ? Math.Max(AMinIdle, 1000) : AMinIdle))
                     break;
             }
             if (ATask?.IsFaulted == true) Console.WriteLine($"[error] {ATask.Exception?.GetBaseException().Message}");

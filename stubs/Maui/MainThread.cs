@@ -8,12 +8,16 @@ namespace Microsoft.Maui.ApplicationModel
         static Thread FThread;
         static BlockingCollection<Action> FQueue = new();
         static int FBusy;
+        static int FOperations;
 
         /// <summary> True on the main thread (also before the main thread runs, so start-up code runs inline) </summary>
         public static bool IsMainThread => FThread == null || Thread.CurrentThread == FThread;
 
         /// <summary> Nothing queued and nothing running on the main thread </summary>
         public static bool IsIdle => FQueue.Count == 0 && Volatile.Read(ref FBusy) == 0;
+
+        /// <summary> An async void method started on the main thread (an event handler, a page's OnAppearing) has not ended yet </summary>
+        public static bool HasOperations => Volatile.Read(ref FOperations) > 0;
 
         public static void BeginInvokeOnMainThread(Action AAction)
         {
@@ -41,6 +45,7 @@ namespace Microsoft.Maui.ApplicationModel
         internal static void Run(Action AStart)
         {
             FQueue = new BlockingCollection<Action>();
+            FOperations = 0;
             FThread = Thread.CurrentThread;
             SynchronizationContext.SetSynchronizationContext(new MainThreadContext());
             FQueue.Add(AStart);
@@ -65,6 +70,8 @@ namespace Microsoft.Maui.ApplicationModel
                 else InvokeOnMainThreadAsync(() => d(state)).Wait();
             }
             public override SynchronizationContext CreateCopy() => this;
+            public override void OperationStarted() => Interlocked.Increment(ref FOperations);
+            public override void OperationCompleted() => Interlocked.Decrement(ref FOperations);
         }
     }
 }
