@@ -20,7 +20,6 @@ namespace QuadeTec.Host
         Thread FMainThread;
         readonly TaskCompletionSource FQuit = new(TaskCreationOptions.RunContinuationsAsynchronously);
         readonly ManualResetEventSlim FBooted = new();
-        readonly List<Task> FPending = new();
 
         public MainActivity Activity { get; private set; }
         /// <summary> The app asked to quit </summary>
@@ -85,7 +84,6 @@ namespace QuadeTec.Host
         /// ended and the page no longer works, or the app waits for the user (popup, file picker, a page's own dialog) </summary>
         public void Settle(Task ATask, int AMinIdle = 150)
         {
-            if (ATask != null) FPending.Add(ATask);
             var oStart = DateTime.Now;
             var oIdleSince = DateTime.MaxValue;
             while (DateTime.Now - oStart < Timeout && !FQuit.Task.IsCompleted)
@@ -99,11 +97,11 @@ namespace QuadeTec.Host
                 bool bPageDialog = Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
                 bool bWaitsForUser = Popup != null || FilePicker.IsOpen || bPageDialog;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
-                // an action that waited for the user (a popup) may still go on after the user answered, in a command
-                // or in an async void handler of the app (a page's answer to its child page's parameters)
-                FPending.RemoveAll(x => x.IsCompleted);
+                // an action that waited for the user (a popup) may still go on after the user answered: a command (run
+                // on the main thread inside an async void) or an async void handler of the app (a page's answer to its
+                // child page's parameters) is an operation of the main thread until it ends
                 // a page's own dialog does its saving without marking the page busy: give it longer
-                if ((bWaitsForUser || FPending.Count == 0 && !bWorking && !MainThread.HasOperations) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(bPageDialog && Popup == null ? Math.Max(AMinIdle, 1000) : AMinIdle))
+                if ((bWaitsForUser || !MainThread.HasOperations && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(bPageDialog && Popup == null ? Math.Max(AMinIdle, 1000) : AMinIdle))
                     break;
             }
             if (ATask?.IsFaulted == true) Console.WriteLine($"[error] {ATask.Exception?.GetBaseException().Message}");
