@@ -20,6 +20,7 @@ namespace QuadeTec.Host
         Thread FMainThread;
         readonly TaskCompletionSource FQuit = new(TaskCreationOptions.RunContinuationsAsynchronously);
         readonly ManualResetEventSlim FBooted = new();
+        int FPoolBase;
 
         public MainActivity Activity { get; private set; }
         /// <summary> The app asked to quit </summary>
@@ -33,6 +34,7 @@ namespace QuadeTec.Host
             Console.WriteLine($"[device] folder {FileSystem.DeviceDirectory}");
             Microsoft.Maui.Controls.Application.QuitStandIn += () => FQuit.TrySetResult();
             Popup.DescribeStandIn = Describe;
+            FPoolBase = PoolBusy;
             FMainThread = new Thread(() => MainThread.Run(Boot)) { Name = "main", IsBackground = true, CurrentCulture = FCulture, CurrentUICulture = FCulture };
             FMainThread.Start();
             FBooted.Wait();
@@ -80,7 +82,19 @@ namespace QuadeTec.Host
         public Element Screen => (Element)Popup ?? Page;
         public object Context => Screen?.BindingContext ?? Screen;
 
-        /// <summary> Waits until the app is idle (main thread, armed search timers, a working popup) and then either the action
+        /// <summary> Pool threads at work or work queued for them: the app's background work (server requests, database calls,
+        /// timer handlers, its waits) runs there; the count before an action holds what runs beside the app for good </summary>
+        static int PoolBusy
+        {
+            get
+            {
+                ThreadPool.GetMaxThreads(out int iMax, out _);
+                ThreadPool.GetAvailableThreads(out int iFree, out _);
+                return iMax - iFree + (int)ThreadPool.PendingWorkItemCount;
+            }
+        }
+
+        /// <summary> Waits until the app is idle (main thread, its background work, armed search timers, a working popup) and then either the action
         /// ended and the page no longer works, or the app waits for the user (popup, file picker, a page's own dialog) </summary>
         public void Settle(Task ATask, int AMinIdle = 150)
         {
@@ -89,7 +103,7 @@ namespace QuadeTec.Host
             while (DateTime.Now - oStart < Timeout && !FQuit.Task.IsCompleted)
             {
                 Thread.Sleep(25);
-                bool bBusy = !MainThread.IsIdle || new[] { Page?.BindingContext, Popup?.BindingContext }.Any(HasArmedTimer)
+                bool bBusy = !MainThread.IsIdle || PoolBusy > FPoolBase || new[] { Page?.BindingContext, Popup?.BindingContext }.Any(HasArmedTimer)
                     || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true && !FilePicker.IsOpen;
                 if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
                 if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
@@ -119,6 +133,7 @@ namespace QuadeTec.Host
             if (sLine == "" || sLine.StartsWith('#')) return;
             string sCmd = sLine.Split(' ')[0];
             string sRest = sLine.Length > sCmd.Length ? sLine[(sCmd.Length + 1)..] : "";
+            FPoolBase = PoolBusy;
             Task oTask = sCmd switch
             {
                 "show" => OnMain(() => { Console.Write(Show()); return true; }),
