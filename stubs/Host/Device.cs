@@ -114,8 +114,7 @@ namespace QuadeTec.Host
                 // an action that waited for the user (a popup) may still go on after the user answered: a command (run
                 // on the main thread inside an async void) or an async void handler of the app (a page's answer to its
                 // child page's parameters) is an operation of the main thread until it ends
-                // a page's own dialog does its saving without marking the page busy: give it longer
-                if ((bWaitsForUser || !MainThread.HasOperations && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(bPageDialog && Popup == null ? Math.Max(AMinIdle, 1000) : AMinIdle))
+                if ((bWaitsForUser || !MainThread.HasOperations && !bWorking) && DateTime.Now - oIdleSince > TimeSpan.FromMilliseconds(AMinIdle))
                     break;
             }
             if (ATask?.IsFaulted == true) Console.WriteLine($"[error] {ATask.Exception?.GetBaseException().Message}");
@@ -145,7 +144,7 @@ namespace QuadeTec.Host
                 "back" => OnMain(() => { if (Popup != null) Popup.DismissStandIn(); else Activity.OnBackPressed(); return true; }),
                 _ => Task.FromException(new ArgumentException($"unknown action '{sCmd}' (show, do, set, key, scan, pick, back, quit)")),
             };
-            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap(), sCmd == "show" ? 150 : 300);
+            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap());
         }
 
         static string Describe(Popup APopup)
