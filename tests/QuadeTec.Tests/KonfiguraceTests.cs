@@ -45,7 +45,7 @@ namespace QuadeTec.Tests
             for (int i = 0; i < 31; i++)
                 File.WriteAllText(Path.Combine(sSlozka, $"2025010100{i:D4}_bck.db3"), "");
 
-            Konfigurace(oApp).Run("do Backup");
+            Konfigurace(oApp.PockatNaZalohu()).Run("do Backup");
 
             var aZalohy = Directory.GetFiles(sSlozka, "*.db3").Order().ToList();
             Assert.Equal(30, aZalohy.Count);
@@ -57,7 +57,7 @@ namespace QuadeTec.Tests
         public void ObnovaPoVymazu_VratiDataZeZalohy()
         {
             using var oApp = new cAplikace().Spustit().StahnoutCiselniky();
-            Konfigurace(oApp).Run("do Backup", "do ClearData", "do Ano");
+            Konfigurace(oApp.PockatNaZalohu()).Run("do Backup", "do ClearData", "do Ano");
             Assert.Equal(0, oApp.Na(() => SQLdatabase.Current.GetRecordsCountAsync<dbStaj>()));
 
             oApp.Run("do Restore", "do ConfirmSearch");

@@ -26,7 +26,7 @@ namespace QuadeTec.Tests
         [Fact]
         public void Start_PoskozenaDatabazeSeObnoviZeZalohy()
         {
-            using var oApp = new cAplikace().Spustit().StahnoutCiselniky();
+            using var oApp = new cAplikace().Spustit().StahnoutCiselniky().PockatNaZalohu();
             oApp.Run("do OtevritDetail Konfigurace", "set Hodnota quadetec", "do Ano", "do Backup", "back");
             oApp.Device.Stop();
             var aData = File.ReadAllBytes(Path.Combine(oApp.DeviceDir, "files", Constants.cDatabaseFilename));

@@ -51,6 +51,14 @@ namespace QuadeTec.Tests
             return this;
         }
 
+        /// <summary> A backup is named by its second and the start has made one: waits until this second's name is free </summary>
+        public cAplikace PockatNaZalohu()
+        {
+            string sSlozka = Na(() => App.GetDatabaseBackupPath());
+            while (File.Exists(Path.Combine(sSlozka, $"{DateTime.Now:yyyyMMddHHmmss}_bck.db3"))) Thread.Sleep(50);
+            return this;
+        }
+
         public cAplikace Run(params string[] ALines)
         {
             foreach (string sLine in ALines) Device.Run(sLine);
