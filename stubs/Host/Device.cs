@@ -103,14 +103,17 @@ namespace QuadeTec.Host
             while (DateTime.Now - oStart < Timeout && !FQuit.Task.IsCompleted)
             {
                 Thread.Sleep(25);
-                bool bBusy = !MainThread.IsIdle || PoolBusy > FPoolBase || new[] { Page?.BindingContext, Popup?.BindingContext }.Any(HasArmedTimer)
-                    || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true && !FilePicker.IsOpen;
-                if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
-                if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
                 // the user is asked: a popup, the file picker, or a page's own dialog (Dojírna's DialogVisible)
                 bool bPageDialog = Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
                 bool bWaitsForUser = Popup != null || FilePicker.IsOpen || bPageDialog;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
+                // the page's own work that awaits the user's answer (it works, the action has ended) may poll for it on the
+                // pool (MainViewModel.Init every second while the page works): only the answer ends such a wait
+                bool bBusy = !MainThread.IsIdle || PoolBusy > FPoolBase && !(bWaitsForUser && bWorking && ATask?.IsCompleted != false)
+                    || new[] { Page?.BindingContext, Popup?.BindingContext }.Any(HasArmedTimer)
+                    || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true && !FilePicker.IsOpen;
+                if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
+                if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
                 // an action that waited for the user (a popup) may still go on after the user answered: a command (run
                 // on the main thread inside an async void) or an async void handler of the app (a page's answer to its
                 // child page's parameters) is an operation of the main thread until it ends
@@ -144,7 +147,7 @@ namespace QuadeTec.Host
                 "back" => OnMain(() => { if (Popup != null) Popup.DismissStandIn(); else Activity.OnBackPressed(); return true; }),
                 _ => Task.FromException(new ArgumentException($"unknown action '{sCmd}' (show, do, set, key, scan, pick, back, quit)")),
             };
-            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap());
+            Settle(oTask.ContinueWith(t => t.IsFaulted ? t : (t as Task<Task>)?.Result ?? t).Unwrap(), sCmd == "show" ? 150 : 300);
         }
 
         static string Describe(Popup APopup)
