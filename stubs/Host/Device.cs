@@ -107,9 +107,9 @@ namespace QuadeTec.Host
                 bool bPageDialog = Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
                 bool bWaitsForUser = Popup != null || FilePicker.IsOpen || bPageDialog;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
-                // the page's own work that awaits the user's answer (it works, the action has ended) may poll for it on the
+                // the page's own work that awaits a popup's answer (it works, the action has ended) may poll for it on the
                 // pool (MainViewModel.Init every second while the page works): only the answer ends such a wait
-                bool bBusy = !MainThread.IsIdle || PoolBusy > FPoolBase && !(bWaitsForUser && bWorking && ATask?.IsCompleted != false)
+                bool bBusy = !MainThread.IsIdle || PoolBusy > FPoolBase && !(Popup != null && bWorking && ATask?.IsCompleted != false)
                     || new[] { Page?.BindingContext, Popup?.BindingContext }.Any(HasArmedTimer)
                     || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true && !FilePicker.IsOpen;
                 if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
