@@ -103,9 +103,6 @@ namespace QuadeTec.Host
             while (DateTime.Now - oStart < Timeout && !FQuit.Task.IsCompleted)
             {
                 Thread.Sleep(25);
-                // the user is asked: a popup, the file picker, or a page's own dialog (Dojírna's DialogVisible)
-                bool bPageDialog = Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
-                bool bWaitsForUser = Popup != null || FilePicker.IsOpen || bPageDialog;
                 bool bWorking = (Page?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true;
                 // the page's own work that awaits a popup's answer (it works, the action has ended) may poll for it on the
                 // pool (MainViewModel.Init every second while the page works): only the answer ends such a wait
@@ -114,6 +111,9 @@ namespace QuadeTec.Host
                     || (Popup?.BindingContext as QuadeTec.ViewModel.cBaseViewModel)?.Working == true && !FilePicker.IsOpen;
                 if (bBusy) { oIdleSince = DateTime.MaxValue; continue; }
                 if (oIdleSince == DateTime.MaxValue) oIdleSince = DateTime.Now;
+                // the user is asked: a popup, the file picker, or a page's own dialog (Dojírna's DialogVisible)
+                bool bPageDialog = Page?.BindingContext?.GetType().GetProperty("DialogVisible")?.GetValue(Page.BindingContext) is true;
+                bool bWaitsForUser = Popup != null || FilePicker.IsOpen || bPageDialog;
                 // an action that waited for the user (a popup) may still go on after the user answered: a command (run
                 // on the main thread inside an async void) or an async void handler of the app (a page's answer to its
                 // child page's parameters) is an operation of the main thread until it ends
