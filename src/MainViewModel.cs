@@ -9,7 +9,7 @@ namespace QuadeTec.ViewModel
 {
     public partial class MainViewModel : cBaseViewModel
     {
-        private async void StartAsync(List<MySberData> aSeznam, FormatImportu oTypImportu, TaskCompletionSource<int> tcs2)
+        private async Task StartAsync(List<MySberData> aSeznam, FormatImportu oTypImportu, TaskCompletionSource<int> tcs2)
         {
             int iNalezeno = 0;
             int iPoradi = 0;

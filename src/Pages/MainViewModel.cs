@@ -386,7 +386,7 @@ namespace QuadeTec.ViewModel {
                                     }
 
                                     //překreslit hodnoty
-                                    OtevritDetail(nameof(dlgImportNadoju));
+                                    await OtevritDetail(nameof(dlgImportNadoju));
                                     break;
                                 default:
                                     break;
@@ -615,6 +615,7 @@ namespace QuadeTec.ViewModel {
             }
             catch (Exception exxx) {
                 DoLogErrorSilent(exxx, nameof(OtevritDetail), "");
+                await DoLogError(exxx, nameof(OtevritDetail), "", LogMessageType.Toast);
             }
             finally {
                 Working = false;

@@ -49,6 +49,20 @@ namespace QuadeTec.Tests
         }
 
         [Fact]
+        public async Task Filtr_ObnovujeSeznamNaHlavnimVlakne()
+        {
+            using var oApp = await Kontroly();
+            var oModel = Model(oApp);
+            var aHlavni = new List<bool>();
+            oModel.PropertyChanged += (s, e) => aHlavni.Add(Microsoft.Maui.ApplicationModel.MainThread.IsMainThread);
+
+            oApp.Run("set Filter 5");
+            Assert.Single(oModel.KontrolyData);
+            Assert.NotEmpty(aHlavni);
+            Assert.All(aHlavni, Assert.True);
+        }
+
+        [Fact]
         public async Task SablonyRadkuPodleZalozky()
         {
             using var oApp = await Kontroly();
@@ -109,6 +123,21 @@ namespace QuadeTec.Tests
 
             Assert.Equal(345678923, (await SQLdatabase.Current.GetRecordAsync<dbKontrolaPol>(oZaznam.ID)).RefStaj);
             Assert.Equal(345678923, (await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.Cislo == oKrava.Cislo)).Single().RefStaj);
+        }
+
+        [Fact]
+        public async Task SouhrnSpojeneStaje_PresunKravyKterouCilovaStajUzMa()
+        {
+            using var oApp = new cAplikace().Spustit().StahnoutCiselniky();
+            oApp.OtevritStaj("kravin 1").Run("do StahnoutZvirata").OtevritStaj("kravin 2").Run("do StahnoutZvirata");
+            await SQLdatabase.Current.SaveRecordAsync(new dbZvire { Cislo = "CZ000634567911", RefStaj = 345678923, RefSpojenaStaj = 345678900 });
+            oApp.Run("do OtevritDetail dlgVyberStaj", "set VybranaZalozka 2", "do Vybrat Staje[0]");
+            await Zaznam("CZ000634567911", 20, null, 345678912, 345678900);
+
+            oApp.Run("do OtevritDetail Kontroly", "set VybranaZalozka 3", "do VybratPolozku KontrolyData[0]", "set Filter 923", "do ConfirmSearch");
+
+            Assert.Equal([345678923L], (await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.Cislo == "CZ000634567911")).Select(x => x.RefStaj));
+            Assert.Single(Model(oApp).Zvirata, x => x.Cislo == "CZ000634567911" && x.RefStaj == 345678923);
         }
 
         [Fact]

@@ -81,6 +81,15 @@ namespace QuadeTec.Tests
         }
 
         [Fact]
+        public async Task StahnoutZvirata_BezOtevreneStajeNicNestahne()
+        {
+            using var oApp = new cAplikace().Spustit().StahnoutCiselniky();
+            await oApp.Device.OnMain(() => oApp.Hlavni.StahnoutZvirataCommand.ExecuteAsync(null));
+
+            Assert.Equal(0, await SQLdatabase.Current.GetRecordsCountAsync<dbZvire>());
+        }
+
+        [Fact]
         public async Task StahnoutZvirata_SeZaznamyKontrolySePtaASlouci()
         {
             using var oApp = new cAplikace().Spustit().StahnoutCiselniky().OtevritStaj("lhota").Run("do StahnoutZvirata");

@@ -738,6 +738,7 @@ namespace QuadeTec.ViewModel
                 {
                   await oItemZvire.Delete();
                 }
+                aZvirata.Clear();
               }
             }
 
@@ -922,7 +923,7 @@ namespace QuadeTec.ViewModel
 
     private void FFilterTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
-      RefreshKontrolaData(true);
+      MainThread.BeginInvokeOnMainThread(() => RefreshKontrolaData(true));
     }
 
     private Boolean JeVeFiltru(dbKontrolaPol x)

@@ -45,7 +45,8 @@ namespace QuadeTec.ViewModel
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(
-            nameof(Pozice)
+            nameof(Pozice),
+            nameof(BarvaPozadi)
             )]
         private dbKontrolaPol? kontrolaPol = null;
 

@@ -69,7 +69,12 @@ namespace QuadeTec.ViewModel
                         if (!System.IO.Path.Exists(Constants.DatabasePath)) { System.IO.Directory.CreateDirectory(Constants.DatabasePath); }
                         System.IO.File.Move(old, Constants.DatabaseFilePath);
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        await DoLogError(ex, nameof(Init), "Nepodařilo se přesunout databázi do nového umístění, restartujte prosím aplikaci. ", LogMessageType.Dialog);
+                        Application.Current.Quit();
+                        return;
+                    }
                 }
                 List<dbKontrola> dbOldKontroly ;
                 try
@@ -104,7 +109,7 @@ namespace QuadeTec.ViewModel
                     switch (ex)
                     {
                         case SQLiteException sqliteEx:
-                            if (sqliteEx.Result.HasFlag(SQLite3.Result.Corrupt))
+                            if (sqliteEx.Result == SQLite3.Result.Corrupt)
                             {
                                 await DoLogError(nameof(Init), "Interní databáze je poškozená a bude nyní odeslána k analýze; je zapotřebí připojení k internetu!", LogMessageType.Dialog);
                                 WorkingText = await MyFuncs.WaitText("Odesílání DB...", 10, nameof(Init));
@@ -272,7 +277,10 @@ namespace QuadeTec.ViewModel
                     DenniDoba = Kontrola.DenniDoba;
                     Interval = Kontrola.Interval;
                 }
-                catch { }
+                catch (Exception ex)
+                {
+                    await DoLogError(ex, nameof(OtevritStaj), "Nepodařilo se otevřít stáj! ", LogMessageType.Toast);
+                }
                 finally { Working = bOldWork; }
             }
             else

@@ -308,7 +308,7 @@ namespace QuadeTec.ViewModel
 				}
 				catch (Exception ex)
 				{
-					
+					await DoLogError(ex, nameof(PrenosHzop), "Načtení HZOP do seznamu krav se nezdařilo: ", LogMessageType.Dialog);
 				}
 				finally
 				{
@@ -399,7 +399,7 @@ namespace QuadeTec.ViewModel
 				}
 
 				TaskCompletionSource<int> tcs = new();
-				StartAsync(aSeznam, eFormat, tcs);
+				await StartAsync(aSeznam, eFormat, tcs);
 				int iNalezeno = await tcs.Task;
 
 				WorkingText = await MyFuncs.WaitText("Zapisuji nádoje...", 10, nameof(ImportNadoju));

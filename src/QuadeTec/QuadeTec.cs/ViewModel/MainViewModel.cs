@@ -27,7 +27,7 @@ namespace QuadeTec.ViewModel
         [RelayCommand]
         public async Task StahnoutZvirata()
 		{
-			if (OtevrenaStaj.JeSpojena)
+			if (OtevrenaStaj?.JeSpojena == true)
 			{
                 await DoLogError("StahnoutZvirata", "Spojené stáje - seznam nelze stáhnout!", LogMessageType.Dialog);
                 return;
