@@ -71,7 +71,7 @@ namespace AlnenexAddOns
       using (XmlWriter oWriter = XmlWriter.Create(oStream, new XmlWriterSettings() { Encoding = AEncoding, Indent = true }))
         ADoc.Save(oWriter);
 
-      return AEncoding.GetString(oStream.ToArray());
+      return AEncoding.GetString(oStream.ToArray()).TrimStart('\uFEFF');
     }
   }
 }

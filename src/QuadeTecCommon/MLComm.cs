@@ -242,8 +242,10 @@ namespace QuadeTecCommon
 
                 Byte[] iBytesData = new Byte[262144];  //max. 256kB pro XML
                 int iDataLength = oSoc.Receive(iBytesData);
+                Decoder oDecoder = Encoding.UTF8.GetDecoder();  //znak rozdělený mezi dva příjmy se složí
+                char[] aZnaky = new char[Encoding.UTF8.GetMaxCharCount(iBytesData.Length)];
 
-                sServerData += Encoding.UTF8.GetString(iBytesData, 0, iDataLength);
+                sServerData += new string(aZnaky, 0, oDecoder.GetChars(iBytesData, 0, iDataLength, aZnaky, 0));
 
                 int oLengthTotal = int.Parse(sServerData.Substring(0, sServerData.IndexOf('|')));
                 sServerData = sServerData.Substring(sServerData.IndexOf('|') + 1);
@@ -255,7 +257,7 @@ namespace QuadeTecCommon
                 {
                     iBytesData = new Byte[262144];  //max. 256kB pro XML
                     iDataLength = oSoc.Receive(iBytesData);
-                    sServerData += Encoding.UTF8.GetString(iBytesData, 0, iDataLength);
+                    sServerData += new string(aZnaky, 0, oDecoder.GetChars(iBytesData, 0, iDataLength, aZnaky, 0));
 
                     if (iDataLength == 0)
                     {

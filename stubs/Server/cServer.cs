@@ -85,7 +85,7 @@ namespace QuadeTec.Server
                 CopySeedData(ADataDir);
         }
 
-        // StartServer() swallows its errors: find out first whether the port is free
+        // find out first whether the port is free, to say so in plain words
         static void ObsaditPort(int APort)
         {
             var oListener = new TcpListener(IPAddress.Loopback, APort);

@@ -196,5 +196,14 @@ namespace QuadeTec.Tests
 
             Assert.Equal("B1234", Assert.Single(await SQLdatabase.Current.GetTableAsync<dbKontrola>()).Bedny);
         }
+
+        [Fact]
+        public async Task Bedny_KodObsazenyVDelsimKodu()
+        {
+            using var oApp = new cAplikace().Spustit().StahnoutCiselniky().OtevritStaj("lhota");
+            oApp.Run("do OtevritDetail dlgBedny", "do PridatBednu B12345", "do PridatBednu B1234", "do Ulozit @popup");
+
+            Assert.Equal("B12345;B1234", Assert.Single(await SQLdatabase.Current.GetTableAsync<dbKontrola>()).Bedny);
+        }
     }
 }

@@ -112,6 +112,7 @@ namespace ixvaRo
                     byte[]? rawData = null;
 
                     byte[] receiveBuffer = new byte[MAX_DATAPACK_SIZE];
+                    Decoder oDecoder = Encoding.UTF8.GetDecoder();  // znak rozdělený mezi dva příjmy se složí
                     int iRetry = 0;
                     int iRawSizeDeclared = 0;
                     int iRawSizeCurrent = 0;
@@ -140,7 +141,8 @@ namespace ixvaRo
                                 }
                                 else
                                 {
-                                    String sRes = Encoding.UTF8.GetString(receiveBuffer, 0, bytesReceived);
+                                    char[] aZnaky = new char[Encoding.UTF8.GetMaxCharCount(bytesReceived)];
+                                    String sRes = new String(aZnaky, 0, oDecoder.GetChars(receiveBuffer, 0, bytesReceived, aZnaky, 0));
 
                                     if (response.ToStringDef("") == "")
                                     {
@@ -342,6 +344,8 @@ namespace ixvaRo
                 }
                 catch
                 {
+                    // obsazený port nebo chybná adresa: volající se to dozví
+                    throw;
                 }
             }
         }
@@ -399,12 +403,16 @@ namespace ixvaRo
         
         private async void ReceiveData(IAsyncResult result)
         {
+            alnenexConnectionObject connection = (alnenexConnectionObject)result.AsyncState;
             try
             {
-                alnenexConnectionObject connection = (alnenexConnectionObject)result.AsyncState;
                 int length = connection.Socket.EndReceive(result);
 
-                if (length == 0) return;
+                if (length == 0)
+                {
+                    connection.Socket.Close();
+                    return;
+                }
                 
                 byte[] data = new byte[length];
                 Array.Copy(connection.DataBuffer, 0, data, 0, length);
@@ -447,7 +455,8 @@ namespace ixvaRo
                 }
                 else
                 {
-                    connection.Data.Append(Encoding.UTF8.GetString(connection.DataBuffer, 0, length).Replace("\r", ""));
+                    char[] aZnaky = new char[Encoding.UTF8.GetMaxCharCount(length)];
+                    connection.Data.Append(new String(aZnaky, 0, connection.Decoder.GetChars(connection.DataBuffer, 0, length, aZnaky, 0)).Replace("\r", ""));
                     bDataComplete = connection.Data.ToString().TrimEnd().EndsWith("</" + DocumentRootName + ">");
                 }
 
@@ -460,8 +469,15 @@ namespace ixvaRo
                     StartReceivingSafe(connection);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                // klient dostane chybovou odpověď a spojení se uzavře
+                try
+                {
+                    connection.Socket?.Send(alnenexSocketData.DefaultData(SocketDataType.Response, ex, (ex as alnenexSocketConnectionException)?.ErrCode ?? -20).GetRawData(DocumentRootName, FDataVersion));
+                }
+                catch {}
+                connection.Socket?.Close();
             }
         }
 
@@ -540,6 +556,7 @@ namespace ixvaRo
             private StringBuilder? FData;
             private List<byte>? FRawData;
             public byte[] DataBuffer = new byte[MAX_DATAPACK_SIZE];
+            public Decoder Decoder = Encoding.UTF8.GetDecoder();
             public StringBuilder Data { get { return FData ??= new StringBuilder(); } }
             public List<byte> RawData { get { return FRawData ??= new List<byte>(); } }
             public bool? IsRawData{get;set;}

@@ -50,11 +50,12 @@ namespace TorteFen
                     Directory.CreateDirectory(logDir);
                 string path = Path.Combine(logDir, getToday() + ".log");
 
-                while (log.Count > 0)
-                {
-                    File.AppendAllText(path, log[0] + Environment.NewLine);
-                    log.RemoveAt(0);
-                }
+                lock (log)
+                    while (log.Count > 0)
+                    {
+                        File.AppendAllText(path, log[0] + Environment.NewLine);
+                        log.RemoveAt(0);
+                    }
             }
             catch (Exception)
             {
@@ -88,7 +89,7 @@ namespace TorteFen
 
         public void logEvent(int typ, string aktivita, string zdroj, string text)
         {
-            log.Add(string.Format("{3}(PID:{6}, MEM={7}M):{0}	TYP:{1}	SRC:{4}	DATA:{5}", typ, aktivita, " - ", getNow(),
+            lock (log) log.Add(string.Format("{3}(PID:{6}, MEM={7}M):{0}	TYP:{1}	SRC:{4}	DATA:{5}", typ, aktivita, " - ", getNow(),
                                             zdroj, text, System.Diagnostics.Process.GetCurrentProcess().Id, GC.GetTotalMemory(false) / (1024 * 1024)));
         }
 

@@ -43,11 +43,11 @@ namespace TorteFen
             alnenexXmlDictionary<string, object> res = new alnenexXmlDictionary<string, object>();
             // projdu všechny "čitelné" properties
             if (AObject != null)
-                foreach (PropertyInfo pi in AObject.GetType().GetPropertiesRecursive().Where(x => x.CanRead && !(x.GetCustomAttributes(true).Any(y => (y is JsonIgnoreAttribute) || ((y is System.CodeDom.Compiler.GeneratedCodeAttribute) && (x is CommunityToolkit.Mvvm.Input.IRelayCommand))))))
+                foreach (PropertyInfo pi in AObject.GetType().GetPropertiesRecursive().Where(x => x.CanRead && !(x.GetCustomAttributes(true).Any(y => (y is JsonIgnoreAttribute) || ((y is System.CodeDom.Compiler.GeneratedCodeAttribute) && typeof(CommunityToolkit.Mvvm.Input.IRelayCommand).IsAssignableFrom(x.PropertyType))))))
                     try
                     {
                         // pokud je typová a nebo Nullable<> + typová pak uložím jenom název a hodnotu
-                        if ((pi.PropertyType == typeof(string)) || (pi.PropertyType.IsGenericType && ((pi.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)) && pi.PropertyType.GetGenericArguments()[0].IsPrimitive)) || pi.PropertyType.IsPrimitive || pi.PropertyType.IsArray || pi.PropertyType.IsEnum || !ARecursive)
+                        if ((pi.PropertyType == typeof(string)) || (pi.PropertyType.IsGenericType && ((pi.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)) && pi.PropertyType.GetGenericArguments()[0].IsPrimitive)) || pi.PropertyType.IsNumericType() || (Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType) == typeof(DateTime) || pi.PropertyType.IsPrimitive || pi.PropertyType.IsArray || pi.PropertyType.IsEnum || !ARecursive)
                             res.Add(pi.Name, pi.GetValue(AObject, null));
                         else if (pi.PropertyType.InheritsFrom(typeof(System.Collections.IList), false))
                         {
@@ -81,7 +81,7 @@ namespace TorteFen
                     try
                     {
                         // pokud je typová a nebo Nullable<> + typová pak nastavím přímo hodnotu
-                        if (pi.CanWrite && ((pi.PropertyType == typeof(string)) || (pi.PropertyType.IsGenericType && ((pi.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)) && pi.PropertyType.GetGenericArguments()[0].IsPrimitive)) || pi.PropertyType.IsNumericType() || pi.PropertyType.IsPrimitive || pi.PropertyType.IsArray || pi.PropertyType.IsEnum || !ARecursive))
+                        if (pi.CanWrite && ((pi.PropertyType == typeof(string)) || (pi.PropertyType.IsGenericType && ((pi.PropertyType.GetGenericTypeDefinition() == typeof(Nullable<>)) && pi.PropertyType.GetGenericArguments()[0].IsPrimitive)) || pi.PropertyType.IsNumericType() || (Nullable.GetUnderlyingType(pi.PropertyType) ?? pi.PropertyType) == typeof(DateTime) || pi.PropertyType.IsPrimitive || pi.PropertyType.IsArray || pi.PropertyType.IsEnum || !ARecursive))
                         {
                             // speciální ošetření pro nullable parametry
                             Type t = pi.PropertyType;

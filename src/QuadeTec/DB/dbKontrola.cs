@@ -35,7 +35,7 @@ namespace QuadeTec.Model
 
         public void PridatBednu(string AKod)
         {
-            if (AKod != null && !Bedny.ToStringDef("").Contains(AKod))
+            if (AKod != null && !SeznamBeden!.Contains(AKod))
             {
                 var sb = SeznamBeden!;
                 sb.Add(AKod);

@@ -133,7 +133,7 @@ namespace QuadeTec.Model
 				string sKrava = AZvire.Cislo;
 				if (AVazba == 1) //obojek
 				{
-					oOrder = x => (x.OboCislo ?? 99999).ToString();
+					oOrder = x => (x.OboCislo ?? 99999).ToString("D5");
 				}
 				else
 				{

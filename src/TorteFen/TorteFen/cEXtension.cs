@@ -129,7 +129,7 @@ public static class cExtensions
         {
             ADecimalSeparator = ".";
         }
-        return text.Replace(ADecimalSeparator, ",");
+        return text.Replace(ADecimalSeparator, CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
     }
     public static float ParseAsFloat(this object obj, float ADefaultValue = 0)
     {
@@ -201,7 +201,12 @@ public static class cExtensions
     }
     public static bool ParseAsBool(this object obj, bool ADefaultValue = false, string AValidValues = DefaultBoolValidValues)
     {
-        return AValidValues.Split(';').Contains(ToStringDef(obj).ToLower());
+        string text = ToStringDef(obj).ToLower();
+        if (text == "")
+        {
+            return ADefaultValue;
+        }
+        return AValidValues.Split(';').Contains(text);
     }
     public static bool IsInSetOfValues(this object obj, params object[] AValues)
     {
@@ -391,7 +396,7 @@ public static class cExtensions
     }
     public static string ReplaceCaseInsensitive(this string str, string AOldText, string ANewText)
     {
-        return Regex.Replace(str, AOldText, ANewText, RegexOptions.IgnoreCase);
+        return Regex.Replace(str, Regex.Escape(AOldText), ANewText.Replace("$", "$$"), RegexOptions.IgnoreCase);
     }
     public static string JoinToString(this string[] array, string ASeparator, bool AIgnoreEmpty = false)
     {
@@ -735,7 +740,7 @@ public static class cExtensions
     private static string QuoteValue(string AValue, CSVExportSettings AExportSettings)
     {
         string result = AValue;
-        if (AExportSettings.QuottingBehavior == CSVExportValueQuotting.IfRequired && AValue.Contains(AExportSettings.ValuesDivider) || AExportSettings.QuottingBehavior == CSVExportValueQuotting.Always)
+        if (AExportSettings.QuottingBehavior == CSVExportValueQuotting.IfRequired && AValue.IndexOfAny(new[] { AExportSettings.ValuesDivider, AExportSettings.QuotingChar, '\r', '\n' }) >= 0 || AExportSettings.QuottingBehavior == CSVExportValueQuotting.Always)
         {
             result = AExportSettings.QuotingChar.ToStringDef() + AValue.Replace(AExportSettings.QuotingChar.ToStringDef(), AExportSettings.QuotingChar.ToStringDef() + AExportSettings.QuotingChar.ToStringDef()) + AExportSettings.QuotingChar.ToStringDef();
         }
