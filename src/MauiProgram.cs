@@ -39,7 +39,7 @@ namespace QuadeTec
       {
         if (FRegistered) Unregister(AContext);
         FDataKey = AReceivedDataKey;
-        AContext?.RegisterReceiver(FBarcodeReceiver, new Android.Content.IntentFilter(ABroacastName));
+        AContext?.RegisterReceiver(FBarcodeReceiver, new Android.Content.IntentFilter(ABroacastName), Android.Content.ReceiverFlags.Exported);
         FRegistered = true;
       }
       public void Unregister(Android.Content.Context? AContext)

@@ -191,6 +191,9 @@ namespace Android.Provider
 namespace Android.Content
 {
     public class ContentResolver { }
+    [Flags] public enum ActivityFlags { GrantReadUriPermission = 1, GrantWriteUriPermission = 2 }
+    [Flags] public enum ReceiverFlags { Exported = 2 }
+    public class ComponentName { public string PackageName { get; init; } }
 
     public class IntentFilter
     {
@@ -210,6 +213,10 @@ namespace Android.Content
         public Type Component { get; }
         public Android.OS.Bundle Extras { get; } = new();
         public Intent SetAction(string AAction) { Action = AAction; return this; }
+        /// <summary> The stand-in's intents carry no flags </summary>
+        public void RemoveFlags(ActivityFlags AFlags) { }
+        /// <summary> The activity the intent reaches: on this device only the app's own activities </summary>
+        public ComponentName ResolveActivity(Android.Content.PM.PackageManager AManager) => Component == null ? null : new() { PackageName = Microsoft.Maui.ApplicationModel.AppInfo.PackageName };
         public Intent PutExtra(string AKey, string AValue) { Extras.FValues[AKey] = AValue; return this; }
         public Intent PutExtra(string AKey, int AValue) { Extras.FValues[AKey] = AValue; return this; }
         public bool HasExtra(string AKey) => Extras.FValues.ContainsKey(AKey);
@@ -231,10 +238,12 @@ namespace Android.Content
         public ContentResolver ContentResolver { get; } = new();
         public Context ApplicationContext => Android.App.Application.Context;
         public Android.Content.PM.PackageManager PackageManager { get; } = new();
+        public string PackageName => Microsoft.Maui.ApplicationModel.AppInfo.PackageName;
 
         public Java.IO.File[] GetExternalFilesDirs(string AType) => [new(Path.Combine(Android.OS.Environment.ExternalStorageDirectory.AbsolutePath, "Android", "data", "files"))];
 
         public void RegisterReceiver(BroadcastReceiver AReceiver, IntentFilter AFilter) { lock (FReceivers) FReceivers.Add((AReceiver, AFilter, this)); }
+        public void RegisterReceiver(BroadcastReceiver AReceiver, IntentFilter AFilter, ReceiverFlags AFlags) => RegisterReceiver(AReceiver, AFilter);
         public void UnregisterReceiver(BroadcastReceiver AReceiver) { lock (FReceivers) FReceivers.RemoveAll(x => x.Receiver == AReceiver); }
 
         /// <summary> Delivers the intent to every registered receiver whose filter names its action </summary>

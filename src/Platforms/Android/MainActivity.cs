@@ -31,8 +31,9 @@ namespace QuadeTec;
   
       public MainActivity()
   { 
+    if (Current == null)
+	    AndroidEnvironment.UnhandledExceptionRaiser += (sender, e) => App.LogCrash("AndroidEnvironment", e.Exception);
     Current = this;
-	  AndroidEnvironment.UnhandledExceptionRaiser += (sender, e) => App.LogCrash("AndroidEnvironment", e.Exception);
 	} 
     protected override void OnActivityResult(int requestCode, [GeneratedEnum] Result resultCode, Intent? data)
       {
@@ -92,8 +93,10 @@ namespace QuadeTec;
           // данная ситуация бывает когда нужно подтвердить обновление пользователем
           // https://developer.android.com/reference/android/content/pm/PackageInstaller#STATUS_PENDING_USER_ACTION
           // this handles the user action being required
-          if (extras.Get(Intent.ExtraIntent) is Intent confirmIntent)
+          // jen potvrzení mimo tuto aplikaci a bez předání práv k URI
+          if (extras.Get(Intent.ExtraIntent) is Intent confirmIntent && confirmIntent.ResolveActivity(PackageManager)?.PackageName != PackageName)
           {
+            confirmIntent.RemoveFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.GrantWriteUriPermission);
             base.StartActivity(confirmIntent);
           }
           break;
@@ -187,8 +190,8 @@ namespace QuadeTec;
     var session = packageInstaller.OpenSession(sessionInt);//получение сессии установщика
                                                            //Создание потока передачи
                                                            //Create a stream to transfer
-    var packageInSession = session.OpenWrite("package", 0, -1);
-    var apkStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);//открытие файла
+    using var packageInSession = session.OpenWrite("package", 0, -1);
+    using var apkStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);//открытие файла
     if (apkStream != null)
     {
 			apkStream.CopyTo(packageInSession);//чтение и отправка потока чтения в поток передачи в сессию
