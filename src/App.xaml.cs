@@ -68,7 +68,7 @@ namespace QuadeTec
                 while (!bRet && iRetry-- > 0)
                 {
                     bRet = (await Comm.Ping() != null);
-                    Thread.Sleep(1000);
+                    if (!bRet) await Wait(1000);
                 }
                 if (!bRet && AVerbose)
                 {
@@ -92,7 +92,7 @@ namespace QuadeTec
                 else IsNewApkAvailable = ARemoteVersion > new Version(Microsoft.Maui.ApplicationModel.AppInfo.VersionString.Replace("b", ""));
             }
 
-            if (IsNewApkAvailable && !FUpdating)
+            if (IsNewApkAvailable && !FUpdating && ARemoteVersion != null)
             {
                 UpdateApk(ARemoteVersion.ToString(3));
             }
@@ -178,6 +178,7 @@ namespace QuadeTec
             {
                 handler.PlatformView.KeyPress += (object sender, Android.Views.View.KeyEventArgs e) =>
                 {
+                    e.Handled = false;
                 };
             });
             //odstraní focus u buttonů
@@ -280,7 +281,7 @@ namespace QuadeTec
             if (!(Path.Exists(sPath) && Directory.GetFiles(sPath).Any(x => x.EndsWith(".db3") && !x.EndsWith("_corrupted.db3"))))
                 sPath = GetDatabaseBackupPath(false);
 
-            var aFiles = Directory.GetFiles(sPath, "*.db3");
+            var aFiles = Path.Exists(sPath) ? Directory.GetFiles(sPath, "*.db3") : [];
             if (aFiles == null) return null;
             var files = aFiles.Where(x => !x.EndsWith("_corrupted.db3"));
             if (files == null) return null;
@@ -396,7 +397,7 @@ namespace QuadeTec
                     if (AEx.Message.EndsWith("(Operation Canceled)") || AEx.Message.EndsWith("(hostname nor servname provided, or not known)")) return;
                 }
                 string sFileName = $"{System.IO.Path.Combine(TorteFen.Logger.logDir, @$"crash_{DateTime.Now:yyyyMMdd_HHmmss}.err")}";
-                string s = $"{DateTime.Now} Neošetřená výjimka [{ASource}] (MEM={(GC.GetTotalMemory(false) / 1048576).ToString("N2")}M, TOT={(GC.GetTotalAllocatedBytes(false) / 1048576).ToString("N2")}M; AppVer={AppInfo.VersionString}):{Environment.NewLine}{AEx.GetFullReport()}";
+                string s = $"{DateTime.Now} Neošetřená výjimka [{ASource}] (MEM={(GC.GetTotalMemory(false) / 1048576d).ToString("N2")}M, TOT={(GC.GetTotalAllocatedBytes(false) / 1048576d).ToString("N2")}M; AppVer={AppInfo.VersionString}):{Environment.NewLine}{AEx.GetFullReport()}";
                 System.IO.File.WriteAllText(sFileName, s);
             }
             catch (Exception e) { Android.Util.Log.Error(AppInfo.Name, e.Message); }
@@ -509,7 +510,7 @@ namespace QuadeTec
                 if (!CheckInternet())
                 {
                     await DoLogError("SendLogs", "Připojení k internetu není dostupné!");
-                    return true;
+                    return false;
                 }
                 if (ALogsType == LogTypes.CorruptedDB ||
                    (Directory.Exists(TorteFen.Logger.logDir) &&
@@ -544,7 +545,7 @@ namespace QuadeTec
                         if (sErr != "")
                         {
                             iFailed++;
-                            DoLogErrorSilent("SendLogs", $"Odeslání ({aFiles[i]}:{new FileInfo(aFiles[i]).Length/1048576:N2}MB) se nezdařilo: " + sErr);
+                            DoLogErrorSilent("SendLogs", $"Odeslání ({aFiles[i]}:{new FileInfo(aFiles[i]).Length/1048576d:N2}MB) se nezdařilo: " + sErr);
                         }
                         else if (aFiles[i].EndsWith(".err"))
                         {

@@ -140,10 +140,11 @@ namespace Android.Views
         public bool Focusable { get; set; } = true;
         public event EventHandler<KeyEventArgs> KeyPress;
 
-        /// <summary> A key reaching the focused view first; true when its listener handled it </summary>
+        /// <summary> A key reaching the focused view first; true when its listener handled it (as on Android, a key
+        /// listener's key stays handled unless a handler sets Handled to false) </summary>
         public bool DispatchKeyEvent(KeyEvent AEvent)
         {
-            var oArgs = new KeyEventArgs(false, AEvent.KeyCode, AEvent);
+            var oArgs = new KeyEventArgs(KeyPress != null, AEvent.KeyCode, AEvent);
             KeyPress?.Invoke(this, oArgs);
             return oArgs.Handled || OnKeyStandIn(AEvent);
         }

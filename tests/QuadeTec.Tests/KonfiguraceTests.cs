@@ -70,6 +70,17 @@ namespace QuadeTec.Tests
         }
 
         [Fact]
+        public void Obnova_BezSlozkyZalohNenajdeZadnou()
+        {
+            using var oApp = new cAplikace().Spustit(ABezServeru: true);
+            Directory.Delete(oApp.Na(() => App.GetDatabaseBackupPath()), true);
+
+            Konfigurace(oApp).Run("do Restore");
+
+            Assert.Contains("Nebyly nalezeny žádné zálohy!", oApp.Toasty);
+        }
+
+        [Fact]
         public void Logy_SmazatAOdeslatNaZalohovaciServer()
         {
             using var oApp = new cAplikace().Spustit(ABezServeru: true);
