@@ -11,6 +11,8 @@ namespace QuadeTec.Pages;
 
 public partial class Dojirna : ContentPage
 {
+	EventHandler FFilterHandlerChanged;
+
 	public Dojirna(DojirnaViewModel AModel)
 	{
 		InitializeComponent();
@@ -67,7 +69,8 @@ public partial class Dojirna : ContentPage
             }
         });
 
-        edtFilter.HandlerChanged += (sender, e) =>
+        edtFilter.HandlerChanged -= FFilterHandlerChanged;
+        FFilterHandlerChanged = (sender, e) =>
         {
             if (edtFilter.Handler != null)
             {
@@ -102,6 +105,7 @@ public partial class Dojirna : ContentPage
                 }
             }
         };
+        edtFilter.HandlerChanged += FFilterHandlerChanged;
 
         edtFilter.Focus();
 
