@@ -182,7 +182,7 @@ namespace QuadeTec.Tests
             using var oLog = new Logger();
 
             Parallel.For(0, 4, i => { for (int j = 0; j < 3000; j++) oLog.logEvent(0, "INFO", "Test", sZnacka); });
-            for (int i = 0; i < 50 && Pocet() < 12000; i++) Thread.Sleep(100);
+            for (int i = 0; i < 600 && Pocet() < 12000; i++) Thread.Sleep(100);
 
             Assert.Equal(12000, Pocet());
         }

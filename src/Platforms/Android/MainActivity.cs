@@ -94,7 +94,7 @@ namespace QuadeTec;
           // https://developer.android.com/reference/android/content/pm/PackageInstaller#STATUS_PENDING_USER_ACTION
           // this handles the user action being required
           // jen potvrzení mimo tuto aplikaci a bez předání práv k URI
-          if (extras.Get(Intent.ExtraIntent) is Intent confirmIntent && confirmIntent.ResolveActivity(PackageManager)?.PackageName != PackageName)
+          if (extras.Get(Intent.ExtraIntent) is Intent confirmIntent && confirmIntent.ResolveActivity(PackageManager)?.PackageName is string sBalik && sBalik != PackageName)
           {
             confirmIntent.RemoveFlags(ActivityFlags.GrantReadUriPermission | ActivityFlags.GrantWriteUriPermission);
             base.StartActivity(confirmIntent);
