@@ -1,3 +1,4 @@
+using Microsoft.Maui.ApplicationModel;
 using QuadeTec.Model;
 using QuadeTec.Pages;
 using QuadeTec.ViewModel;
@@ -106,6 +107,33 @@ namespace QuadeTec.Tests
         }
 
         [Fact]
+        public async Task Import_ObojekZaznamuJenSObojkemPrejdeNaKravu()
+        {
+            using var oApp = new cAplikace().Spustit().StahnoutCiselniky().OtevritStaj("lhota").Run("do StahnoutZvirata");
+            await SQLdatabase.Current.SaveRecordAsync(new dbZvire { RefStaj = 123456789, Cislo = "OBO7", Obojek = 7 });
+            Import(Obojky(oApp.OtevritStaj("lhota")), "7;CZ000412345911").Run("do Ano");
+
+            var aObojky = await Obojky123();
+            Assert.Equal((7, false, 1), (aObojky["CZ000412345911"], aObojky.ContainsKey("OBO7"), Dialog(oApp).PocetObo));
+        }
+
+        [Fact]
+        public async Task Import_NecitelnySouborOznamiChybu()
+        {
+            using var oApp = Obojky();
+            // the file is held open by another app
+            string sSoubor = Path.Combine(oApp.Slozka, "obojky.csv");
+            File.WriteAllLines(sSoubor, ["11;CZ000412345911"]);
+            using (File.Open(sSoubor, FileMode.Open, FileAccess.Read, FileShare.None))
+                oApp.Run("do Import", $"pick {sSoubor}");
+
+            Assert.Contains("obojky.csv", oApp.Dialog);
+            oApp.Run("do Ano");
+            Assert.False(Dialog(oApp).Working);
+            Assert.Equal([1, 2, 3, null], (await Obojky123()).Values);
+        }
+
+        [Fact]
         public async Task Vymaz_SeZeptaASmazeObojkyStajeIObojkyBezKrav()
         {
             using var oApp = new cAplikace().Spustit().StahnoutCiselniky().OtevritStaj("lhota").Run("do StahnoutZvirata");
@@ -166,10 +194,22 @@ namespace QuadeTec.Tests
             // the same number for another collar is the cow just made: it is asked about, not made again
             oApp.Run("set ObojekHledani 22", "do ObojekPotvrdit", "set ZvireHledani 499999911", "do ZvirePotvrdit");
             Assert.StartsWith("Kráva 499999 911 má již přiřazen obojek 21!", oApp.Dialog);
-            oApp.Run("do Ano", "do Ano");
+            oApp.Run("do Ano");
 
             var oNova = Assert.Single(await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.Cislo == "CZ000499999911"));
             Assert.Equal((22, "H99", 123456789L), (oNova.Obojek, oNova.LastZmena, oNova.RefStaj));
+        }
+
+        [Fact]
+        public void Editace_HledaniKravyMeniStrankuVHlavnimVlakne()
+        {
+            using var oApp = Editace().Run("set ObojekHledani 20", "do ObojekPotvrdit");
+            var aVlakna = new List<bool>();
+            Stranka(oApp).PropertyChanged += (s, e) => { lock (aVlakna) aVlakna.Add(MainThread.IsMainThread); };
+            oApp.Run("set ZvireHledani 2345");
+
+            Assert.Equal("CZ000412345911", Assert.Single(Stranka(oApp).SeznamZvirat).Cislo);
+            Assert.All(aVlakna, Assert.True);
         }
 
         [Fact]

@@ -206,29 +206,36 @@ public partial class ObojkyViewModel : cBaseViewModel
             TaskCompletionSource<int> tcs = new();
             ThreadPool.QueueUserWorkItem(async o =>
             {
-                int iResult = 0;
-                int iCount = 0;
-                foreach (var oKrava in aSeznam.Values)
+                try
                 {
-                    WorkingText = await MyFuncs.WaitText($"Analyzuji ({++iCount}/{aSeznam.Count})...");
-                    string sKrava = oKrava.nazev ?? oKrava.IDS;
-                    dbZvire oZvire = null;
-                    if (sKrava.Length > 6)
-                        oZvire = FZvirata.FirstOrDefault(x => x.Cislo.Contains(sKrava));
-                    else
-                        oZvire = FZvirata.FirstOrDefault(x => x.KodKusu == sKrava);
-                    if (oZvire != null)
+                    int iResult = 0;
+                    int iCount = 0;
+                    foreach (var oKrava in aSeznam.Values)
                     {
-                        oKrava.ID = oZvire.ID;
-                        iResult++;
+                        WorkingText = await MyFuncs.WaitText($"Analyzuji ({++iCount}/{aSeznam.Count})...");
+                        string sKrava = oKrava.nazev ?? oKrava.IDS;
+                        dbZvire oZvire = null;
+                        if (sKrava.Length > 6)
+                            oZvire = FZvirata.FirstOrDefault(x => x.Cislo.Contains(sKrava));
+                        else
+                            oZvire = FZvirata.FirstOrDefault(x => x.KodKusu == sKrava);
+                        if (oZvire != null)
+                        {
+                            oKrava.ID = oZvire.ID;
+                            iResult++;
+                        }
+                        if (FCancelAction)
+                        {
+                            tcs.SetCanceled();
+                            return;
+                        }
                     }
-                    if (FCancelAction)
-                    {
-                        tcs.SetCanceled();
-                        return;
-                    }
+                    tcs.SetResult(iResult);
                 }
-                tcs.SetResult(iResult);
+                catch (Exception ex)
+                {
+                    tcs.SetException(ex);
+                }
             });
 
             var iShoda = await tcs.Task;
@@ -258,8 +265,11 @@ public partial class ObojkyViewModel : cBaseViewModel
                         DoLogDebug("Import", $"-> zapis ke ({oZvire.Cislo}) noveho obojku ({oKrava.Key})");
                         oZvire.Obojek = oKrava.Key;
                         var add = FZvirata.Where(x => x.JeJenObojek && x.Obojek == oKrava.Key);
-                        if (add.Any())
-                            add.ToList().ForEach(async x => await SQLdatabase.Current.DeleteRecordAsync(x));
+                        foreach (var oObo in add.ToList())
+                        {
+                            await SQLdatabase.Current.DeleteRecordAsync(oObo);
+                            FZvirata.Remove(oObo);
+                        }
                         iPocetZmen++;
                     }
                 }
@@ -285,9 +295,10 @@ public partial class ObojkyViewModel : cBaseViewModel
                 await DoLogInfo("Import", $"Import obojků ({aSeznam.Count}) proběhl úspěšně (zapsáno {iPocetZmen}).", "Informace", LogMessageType.Dialog);
             RefreshView();
         }
-        catch
+        catch (Exception ex)
         {
-            ;
+            if (!FCancelAction)
+                await DoLogError(ex, "Import", "", LogMessageType.Dialog);
         }
         finally
         {

@@ -49,7 +49,7 @@ public partial class ObojkyEditViewModel : ObojkyViewModel
         FFilterTimer = new System.Timers.Timer(400);
         FFilterTimer.Enabled = false;
         FFilterTimer.AutoReset = false;
-        FFilterTimer.Elapsed += FFilterTimer_Elapsed;
+        FFilterTimer.Elapsed += (s, e) => MainThread.BeginInvokeOnMainThread(() => FFilterTimer_Elapsed(s, e));
     }
 
     #region METHODS
@@ -251,10 +251,8 @@ public partial class ObojkyEditViewModel : ObojkyViewModel
                     }
                     else
                     {
-                        //'ptam se, jestli to zmenit.
-                        if (oDup != null)
-                            if (await DoLogQuestion("ZvirePotvrdit", $"Kráva {oDup.FormatovaneCislo} má již přiřazen obojek {oDup.Obojek}! Změnit?", "Dotaz", "Ano", "Ne") == DialogResult.Ano)
-                                oZvire = oDup;
+                        //na změnu jejího obojku se ptám níže (jen jednou).
+                        oZvire = oDup;
                     }
                 }
             }
