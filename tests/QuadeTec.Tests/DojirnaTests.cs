@@ -153,6 +153,17 @@ namespace QuadeTec.Tests
         }
 
         [Fact]
+        public async Task Dialog_VymazanyNadojPlatiJakoNula()
+        {
+            using var oApp = Dojirna().Run("key 1", "do VlozitZvire", "do VybratKotec DojirnaData[0].KotecA", "scan 123456", "key 215");
+            oApp.Na(() => Model(oApp).DialogNadojEdit.Text = "");
+            Assert.Equal((0d, "0,0"), (Model(oApp).Nadoj, Model(oApp).DialogNadojEdit.Text));
+
+            oApp.Run("key \\n");
+            Assert.Equal(0, Assert.Single(await Zaznamy()).Nadoj1);
+        }
+
+        [Fact]
         public void Zavrit_NekompletniOdmitnePakSeZeptaAVymazeZalohy()
         {
             using var oApp = Dojirna().Run("key 1", "do VlozitZvire");

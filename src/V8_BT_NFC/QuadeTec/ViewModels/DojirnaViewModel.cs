@@ -1531,7 +1531,7 @@ namespace QuadeTec.ViewModel
                 bNadojFormating = true;
                 try
                 {
-                    var iNadoj = int.Parse(DialogNadojEdit.Text?.Replace(",", "").Replace(".", "") ?? "0");
+                    var iNadoj = DialogNadojEdit.Text.ToStringDef() == "" ? 0 : int.Parse(DialogNadojEdit.Text.Replace(",", "").Replace(".", ""));
                     if (iNadoj >= 0)
                     {
                         Nadoj = iNadoj / 10d;
@@ -1603,7 +1603,7 @@ namespace QuadeTec.ViewModel
                     }
                 }
             }
-            DataGrid.ScrollTo(AKotec, ScrollToPosition.Start, true);
+            DataGrid.ScrollTo(DojirnaData.FirstOrDefault(x => x.RowNo == AKotec.RowNo), ScrollToPosition.Start, true);
         }
 
         [RelayCommand(CanExecute = nameof(ControlsEnable))]
