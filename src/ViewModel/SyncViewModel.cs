@@ -156,7 +156,7 @@ public partial class SyncViewModel : cBaseViewModel
                                                     oKuPol.SparovatZvire(aZvirata);
                                                     var aHZOPzmeny = aHzopZmeny.Where(x => x.Zmena >= 25 && x.Zmena <= 39 && x.DatOteleni.HasValue && oKuPol.ZvireCislo == x.ZvireCislo).ToList();
                                                     if (aHZOPzmeny.Any())
-                                                        oKuPol.DatPoslednihoOteleni = aHZOPzmeny.Min(x => x.DatOteleni);
+                                                        oKuPol.DatPoslednihoOteleni = aHZOPzmeny.Max(x => x.DatOteleni);
                                                 }
                                                 WorkingText = await MyFuncs.WaitText(cSync + $"Stáj ({kontrolaIndex}/{lKontrola.Count}) - sestavení KU...", 10, "Akce");
                                                 var aSberData = aKuPol.OrderBy(x => x.ZvireKontrolaProDB).Select(x => new MLSberData(x.ZvireKontrolaProDB, x.Vzorkovnice.ParseAsNullableLong(), x.Nadoj1 ?? 0, x.Nadoj2 ?? 0, x.Nadoj3 ?? 0, null, x.DatVz1, x.DatVz2, x.DatVz3, x.Pozice, x.OboKontrola, x.DatPoslednihoOteleni)).ToList();

@@ -98,7 +98,12 @@ namespace QuadeTec.ViewModel
 						await conn.CloseAsync();
 						conn = null;
 					}
-					catch { continue; }
+					catch
+					{
+						if (conn != null)
+							await conn.CloseAsync();
+						continue;
+					}
 					oFiles.Add(new DbInfo(oDbFile, $"{sOprTec}/{sDat}"));
 				}
 

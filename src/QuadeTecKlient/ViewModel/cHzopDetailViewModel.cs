@@ -112,7 +112,7 @@ namespace QuadeTec.ViewModel
             else if (IsKravaEditable)
             {
                 if (Zeme.ToStringDef() == "") ErrMsg = "Zadejte zemi!";
-                else if (!Zeme.IsInSetOfValues(MLConstants.cVsechnyZeme)) ErrMsg = "Chybná země!";
+                else if (!Zeme.ToUpper().IsInSetOfValues(MLConstants.cVsechnyZeme)) ErrMsg = "Chybná země!";
                 else if (Zvire.ToStringDef() == "") ErrMsg = "Zadejte číslo krávy";
                 else if (FKrava == null)
                 {

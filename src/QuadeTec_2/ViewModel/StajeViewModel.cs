@@ -144,7 +144,10 @@ public partial class StajeViewModel : cBaseViewModel
             App.DoLogDebug("Vybrat", $"close...");
             FPopup?.Close(AStaj);
         }
-		catch { }
+		catch (Exception ex)
+		{
+            DoLogError(ex, "Vybrat");
+		}
     }
 
     protected override void OnPropertyChanged(PropertyChangedEventArgs e)

@@ -102,6 +102,10 @@ public partial class SvozViewModel : cBaseViewModel
 
             RefreshForm();
         }
+        catch (Exception ex)
+        {
+            DoLogError(ex, nameof(LoadData));
+        }
         finally
         {
             Working = false;
@@ -182,6 +186,11 @@ public partial class SvozViewModel : cBaseViewModel
             Svoz.Add(oPoz);
             App.PlaySound(true);
             RefreshForm();
+        }
+        catch (Exception ex)
+        {
+            DoLogError(ex, nameof(Pridat));
+            App.PlaySound(false);
         }
         finally
         {
