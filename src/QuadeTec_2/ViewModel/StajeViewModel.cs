@@ -146,7 +146,7 @@ public partial class StajeViewModel : cBaseViewModel
         }
 		catch (Exception ex)
 		{
-            DoLogError(ex, "Vybrat");
+            await DoLogError(ex, "Vybrat");
 		}
     }
 

@@ -104,7 +104,7 @@ public partial class SvozViewModel : cBaseViewModel
         }
         catch (Exception ex)
         {
-            DoLogError(ex, nameof(LoadData));
+            await DoLogError(ex, nameof(LoadData));
         }
         finally
         {
@@ -189,7 +189,7 @@ public partial class SvozViewModel : cBaseViewModel
         }
         catch (Exception ex)
         {
-            DoLogError(ex, nameof(Pridat));
+            await DoLogError(ex, nameof(Pridat));
             App.PlaySound(false);
         }
         finally
