@@ -6,8 +6,12 @@ using System;
 using Android.Views;
 using Microsoft.Maui.Platform;
 using AndroidX.AppCompat.Widget;
+using System.ComponentModel;
 
 namespace QuadeTec.Pages;
+
+[XamlCompilation(XamlCompilationOptions.Compile)]
+[DesignTimeVisible( true )]
 
 public partial class Dojirna : ContentPage
 {
