@@ -11,7 +11,6 @@ using QuadeTec.Pages;
 using QuadeTecCommon;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
-using System.Diagnostics;
 using Point = System.Drawing.Point;
 
 namespace QuadeTec.ViewModel
@@ -236,7 +235,7 @@ namespace QuadeTec.ViewModel
         }
 
         #endregion [ TypHledani ]
-        public string TypHledaniText => ((TypyHledani)TypHledani).GetDescription();
+        public string TypHledaniText => TypHledani.GetDescription();
         public Color TypHledaniBarva => TypHledani == TypyHledani.Obojek ? Colors.LimeGreen : Colors.Yellow;
         public FontAttributes HledaniZvireFA => TypHledani == TypyHledani.Cislo ? FontAttributes.Bold : FontAttributes.None;
         public FontAttributes HledaniObojkyFA => TypHledani == TypyHledani.Obojek ? FontAttributes.Bold : FontAttributes.None;
@@ -346,11 +345,11 @@ namespace QuadeTec.ViewModel
 
         partial void OnKurzorRadyChanged(int value)
         {
-            foreach (var oOne in DojirnaData)
+            foreach (var oRada in DojirnaData)
             {
-                if (oOne.PageRady != PageRady)
+                if (oRada.PageRady != PageRady)
                 {
-                    oOne.PageRady = PageRady;
+                    oRada.PageRady = PageRady;
                 }
             }
             GotoEndOfList();
@@ -375,7 +374,7 @@ namespace QuadeTec.ViewModel
         #region [ DialogModel ]
         private cKotecModel dialogModel;
 
-        public bool DialogVisible => DialogModel != null && DialogModel != null;
+        public bool DialogVisible => DialogModel != null;
         public bool ControlsEnable => !DialogVisible;
         public bool VzorekVisible => !BezVzorkuGlobal;
         public bool NadojVisible => !BezNadojuGlobal && !(DialogModel?.JeBazen ?? false);
@@ -426,8 +425,7 @@ namespace QuadeTec.ViewModel
             }
             else if (Pozice == null)
             {
-                var iPoz = await GetPozice(DialogModel);
-                Pozice = iPoz;
+                Pozice = await GetPozice(DialogModel);
             }
         }
 
@@ -1084,8 +1082,8 @@ namespace QuadeTec.ViewModel
                 return;
             }
             DoLogDebug("DialogVyradit", $"start...");
-            var oResult = await CustomDialog.TextQuestion("Vyřazovací kód", "Ano", "Ne");
-            if (oResult.ParseAsNullableInt() is int iKod)
+            var sResult = await CustomDialog.TextQuestion("Vyřazovací kód", "Ano", "Ne");
+            if (sResult.ParseAsNullableInt() is int iKod)
             {
                 if (MLConstants.CheckVyrazovaciKod(iKod, MLTypZvirat.Kravy))
                 {
@@ -1675,22 +1673,22 @@ namespace QuadeTec.ViewModel
                     {
                         for (int i = 0; i < iMax; i++)
                         {
-                            bvt($"{i + 1}/{iMax} filtr", false);
+                            DebugVypis($"{i + 1}/{iMax} filtr", false);
                             HledaniData.Filter(x => !x.ID.IsInSetOfValues(FIdZviratDojirna));
-                            bvt($"{i + 1}/{iMax} čtení", false);
+                            DebugVypis($"{i + 1}/{iMax} čtení", false);
                             var oZv = HledaniData.FirstOrDefault();
                             if (oZv == null)
                             {
-                                bvt($"{i + 1}/{iMax} konec", false);
+                                DebugVypis($"{i + 1}/{iMax} konec", false);
                                 break;
                             }
-                            bvt($"{i + 1}/{iMax} vkládám", false);
+                            DebugVypis($"{i + 1}/{iMax} vkládám", false);
                             await VlozitZvire(oZv);
                         }
                     }
                     else if (iMax == 0)
                     {
-                        bvt($"", false);
+                        DebugVypis($"", false);
                         foreach (var oRada in DojirnaData)
                         {
                             if (oRada.Kotce.ContainsKey(KurzorRady))
@@ -1710,19 +1708,19 @@ namespace QuadeTec.ViewModel
                         }
                         for (int i = 0; i < -iMax; i++)
                         {
-                            bvt($"{i + 1}/{iMax} dialog", false);
+                            DebugVypis($"{i + 1}/{iMax} dialog", false);
                         }
                     }
-                    var sTime = (DateTime.Now - dNow).TotalSeconds;
-                    bvt($"-> {sTime}s", true);
+                    var dblSekundy = (DateTime.Now - dNow).TotalSeconds;
+                    DebugVypis($"-> {dblSekundy}s", true);
                 }
             }
             catch (Exception oErr)
             {
-                bvt(oErr.Message, false);
+                DebugVypis(oErr.Message, false);
             }
         }
-        private void bvt(string AText, bool AAppend = false)
+        private void DebugVypis(string AText, bool AAppend = false)
         {
             if (!AAppend)
             {
