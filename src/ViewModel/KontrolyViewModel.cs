@@ -706,7 +706,7 @@ namespace QuadeTec.ViewModel
         else if (VybranaZalozka == 3)
         {
           dbKontrolaPol oKont = (dbKontrolaPol)AArgs;
-          Object? oVyber = await ((Page)Shell.Current).ShowPopupAsync(new dlgCustomVyber(OtevrenaStaj.GetStaje().OfType<Object>(), oKont.ZvireKontrola + " - Stáj", ASelectedItem: oKont.RefStaj));
+          Object? oVyber = await Shell.Current.ShowPopupAsync(new dlgCustomVyber(OtevrenaStaj.GetStaje().OfType<Object>(), oKont.ZvireKontrola + " - Stáj", ASelectedItem: oKont.RefStaj));
           if (oVyber is not null && oVyber is Int64 iStaj)
           {
             DoLogDebug($"{nameof(VybratPolozku)}.Presun", $"presun kontroly Z:{oKont.ZvireKontrola} do staje S:{iStaj}...");
@@ -926,15 +926,15 @@ namespace QuadeTec.ViewModel
       MainThread.BeginInvokeOnMainThread(() => RefreshKontrolaData(true));
     }
 
-    private Boolean JeVeFiltru(dbKontrolaPol x)
+    private Boolean JeVeFiltru(dbKontrolaPol AKontrola)
     {
       if (Filter.ToStringDef("") != "")
       {
-        if (x?.ZvireKontrola?.Contains(Filter) == true || x?.OboKontrola.ToStringDef("") == Filter || x?.Vzorkovnice?.Contains(Filter) == true || (VybranaZalozka != 0 && JeSpojena && x?.RefStaj.ToString().Contains(Filter) == true))
+        if (AKontrola?.ZvireKontrola?.Contains(Filter) == true || AKontrola?.OboKontrola.ToStringDef("") == Filter || AKontrola?.Vzorkovnice?.Contains(Filter) == true || (VybranaZalozka != 0 && JeSpojena && AKontrola?.RefStaj.ToString().Contains(Filter) == true))
         {
           if (VybranaZalozka == 0)
           {
-            return x.GetZpracovani(PoradiVzorku);
+            return AKontrola.GetZpracovani(PoradiVzorku);
           }
           else
           {
@@ -946,7 +946,7 @@ namespace QuadeTec.ViewModel
       {
         if (VybranaZalozka == 0)
         {
-          return x.GetZpracovani(PoradiVzorku);
+          return AKontrola.GetZpracovani(PoradiVzorku);
         }
         else
         {
