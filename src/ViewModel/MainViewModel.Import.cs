@@ -9,21 +9,21 @@ namespace QuadeTec.ViewModel
 {
     public partial class MainViewModel : cBaseViewModel
     {
-        private async Task StartAsync(List<MySberData> aSeznam, FormatImportu oTypImportu, TaskCompletionSource<int> tcs2)
+        private async Task NajitZvirata(List<MySberData> ASeznam, FormatImportu AFormat, TaskCompletionSource<int> AVysledek)
         {
             int iNalezeno = 0;
             int iPoradi = 0;
-            foreach (MySberData oData in aSeznam)
+            foreach (MySberData oData in ASeznam)
             {
                 iPoradi++;
-                WorkingText = await MyFuncs.WaitText($"Analyzuji data ({iPoradi}/{aSeznam.Count})...", 10, "ImportNadoju");
+                WorkingText = await MyFuncs.WaitText($"Analyzuji data ({iPoradi}/{ASeznam.Count})...", 10, "ImportNadoju");
                 string sKod = MyFuncs.TrimCisloKravy(oData.OznKravy.ToStringDef(""));
                 if (sKod.Length < 6)
                 {
                     DoLogErrorSilent("ImportNadoju", "chybne cislo kravy -> vyrazuji (" + JsonConvert.SerializeObject(oData) + ")");
                     continue;
                 }
-                if (oTypImportu == 0)
+                if (AFormat == FormatImportu.QuadeTec)
                 {
                     oData.Zvire = Zvirata.FirstOrDefault(x => x.Cislo == oData.OznKravy);
                 }
@@ -49,22 +49,22 @@ namespace QuadeTec.ViewModel
                     iNalezeno++;
                 }
             }
-            tcs2.SetResult(iNalezeno);
+            AVysledek.SetResult(iNalezeno);
         }
 
-        private static dbKontrolaPol AddKontrolaPol(MySberData oData, List<dbKontrolaPol> aKontolaPol)
+        private static dbKontrolaPol AddKontrolaPol(MySberData AData, List<dbKontrolaPol> AKontrolaPol)
         {
             dbKontrolaPol oPol = new dbKontrolaPol
             {
-                RefStaj = oData.Zvire.RefStaj,
-                RefSpojenaStaj = oData.Zvire.RefSpojenaStaj,
+                RefStaj = AData.Zvire.RefStaj,
+                RefSpojenaStaj = AData.Zvire.RefSpojenaStaj,
                 Vazba = 0,
-                ZvireCislo = oData.Zvire.Cislo,
-                OboCislo = oData.obojek,
-                Vzorkovnice = oData.vzorek?.ToString(),
-                Pozice = oData.pozice
+                ZvireCislo = AData.Zvire.Cislo,
+                OboCislo = AData.obojek,
+                Vzorkovnice = AData.vzorek?.ToString(),
+                Pozice = AData.pozice
             };
-            aKontolaPol.Add(oPol);
+            AKontrolaPol.Add(oPol);
             return oPol;
         }
     }

@@ -14,8 +14,6 @@ using SQLite;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
-using System.Diagnostics.Metrics;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 using static QuadeTec.Pages.MainPage;
@@ -76,7 +74,7 @@ namespace QuadeTec.ViewModel
                         return;
                     }
                 }
-                List<dbKontrola> dbOldKontroly ;
+                List<dbKontrola> aStareKontroly ;
                 try
                 {
                     WorkingText = await MyFuncs.WaitText("Inicializace DB...", 10, nameof(Init));
@@ -87,12 +85,12 @@ namespace QuadeTec.ViewModel
                     {
                         WorkingText = await MyFuncs.WaitText("Čištění DB...", 10, nameof(Init));
                         DateTime dDate = DateTime.Today.AddDays(-14);
-                        dbOldKontroly = await SQLdatabase.Current.GetTableAsync<dbKontrola>(x => x.JeStaraKontrola && x.DatumKontroly < dDate);
-                        if (dbOldKontroly.Count > 0)
+                        aStareKontroly = await SQLdatabase.Current.GetTableAsync<dbKontrola>(x => x.JeStaraKontrola && x.DatumKontroly < dDate);
+                        if (aStareKontroly.Count > 0)
                         {
-                            foreach (dbKontrola kontrola in dbOldKontroly)
+                            foreach (dbKontrola oKontrola in aStareKontroly)
                             {
-                                await SQLdatabase.Current.ClearTablesAsync(kontrola.RefStaj, SQLdatabase.ClearTableType.Kontrola | SQLdatabase.ClearTableType.KontrolaPol | SQLdatabase.ClearTableType.Zvirata | SQLdatabase.ClearTableType.Hzop);
+                                await SQLdatabase.Current.ClearTablesAsync(oKontrola.RefStaj, SQLdatabase.ClearTableType.Kontrola | SQLdatabase.ClearTableType.KontrolaPol | SQLdatabase.ClearTableType.Zvirata | SQLdatabase.ClearTableType.Hzop);
                             }
                             await SQLdatabase.Current.VacuumDatabase();
                         }
@@ -216,7 +214,7 @@ namespace QuadeTec.ViewModel
         private async Task Refresh()
         {
             int iCountKont = await SQLdatabase.Current.GetRecordsCountAsync<dbKontrola>("(JeStaraKontrola = 0) and (Uzavreno <> 0)");
-            int iCountSvoz = await SQLdatabase.Current.GetRecordsCountAsync<dbSvozPozadavky>((string)null);
+            int iCountSvoz = await SQLdatabase.Current.GetRecordsCountAsync<dbSvozPozadavky>(null);
             JsouDataSync = iCountKont + iCountSvoz > 0;
         }
         private async Task OtevritKontrolu()
@@ -255,8 +253,7 @@ namespace QuadeTec.ViewModel
                     WorkingText = await MyFuncs.WaitText("Otvírám stáj...", 10, nameof(OtevritStaj));
                     if (OtevrenaStaj.JeSpojena)
                     {
-                        List<dbZvire> oData = await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.RefSpojenaStaj == OtevrenaStaj.ID);
-                        Zvirata = oData;
+                        Zvirata = await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.RefSpojenaStaj == OtevrenaStaj.ID);
                         var oStaj1 = OtevrenaStaj;
                         var oStaje = await SQLdatabase.Current.GetTableAsync<dbStaj>(x => x.IdSpojene == OtevrenaStaj.ID);
                         oStaj1.DatumSync = oStaje.Min(x => x.DatumSync);
@@ -265,8 +262,7 @@ namespace QuadeTec.ViewModel
                     }
                     else
                     {
-                        List<dbZvire> oData = await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.RefStaj == OtevrenaStaj.ID);
-                        Zvirata = oData;
+                        Zvirata = await SQLdatabase.Current.GetTableAsync<dbZvire>(x => x.RefStaj == OtevrenaStaj.ID);
 
                     }
                     await OtevritKontrolu();

@@ -58,12 +58,12 @@ namespace QuadeTec.ViewModel {
                         var vetaKontroly = await SQLdatabase.Current.GetTableAsync<dbKontrola>(
                             x => x.RefSpojenaStaj == OtevrenaStaj.ID);
                         foreach (var iStaj in OtevrenaStaj.GetStaje()) {
-                            dbKontrola Kontrola = vetaKontroly.FirstOrDefault(x => x.RefStaj == iStaj);
-                            if (Kontrola != null) {
+                            dbKontrola oKontrola = vetaKontroly.FirstOrDefault(x => x.RefStaj == iStaj);
+                            if (oKontrola != null) {
 
-                                if (Kontrola.Uzavreno || Kontrola.JeStaraKontrola) {
+                                if (oKontrola.Uzavreno || oKontrola.JeStaraKontrola) {
                                     var msg = $"Dílčí kontrola stáje '{iStaj}' je již uzavřena, nelze pokračovat!";
-                                    if (Kontrola.JeStaraKontrola)
+                                    if (oKontrola.JeStaraKontrola)
                                         msg = $"Dílčí stáj '{iStaj}' má starou, již odeslanou kontrolu! Nejprve otevřete tuto stáj a stáhněte seznam zvířat!";
                                     await DoLogError(nameof(OtevritDetail), msg, LogMessageType.Dialog);
                                     return;
@@ -181,11 +181,11 @@ namespace QuadeTec.ViewModel {
                                     return;
                                 }
 
-                                var vybraDatum = await Shell.Current.ShowPopupAsync(new dlgCustomVyber(jedineDatumyKontrol.Select(x => x.ToString("dd.MM.yyyy")), $"Starší {OtevrenaStaj.ID}"));
-                                if (vybraDatum == null)
+                                var vybraneDatum = await Shell.Current.ShowPopupAsync(new dlgCustomVyber(jedineDatumyKontrol.Select(x => x.ToString("dd.MM.yyyy")), $"Starší {OtevrenaStaj.ID}"));
+                                if (vybraneDatum == null)
                                     return;
 
-                                var datKontroly = ((object)vybraDatum).ParseAsDateTime().Value;
+                                var datKontroly = vybraneDatum.ParseAsDateTime().Value;
                                 WorkingText = await MyFuncs.WaitText("Stahuji data staré kontroly...");
                                 var res1 = await App.Comm.DownloadKUAsync(OtevrenaStaj.ID.ToString(), datKontroly, MLTypZvirat.Kravy);
                                 if (App.IsNewApkAvailable)
@@ -195,7 +195,7 @@ namespace QuadeTec.ViewModel {
                                 WorkingText = await MyFuncs.WaitText("Připravuji tabulky pro obnovu dat...");
                                 await SQLdatabase.Current.ClearTablesAsync(OtevrenaStaj.ID, SQLdatabase.ClearTableType.Kontrola | SQLdatabase.ClearTableType.KontrolaPol | SQLdatabase.ClearTableType.Zvirata | SQLdatabase.ClearTableType.Hzop);
                                 Zvirata.Clear();
-                                List<dbKontrolaPol> contraPol = new List<dbKontrolaPol>();
+                                List<dbKontrolaPol> aKontrolaPol = new List<dbKontrolaPol>();
                                 await OtevritKontrolu();
                                 WorkingText = await MyFuncs.WaitText("Obnovuji data staré kontroly...");
 
@@ -207,13 +207,13 @@ namespace QuadeTec.ViewModel {
                                 Kontrola.JeStaraKontrola = true;
                                 Kontrola.Uzavreno = true;
                                 await Kontrola.SaveAsync();
-                                foreach (var v in res1.Item2) {
-                                    Zvirata.Add(new dbZvire(v.krava, null, OtevrenaStaj, null, null, null, false));
-                                    contraPol.Add(new dbKontrolaPol {
-                                        ZvireCislo = v.krava, OboCislo = v.obojek, RefStaj = OtevrenaStaj.ID,
-                                        RefSpojenaStaj = OtevrenaStaj.IdSpojene, Nadoj1 = v.nadoj, Nadoj2 = v.nadoj2,
-                                        Nadoj3 = v.nadoj3, Vzorkovnice = v.vzorek?.ToString(), Pozice = v.pozice,
-                                        BezVzorku = v.vzorek.ToStringDef("") == "", DatVz1 = v.datum, DatVz2 = v.datum2, DatVz3 = v.datum3, DatSave = datKontroly
+                                foreach (var oSber in res1.Item2) {
+                                    Zvirata.Add(new dbZvire(oSber.krava, null, OtevrenaStaj, null, null, null, false));
+                                    aKontrolaPol.Add(new dbKontrolaPol {
+                                        ZvireCislo = oSber.krava, OboCislo = oSber.obojek, RefStaj = OtevrenaStaj.ID,
+                                        RefSpojenaStaj = OtevrenaStaj.IdSpojene, Nadoj1 = oSber.nadoj, Nadoj2 = oSber.nadoj2,
+                                        Nadoj3 = oSber.nadoj3, Vzorkovnice = oSber.vzorek?.ToString(), Pozice = oSber.pozice,
+                                        BezVzorku = oSber.vzorek.ToStringDef("") == "", DatVz1 = oSber.datum, DatVz2 = oSber.datum2, DatVz3 = oSber.datum3, DatSave = datKontroly
                                     });
                                 }
 
@@ -221,7 +221,7 @@ namespace QuadeTec.ViewModel {
 
                                 WorkingText = await MyFuncs.WaitText("Ukládám data...");
                                 await SQLdatabase.Current.SaveAllAsync(Zvirata, true);
-                                await SQLdatabase.Current.SaveAllAsync(contraPol, true);
+                                await SQLdatabase.Current.SaveAllAsync(aKontrolaPol, true);
                                 await OtevrenaStaj.SaveAsync();
 
                                 WorkingText = await MyFuncs.WaitText("Otevírám stáj...");
@@ -230,8 +230,8 @@ namespace QuadeTec.ViewModel {
                                 await DoLogWarning(nameof(OtevritDetail), $"Byla načtena data kontroly provedené {datKontroly:dd.MM.yyyy} na stáji {OtevrenaStaj.ID}. Seznam krav byl sestaven z dat kontroly a neobsahuje tak některé údaje (Změna, ...)! " + (Math.Abs((DateTime.Today - datKontroly).TotalDays) >= 20 ? "Kontrola je starší než 20 dní a nelze ji otevřít!".Replace("!", " ") + "a při příštím spuštění aplikace budou její data vymazána!" : ""), "Upozornění", "OK", null);
 
                             }
-                            catch (Exception exxx1) {
-                                DoLogError(exxx1, "OtevritDetail.StazeniStareKontroly", "Data se nepodařilo stáhnout! ");
+                            catch (Exception ex) {
+                                DoLogError(ex, "OtevritDetail.StazeniStareKontroly", "Data se nepodařilo stáhnout! ");
                             }
                         }
                         else {
@@ -245,8 +245,8 @@ namespace QuadeTec.ViewModel {
                                 try {
                                     data = await App.Comm.Help_Download(staj.FHelpFileName);
                                 }
-                                catch (Exception exx1) {
-                                    DoLogErrorSilent(exx1, nameof(OtevritDetail), "");
+                                catch (Exception ex) {
+                                    DoLogErrorSilent(ex, nameof(OtevritDetail), "");
                                 }
                                 if (App.IsNewApkAvailable)
                                     return;
@@ -257,16 +257,16 @@ namespace QuadeTec.ViewModel {
                                 }
                                 else {
                                     try {
-                                        var xx = App.Help_Data2Tables(data);
+                                        var oTabulky = App.Help_Data2Tables(data);
                                         PageParams.Add("Staj", OtevrenaStaj);
-                                        PageParams.Add("Zvirata", xx.Item1);
-                                        PageParams.Add("KontrolaPol", xx.Item2);
+                                        PageParams.Add("Zvirata", oTabulky.Item1);
+                                        PageParams.Add("KontrolaPol", oTabulky.Item2);
                                         PageParams.Add("ParamsDict", PageParams);
 
                                         await Shell.Current.GoToAsync("Kontroly", true, PageParams);
                                     }
-                                    catch (Exception exx2) {
-                                        DoLogErrorSilent(exx2, nameof(OtevritDetail), "");
+                                    catch (Exception ex) {
+                                        DoLogErrorSilent(ex, nameof(OtevritDetail), "");
                                         DoLogError(nameof(OtevritDetail), "Nepodařilo se načíst data ze souboru, asi poškozený soubor?!", LogMessageType.Toast);
                                         OtevrenaStaj = null;
                                     }
@@ -329,8 +329,8 @@ namespace QuadeTec.ViewModel {
                                     }
                                     PageParams.Add("SvozObjednane", svozObjednane);
                                 }
-                                catch (Exception exxx) {
-                                    await DoLogError(exxx, nameof(OtevritDetail), "Nepodařilo se stáhnout data!");
+                                catch (Exception ex) {
+                                    await DoLogError(ex, nameof(OtevritDetail), "Nepodařilo se stáhnout data!");
                                     return;
                                 }
                                 break;
@@ -406,8 +406,8 @@ namespace QuadeTec.ViewModel {
                     try {
                         koops = await App.Comm.Koop_Seznam(OtevrenaStaj.ID.ToString(), MLTypZvirat.Kravy);
                     }
-                    catch (Exception exxx) {
-                        await DoLogError(exxx, $"{nameof(OtevritDetail)}.Koop", "", LogMessageType.Toast);
+                    catch (Exception ex) {
+                        await DoLogError(ex, $"{nameof(OtevritDetail)}.Koop", "", LogMessageType.Toast);
                         return;
                     }
 
@@ -436,9 +436,9 @@ namespace QuadeTec.ViewModel {
 
                                 List<dbPrepisy> Prepisy;
                                 if (OtevrenaStaj.JeSpojena)
-                                    Prepisy = await SQLdatabase.Current.GetTableAsync<dbPrepisy>(x => x.RefSpojenaStaj == (long)OtevrenaStaj.ID);
+                                    Prepisy = await SQLdatabase.Current.GetTableAsync<dbPrepisy>(x => x.RefSpojenaStaj == OtevrenaStaj.ID);
                                 else
-                                    Prepisy = await SQLdatabase.Current.GetTableAsync<dbPrepisy>(x => x.RefStaj == (long)OtevrenaStaj.ID);
+                                    Prepisy = await SQLdatabase.Current.GetTableAsync<dbPrepisy>(x => x.RefStaj == OtevrenaStaj.ID);
 
                                 if ((polozky?.Count ?? 0) < 1 && (Hzop?.Count ?? 0) < 1) {
                                     await App.DoLogError($"{nameof(OtevritDetail)}.Koop", $"Nejsou žádná {novaSlova}data k odeslání kooperace!", LogMessageType.Toast);
@@ -455,9 +455,9 @@ namespace QuadeTec.ViewModel {
 
                                     WorkingText = await MyFuncs.WaitText($"Zpracovávám položky kontroly ({i + 1}/{polozky.Count})...");
                                     pol.SparovatZvire(Zvirata);
-                                    var toprep = Hzop.Where(x => x.PlatiPro(pol));
-                                    if (toprep.Any()) {
-                                        pol.DatPoslednihoOteleni = toprep.Min(x => x.DatOteleni);
+                                    var aHzopPol = Hzop.Where(x => x.PlatiPro(pol));
+                                    if (aHzopPol.Any()) {
+                                        pol.DatPoslednihoOteleni = aHzopPol.Min(x => x.DatOteleni);
                                     }
                                 }
 
@@ -483,8 +483,8 @@ namespace QuadeTec.ViewModel {
                                     await OtevrenaStaj.SaveAsync();
                                     DoLogInfo($"{nameof(OtevritDetail)}.Koop", "Odeslání dat kooperace proběhlo úspěšně.");
                                 }
-                                catch (Exception exxx) {
-                                    await DoLogError(exxx, $"{nameof(OtevritDetail)}.Koop", "Data se nepodařilo odeslat! ", LogMessageType.Dialog);
+                                catch (Exception ex) {
+                                    await DoLogError(ex, $"{nameof(OtevritDetail)}.Koop", "Data se nepodařilo odeslat! ", LogMessageType.Dialog);
                                 }
 
                                 break;
@@ -503,8 +503,8 @@ namespace QuadeTec.ViewModel {
                                 try {
                                     res1 = await App.Comm.Koop_Prijmout(OtevrenaStaj.ID.ToString(), MLTypZvirat.Kravy);
                                 }
-                                catch (Exception exxx) {
-                                    await DoLogError(exxx, $"{nameof(OtevritDetail)}.Koop", "Data se nepodařilo stáhnout! ", LogMessageType.Dialog);
+                                catch (Exception ex) {
+                                    await DoLogError(ex, $"{nameof(OtevritDetail)}.Koop", "Data se nepodařilo stáhnout! ", LogMessageType.Dialog);
                                     return;
                                 }
 
@@ -535,11 +535,11 @@ namespace QuadeTec.ViewModel {
                                     var pol2add = new List<dbKontrolaPol>();
                                     var dnesDatum = DateTime.Now;
 
-                                    int jen1 = 0;
+                                    int iPoradi = 0;
 
                                     foreach (QuadeTecCommon.MLSberData oSber in res1.Item2) {
                                         try {
-                                            WorkingText = await MyFuncs.WaitText($"Slučuji vzorky ({jen1++}/{res1.Item2.Count})...");
+                                            WorkingText = await MyFuncs.WaitText($"Slučuji vzorky ({iPoradi++}/{res1.Item2.Count})...");
                                             obo = null;
 
                                             if (oSber.krava.StartsWith("OBO")) {
@@ -570,8 +570,8 @@ namespace QuadeTec.ViewModel {
                                                 await SQLdatabase.Current.DeleteRecordAsync(pol2del);
                                             }
                                         }
-                                        catch (Exception exxx) {
-                                            DoLogErrorSilent(exxx, $"{nameof(OtevritDetail)}.Koop", "");
+                                        catch (Exception ex) {
+                                            DoLogErrorSilent(ex, $"{nameof(OtevritDetail)}.Koop", "");
                                             errCount++;
                                         }
                                     }
@@ -613,9 +613,9 @@ namespace QuadeTec.ViewModel {
 
                 await Shell.Current.GoToAsync(APageName, true, PageParams);
             }
-            catch (Exception exxx) {
-                DoLogErrorSilent(exxx, nameof(OtevritDetail), "");
-                await DoLogError(exxx, nameof(OtevritDetail), "", LogMessageType.Toast);
+            catch (Exception ex) {
+                DoLogErrorSilent(ex, nameof(OtevritDetail), "");
+                await DoLogError(ex, nameof(OtevritDetail), "", LogMessageType.Toast);
             }
             finally {
                 Working = false;

@@ -119,27 +119,27 @@ namespace QuadeTec.ViewModel
             }.SaveAsync(false);
         }
 
-        private bool JePolNovejsiNezKoop(dbKontrolaPol x)
+        private bool JePolNovejsiNezKoop(dbKontrolaPol APol)
         {
-            return new DateTime[] { x.DatVz1 ?? DateTime.MinValue, x.DatVz2 ?? DateTime.MinValue, x.DatVz3 ?? DateTime.MinValue }.Max() > (OtevrenaStaj!.DatumKoop ?? DateTime.MinValue);
+            return new DateTime[] { APol.DatVz1 ?? DateTime.MinValue, APol.DatVz2 ?? DateTime.MinValue, APol.DatVz3 ?? DateTime.MinValue }.Max() > (OtevrenaStaj!.DatumKoop ?? DateTime.MinValue);
         }
-        private bool JeHzopNovejsiNezKoop(dbHzop x)
+        private bool JeHzopNovejsiNezKoop(dbHzop AHzop)
         {
-            if (x.DatSave == null) return false;
-            return x.DatSave.GetValueOrDefault() > (OtevrenaStaj!.DatumKoop ?? DateTime.MinValue);
+            if (AHzop.DatSave == null) return false;
+            return AHzop.DatSave.GetValueOrDefault() > (OtevrenaStaj!.DatumKoop ?? DateTime.MinValue);
         }
 
-        private dbHzop VytvoritHzop(MLHzop x)
+        private dbHzop VytvoritHzop(MLHzop AHzop)
         {
-            return new dbHzop(OtevrenaStaj!.ID, x)
+            return new dbHzop(OtevrenaStaj!.ID, AHzop)
             {
                 Stav = StavHzop.Ok
             };
         }
 
-        private dbPrepisy VytvoritPrepis(MLPrepis x)
+        private dbPrepisy VytvoritPrepis(MLPrepis APrepis)
         {
-            return dbPrepisy.FromMLPrepis(x, OtevrenaStaj!);
+            return dbPrepisy.FromMLPrepis(APrepis, OtevrenaStaj!);
         }
 
         private Task<int> PocetKontrolaPol()
@@ -154,10 +154,10 @@ namespace QuadeTec.ViewModel
             public Dictionary<long, double>? Nadoje;
         }
 
-        private dbZvire VytvoritZvire(MLKrava x)
+        private dbZvire VytvoritZvire(MLKrava AKrava)
         {
-            return new dbZvire(x.cislo, x.zmena, OtevrenaStaj!, x.obojek, x.nadoj,
-                               (x.laktacniDny == 0) ? null : x.laktacniDny, false)
+            return new dbZvire(AKrava.cislo, AKrava.zmena, OtevrenaStaj!, AKrava.obojek, AKrava.nadoj,
+                               (AKrava.laktacniDny == 0) ? null : AKrava.laktacniDny, false)
             {
                 OverrideJeKrava = true
             };

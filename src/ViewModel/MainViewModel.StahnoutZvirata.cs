@@ -4,7 +4,6 @@ using QuadeTec.Pages;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Linq;
 using System.Threading.Tasks;
 
@@ -57,7 +56,7 @@ namespace QuadeTec.ViewModel
 				{
 					Working = true;
 
-					var javKrav = new List<dbZvire>();
+					var aZvirataVKontrole = new List<dbZvire>();
 
 					App.DoLogDebug("StahnoutZvirata", $"Stahovani krav staje {OtevrenaStaj.ID}...");
 
@@ -68,13 +67,13 @@ namespace QuadeTec.ViewModel
 					if (App.IsNewApkAvailable)
 						return;
 
-					var zvirata = data.Select(x => new dbZvire(x.cislo, x.zmena, OtevrenaStaj, x.obojek, x.nadoj, x.laktacniDny == 0 ? null : x.laktacniDny, false) { OverrideJeKrava = true }).ToList();
+					var aStazenaZvirata = data.Select(x => new dbZvire(x.cislo, x.zmena, OtevrenaStaj, x.obojek, x.nadoj, x.laktacniDny == 0 ? null : x.laktacniDny, false) { OverrideJeKrava = true }).ToList();
 
 					WorkingText = await MyFuncs.WaitText("Ukládání dat...", 10, "StahnoutZvirata");
 
-					var kpol = await OtevrenaStaj.GetKontrolaPol(null, 0);
+					var aKontrolaPol = await OtevrenaStaj.GetKontrolaPol(null, 0);
 
-					if ((Kontrola?.JeStaraKontrola ?? true) || (kpol?.Count ?? 0) == 0)
+					if ((Kontrola?.JeStaraKontrola ?? true) || (aKontrolaPol?.Count ?? 0) == 0)
 					{
 						SQLdatabase.ClearTableType typMazat = SQLdatabase.ClearTableType.Odeslani;
 						if (Kontrola?.JeStaraKontrola ?? false)
@@ -85,22 +84,22 @@ namespace QuadeTec.ViewModel
 					}
 					else
 					{
-						javKrav.AddRange(Zvirata.Where(x => { return kpol.Exists(y => y.SparovatZvire([x])); }));
+						aZvirataVKontrole.AddRange(Zvirata.Where(x => { return aKontrolaPol.Exists(y => y.SparovatZvire([x])); }));
 					}
 
-					if (javKrav.Count() > 0)
+					if (aZvirataVKontrole.Count() > 0)
 					{
-                        foreach (dbZvire zvire in javKrav.Where(z => !zvirata.Exists(x => x.Cislo == z.Cislo)))
+                        foreach (dbZvire zvire in aZvirataVKontrole.Where(z => !aStazenaZvirata.Exists(x => x.Cislo == z.Cislo)))
 						{
 							zvire.ID = -1;
-							zvirata.Add(zvire);
+							aStazenaZvirata.Add(zvire);
 						}
 					}
 
 					await SQLdatabase.Current.ClearTablesAsync(OtevrenaStaj.ID, SQLdatabase.ClearTableType.Zvirata);
 					Kontrola = null;
 
-					await SQLdatabase.Current.InsertAllAsync(zvirata, true);
+					await SQLdatabase.Current.InsertAllAsync(aStazenaZvirata, true);
 
 					OtevrenaStaj.DatumSync = DateTime.Now;
 					OtevrenaStaj.DatumObo = null;

@@ -46,12 +46,12 @@ namespace QuadeTec.ViewModel
 
                     WorkingText = await MyFuncs.WaitText($"Načítání položek, prosím čekejte...");
                     var aKontrolaPol = await OtevrenaStaj.GetKontrolaPol();
-                    var iTmp = 0;
+                    var iPoradi = 0;
                     var aKontPolLst = new Dictionary<long, string>();
                     DateTime? dMaxDateVzorek = null;
                     foreach (var oPol in aKontrolaPol)
                     {
-                        WorkingText = await MyFuncs.WaitText($"Načítání položek {++iTmp}/{aKontrolaPol.Count}, prosím čekejte...");
+                        WorkingText = await MyFuncs.WaitText($"Načítání položek {++iPoradi}/{aKontrolaPol.Count}, prosím čekejte...");
                         oPol.SparovatZvire(Zvirata);
                         aKontPolLst.Add(oPol.ID, oPol.ZvireKontrola);
                         if (oPol.Vzorkovnice.ToStringDef("") != "" &&
@@ -140,8 +140,8 @@ namespace QuadeTec.ViewModel
 
                     if (aKontrolaPol.Count(x => x.Vzorkovnice.ToStringDef("") != "") > Kontrola.SeznamBeden.Count * 100)
                     {
-                        var iTmp2 = aKontrolaPol.Count(x => x.Vzorkovnice.ToStringDef("") != "");
-                        await ChybaUzavritOtevrit($"Je zadáno málo beden ({Kontrola.SeznamBeden.Count}) na odebraný počet vzorků ({iTmp2}), stáj nelze uzavřít!");
+                        var iPocetVzorku = aKontrolaPol.Count(x => x.Vzorkovnice.ToStringDef("") != "");
+                        await ChybaUzavritOtevrit($"Je zadáno málo beden ({Kontrola.SeznamBeden.Count}) na odebraný počet vzorků ({iPocetVzorku}), stáj nelze uzavřít!");
                         return;
                     }
 

@@ -399,7 +399,7 @@ namespace QuadeTec.ViewModel
 				}
 
 				TaskCompletionSource<int> tcs = new();
-				await StartAsync(aSeznam, eFormat, tcs);
+				await NajitZvirata(aSeznam, eFormat, tcs);
 				int iNalezeno = await tcs.Task;
 
 				WorkingText = await MyFuncs.WaitText("Zapisuji nádoje...", 10, nameof(ImportNadoju));
