@@ -24,11 +24,11 @@ using System.Threading.Tasks;
 public partial class ObojkyViewModel : cBaseViewModel
 {
     /// <summary>
-    ///   instance of dbStaj from DB.
+    ///   stáj z databáze.
     /// </summary>
     protected dbStaj FStaj;
     /// <summary>
-    ///   list of dbZvire from Stajdir.
+    ///   seznam zvířat stáje.
     /// </summary>
     protected List<dbZvire> FZvirata;
 
@@ -50,7 +50,7 @@ public partial class ObojkyViewModel : cBaseViewModel
     private bool canCancel = true;
 
     /// <summary>
-    ///   Simple constructor for inherit instances.
+    ///   Prázdný konstruktor pro odvozené třídy.
     /// </summary>
     protected ObojkyViewModel()
     {
@@ -74,7 +74,7 @@ public partial class ObojkyViewModel : cBaseViewModel
 
 
     /// <summary>
-    ///   Provede cancel operace
+    ///   Přeruší probíhající operaci
     /// </summary>
     [RelayCommand]
     private void CancelAction()
@@ -106,17 +106,17 @@ public partial class ObojkyViewModel : cBaseViewModel
             if (PocetObo > 0)
                 if (await DoLogQuestion("Vymaz", "Opravdu chcete smazat všechny obojky?", "Dotaz", "Ano", "Ne") == DialogResult.Ano)
                 {
-                    int iCouter = 1;
-                    var aTmp = FZvirata.Where(x => x.JeJenObojek)
+                    int iCounter = 1;
+                    var aJenObojky = FZvirata.Where(x => x.JeJenObojek)
                         ;
-                    foreach (dbZvire oKrava in aTmp)
+                    foreach (dbZvire oKrava in aJenObojky)
                     {
-                        WorkingText = await MyFuncs.WaitText($"Mažu obojky bez krav ({iCouter++}/{aTmp.Count()})...");
-                        var aKntr = await SQLdatabase.Current
+                        WorkingText = await MyFuncs.WaitText($"Mažu obojky bez krav ({iCounter++}/{aJenObojky.Count()})...");
+                        var aKontrolaPol = await SQLdatabase.Current
                                 .GetTableAsync<dbKontrolaPol>(x => x.RefStaj == FStaj.ID && x.OboCislo == oKrava.Obojek
                                                                                          && x.Vazba == 1 && !x.Uzavreno);
-                        if (aKntr.Count != 0)
-                            DoLogDebug("Vymaz", $"Obojek ({oKrava}) je pouzit v kontrole ({JsonConvert.SerializeObject(aKntr)})...");
+                        if (aKontrolaPol.Count != 0)
+                            DoLogDebug("Vymaz", $"Obojek ({oKrava}) je pouzit v kontrole ({JsonConvert.SerializeObject(aKontrolaPol)})...");
                         await SQLdatabase.Current.DeleteRecordAsync(oKrava);
                     }
 
@@ -170,14 +170,14 @@ public partial class ObojkyViewModel : cBaseViewModel
             for (int iLine = 0; iLine < aImportFile.Length; iLine++)
             {
                 WorkingText = await MyFuncs.WaitText($"Čtení dat ({iLine + 1}/{aImportFile.Length})...");
-                string sTmp = aImportFile[iLine];
-                if (sTmp.ToStringDef("") == "")
+                string sLine = aImportFile[iLine];
+                if (sLine.ToStringDef("") == "")
                     continue;
-                var aTmpLine = sTmp.Split(sOddelovac);
-                if (aTmpLine.Length < 2)
+                var aLine = sLine.Split(sOddelovac);
+                if (aLine.Length < 2)
                     continue;
-                int iObo = aTmpLine[0].ParseAsInt(-1);
-                string sKrava = MyFuncs.TrimCisloKravy(aTmpLine[1]);
+                int iObo = aLine[0].ParseAsInt(-1);
+                string sKrava = MyFuncs.TrimCisloKravy(aLine[1]);
                 if (iObo == -1 || sKrava.Length < 6 || aSeznam.ContainsKey(iObo))
                 {
                     if (aSeznam.ContainsKey(iObo))
@@ -264,8 +264,8 @@ public partial class ObojkyViewModel : cBaseViewModel
                     {   // změna obojku
                         DoLogDebug("Import", $"-> zapis ke ({oZvire.Cislo}) noveho obojku ({oKrava.Key})");
                         oZvire.Obojek = oKrava.Key;
-                        var add = FZvirata.Where(x => x.JeJenObojek && x.Obojek == oKrava.Key);
-                        foreach (var oObo in add.ToList())
+                        var aJenObojky = FZvirata.Where(x => x.JeJenObojek && x.Obojek == oKrava.Key);
+                        foreach (var oObo in aJenObojky.ToList())
                         {
                             await SQLdatabase.Current.DeleteRecordAsync(oObo);
                             FZvirata.Remove(oObo);
@@ -286,11 +286,11 @@ public partial class ObojkyViewModel : cBaseViewModel
             }
 
             int iNotFound = aSeznam.Count(x => x.Value.ID == -1) + iOboDupl;
-            string sTmp2 = "";
+            string sDuplicity = "";
             if (iOboDupl > 0)
-                sTmp2 = $"  duplicity OBO: {iOboDupl}{Environment.NewLine}";
+                sDuplicity = $"  duplicity OBO: {iOboDupl}{Environment.NewLine}";
             if (iNotFound > 0)
-                await DoLogWarning("Import", $@"Import obojků: {aSeznam.Count}{Environment.NewLine}  zapsáno: {iPocetZmen}/{iShoda}{Environment.NewLine}{sTmp2}  nenalezeno: {iNotFound}!", "Upozornění", "OK");
+                await DoLogWarning("Import", $@"Import obojků: {aSeznam.Count}{Environment.NewLine}  zapsáno: {iPocetZmen}/{iShoda}{Environment.NewLine}{sDuplicity}  nenalezeno: {iNotFound}!", "Upozornění", "OK");
             else
                 await DoLogInfo("Import", $"Import obojků ({aSeznam.Count}) proběhl úspěšně (zapsáno {iPocetZmen}).", "Informace", LogMessageType.Dialog);
             RefreshView();

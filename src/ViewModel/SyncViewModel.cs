@@ -58,52 +58,52 @@ public partial class SyncViewModel : cBaseViewModel
                             {
                                 WorkingText = await MyFuncs.WaitText(cSync + $"Krok 1/{step}: stahování stájí...", 10, "Akce");
                                 // STÁJE
-                                var mlst = await App.Comm.DownloadStajeAsync(MLTypZvirat.Kravy, null);
+                                var aStajeServer = await App.Comm.DownloadStajeAsync(MLTypZvirat.Kravy, null);
                                 if (App.IsNewApkAvailable)
                                     return;
-                                var dbst = await SQLdatabase.Current.GetTableAsync<dbStaj>();
+                                var aStajePuvodni = await SQLdatabase.Current.GetTableAsync<dbStaj>();
                                 await SQLdatabase.Current.ClearTablesAsync(null, SQLdatabase.ClearTableType.Ciselniky);
 
                                 WorkingText = cSync + $"Krok 2/{step}: párování spojených stájí...";
 
                                 // URČOVÁNÍ SPOJENÝCH STÁJÍ
-                                var ss = mlst.Where(x => x.podstaje.ToStringDef("") != "");
-                                foreach (var s in ss)
+                                var aSpojeneStaje = aStajeServer.Where(x => x.podstaje.ToStringDef("") != "");
+                                foreach (var oSpojenaStaj in aSpojeneStaje)
                                 {
-                                    var aStaje = s.podstaje.Split(',');
+                                    var aStaje = oSpojenaStaj.podstaje.Split(',');
                                     foreach (var sStaj in aStaje)
                                     {
-                                        var dbs = mlst.FirstOrDefault(x => x.cislo == sStaj.ParseAsLong());
-                                        if (dbs != null)
-                                            dbs.spStaj = s.cislo;
+                                        var oPodstaj = aStajeServer.FirstOrDefault(x => x.cislo == sStaj.ParseAsLong());
+                                        if (oPodstaj != null)
+                                            oPodstaj.spStaj = oSpojenaStaj.cislo;
                                     }
                                 }
 
-                                WorkingText = await MyFuncs.WaitText(cSync + $"Krok 3/{step}: ukládání stájí ({mlst.Count})...", 10, "Akce");
-                                PocetStaji = await SQLdatabase.Current.InsertAllAsync(mlst.Select(x => new dbStaj(x.cislo, x.nazev, x.podstaje, x.spStaj)).ToList());
+                                WorkingText = await MyFuncs.WaitText(cSync + $"Krok 3/{step}: ukládání stájí ({aStajeServer.Count})...", 10, "Akce");
+                                PocetStaji = await SQLdatabase.Current.InsertAllAsync(aStajeServer.Select(x => new dbStaj(x.cislo, x.nazev, x.podstaje, x.spStaj)).ToList());
 
                                 WorkingText = await MyFuncs.WaitText(cSync + $"Krok 4/{step}: obnova informací synchronizace...", 10, "Akce");
-                                var dbsv = await SQLdatabase.Current.GetTableAsync<dbStaj>();
-                                if (dbst.Count > 0) // pokud jsou nějaké vygenerované stáje synchronizované
-                                    foreach (var oStaj in dbst.Where(x => x.DatumSync.HasValue))
+                                var aStajeNove = await SQLdatabase.Current.GetTableAsync<dbStaj>();
+                                if (aStajePuvodni.Count > 0) // pokud jsou nějaké vygenerované stáje synchronizované
+                                    foreach (var oStaj in aStajePuvodni.Where(x => x.DatumSync.HasValue))
                                     {
-                                        var n = dbsv.FirstOrDefault(x => x.ID == oStaj.ID);
-                                        if (n != null)
+                                        var oNovaStaj = aStajeNove.FirstOrDefault(x => x.ID == oStaj.ID);
+                                        if (oNovaStaj != null)
                                         {
-                                            n.DatumSync = oStaj.DatumSync;
-                                            n.DatumObo = oStaj.DatumObo;
-                                            n.DatumHZOP = oStaj.DatumHZOP;
-                                            n.DatumImportZHOP = oStaj.DatumImportZHOP;
-                                            await n.SaveAsync(false);
+                                            oNovaStaj.DatumSync = oStaj.DatumSync;
+                                            oNovaStaj.DatumObo = oStaj.DatumObo;
+                                            oNovaStaj.DatumHZOP = oStaj.DatumHZOP;
+                                            oNovaStaj.DatumImportZHOP = oStaj.DatumImportZHOP;
+                                            await oNovaStaj.SaveAsync(false);
                                         }
                                     }
 
                                 sTitle = "svozových míst";
                                 WorkingText = await MyFuncs.WaitText(cSync + $"Krok 5/{step}: stahování svozových míst...", 10, "Akce");
                                 // SVOZOVÁ MÍSTA
-                                var mlsm = await App.Comm.DownloadSvozovaMistaAsync(null);
-                                WorkingText = await MyFuncs.WaitText(cSync + $"Krok 6/{step}: ukládání svozových míst ({mlsm.Count})...", 10, "Akce");
-                                PocetMist = await SQLdatabase.Current.InsertAllAsync(mlsm.Select(x => new dbSvozovaMista(x.Id, x.Cislo, x.Typ, x.Nazev)).ToList());
+                                var aMistaServer = await App.Comm.DownloadSvozovaMistaAsync(null);
+                                WorkingText = await MyFuncs.WaitText(cSync + $"Krok 6/{step}: ukládání svozových míst ({aMistaServer.Count})...", 10, "Akce");
+                                PocetMist = await SQLdatabase.Current.InsertAllAsync(aMistaServer.Select(x => new dbSvozovaMista(x.Id, x.Cislo, x.Typ, x.Nazev)).ToList());
 
                                 App.Nastaveni.LastSync = DateTime.Now;
                                 await App.Nastaveni.SaveAsync(false);
@@ -154,9 +154,9 @@ public partial class SyncViewModel : cBaseViewModel
                                                 {
                                                     WorkingText = await MyFuncs.WaitText(cSync + $"Stáj ({kontrolaIndex}/{lKontrola.Count}) - zpracování KU ({++nKuPol}/{aKuPol.Count})...", 10, "Akce");
                                                     oKuPol.SparovatZvire(aZvirata);
-                                                    var aHZOPzmeny = aHzopZmeny.Where(x => x.Zmena >= 25 && x.Zmena <= 39 && x.DatOteleni.HasValue && oKuPol.ZvireCislo == x.ZvireCislo).ToList();
-                                                    if (aHZOPzmeny.Any())
-                                                        oKuPol.DatPoslednihoOteleni = aHZOPzmeny.Max(x => x.DatOteleni);
+                                                    var aOteleni = aHzopZmeny.Where(x => x.Zmena >= 25 && x.Zmena <= 39 && x.DatOteleni.HasValue && oKuPol.ZvireCislo == x.ZvireCislo).ToList();
+                                                    if (aOteleni.Any())
+                                                        oKuPol.DatPoslednihoOteleni = aOteleni.Max(x => x.DatOteleni);
                                                 }
                                                 WorkingText = await MyFuncs.WaitText(cSync + $"Stáj ({kontrolaIndex}/{lKontrola.Count}) - sestavení KU...", 10, "Akce");
                                                 var aSberData = aKuPol.OrderBy(x => x.ZvireKontrolaProDB).Select(x => new MLSberData(x.ZvireKontrolaProDB, x.Vzorkovnice.ParseAsNullableLong(), x.Nadoj1 ?? 0, x.Nadoj2 ?? 0, x.Nadoj3 ?? 0, null, x.DatVz1, x.DatVz2, x.DatVz3, x.Pozice, x.OboKontrola, x.DatPoslednihoOteleni)).ToList();
@@ -166,8 +166,7 @@ public partial class SyncViewModel : cBaseViewModel
                                                 List<MLKrava>? aOBO = null;
                                                 if (aZvirata.Any(x => x.Obojek.HasValue))
                                                 {
-                                                    var aZvir = aZvirata.OrderBy(x => x.CisloProDB);
-                                                    aOBO = aZvir.Select(x => new MLKrava { cislo = x.Cislo, obojek = x.Obojek }).ToList();
+                                                    aOBO = aZvirata.OrderBy(x => x.CisloProDB).Select(x => new MLKrava { cislo = x.Cislo, obojek = x.Obojek }).ToList();
                                                 }
                                                 try
                                                 {
@@ -211,12 +210,12 @@ public partial class SyncViewModel : cBaseViewModel
                             {
                                 // Odesílaní logistiky beden
                                 WorkingText = await MyFuncs.WaitText(cSync + "Načítám logistiku beden...", 10, "Akce");
-                                var oSP = await SQLdatabase.Current.GetTableAsync<dbSvozPozadavky>();
+                                var aSvozPozadavky = await SQLdatabase.Current.GetTableAsync<dbSvozPozadavky>();
                                 {
-                                    if (oSP.Count > 0)
+                                    if (aSvozPozadavky.Count > 0)
                                     {
                                         WorkingText = await MyFuncs.WaitText(cSync + "Zpracování logistiky beden...", 10, "Akce");
-                                        var aDataBedny = oSP.Select(x => x.AsMLSvozPozadavek()).ToList();
+                                        var aDataBedny = aSvozPozadavky.Select(x => x.AsMLSvozPozadavek()).ToList();
                                         try
                                         {
                                             WorkingText = await MyFuncs.WaitText(cSync + "Odesílání logistiky beden...", 10, "Akce");
