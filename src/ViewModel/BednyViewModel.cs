@@ -131,21 +131,21 @@ public partial class BednyViewModel : cBaseViewModel
 
 		public static async Task<bool> KontrolaPouzitiBedny( string AKodBedny, long AIdAktualniKontroly )
 			{
-			string iKodSql = (AKodBedny ?? "").Replace("'", "''");
+			string sKodSql = (AKodBedny ?? "").Replace("'", "''");
 			int? iKont = await SQLdatabase.Current.GetScalarAsync<int?>("select Kontrola.ID from Kontrola where (Kontrola.Uzavreno = 0)   and (Kontrola.JeStaraKontrola = 0) " +
 				$"  and (Kontrola.ID <> '{AIdAktualniKontroly}') " +
-				"  and (Kontrola.Bedny like '%" + iKodSql + "%') ");
+				"  and (Kontrola.Bedny like '%" + sKodSql + "%') ");
 			if ( iKont != null )
 				{
 				App.PlaySound( false );
 				if ( await App.DoLogQuestion( $"KontrolaPouzitiBedny", $"Bedna je již přiřazena jiné neodeslané kontrole, přesunout sem?", "Dotaz", "Ano", "Ne" ) == DialogResult.Ne )
 					throw new Exception( $"Bedna {AKodBedny} je použita v jiné kontrole!" );
-				dbKontrola iKontRemove = await SQLdatabase.Current.GetRecordAsync<dbKontrola>( (int)iKont );
-				if ( iKontRemove != null )
+				dbKontrola oKontrola = await SQLdatabase.Current.GetRecordAsync<dbKontrola>( (int)iKont );
+				if ( oKontrola != null )
 					{
-					App.DoLogDebug( $"KontrolaPouzitiBedny", $"Odebiram bednu ze staje {iKontRemove.RefStaj}..." );
-					iKontRemove.SmazatBednu( AKodBedny );
-					await iKontRemove.SaveAsync( false );
+					App.DoLogDebug( $"KontrolaPouzitiBedny", $"Odebiram bednu ze staje {oKontrola.RefStaj}..." );
+					oKontrola.SmazatBednu( AKodBedny );
+					await oKontrola.SaveAsync( false );
 					}
 				}
 			return true;

@@ -51,7 +51,7 @@ namespace QuadeTec.ViewModel
 		private void SetDefault()
 		{
 			Server = "server.example";
-			Port = 3310;
+			Port = QuadeTecCommon.MLConstants.AndroidServerPort;
 		}
 		
 		[RelayCommand]
@@ -86,14 +86,14 @@ namespace QuadeTec.ViewModel
 				var oDbFiles = App.ListDatabaseBackups().ToList();
 				foreach (var oDbFile in oDbFiles)
 				{
-					string sOprTec, sDat;
-					sOprTec = sDat = "???";
+					string sOpravnenka, sTechnik;
+					sOpravnenka = sTechnik = "???";
 					SQLiteAsyncConnection conn = null;
 					try
 					{
 						conn = new SQLiteAsyncConnection(oDbFile, SQLiteOpenFlags.ReadOnly, true);
-						sOprTec = (await conn.ExecuteScalarAsync<int?>("select MLOpravnenka from Settings"))?.ToString("D3") ?? "???";
-						sDat = (await conn.ExecuteScalarAsync<int?>("select MLTechnik from Settings"))?.ToString("D3") ?? "???";
+						sOpravnenka = (await conn.ExecuteScalarAsync<int?>("select MLOpravnenka from Settings"))?.ToString("D3") ?? "???";
+						sTechnik = (await conn.ExecuteScalarAsync<int?>("select MLTechnik from Settings"))?.ToString("D3") ?? "???";
 
 						await conn.CloseAsync();
 						conn = null;
@@ -104,7 +104,7 @@ namespace QuadeTec.ViewModel
 							await conn.CloseAsync();
 						continue;
 					}
-					oFiles.Add(new DbInfo(oDbFile, $"{sOprTec}/{sDat}"));
+					oFiles.Add(new DbInfo(oDbFile, $"{sOpravnenka}/{sTechnik}"));
 				}
 
 				oDbFiles = null;
@@ -115,12 +115,12 @@ namespace QuadeTec.ViewModel
 
 					var oFile = await Shell.Current.ShowPopupAsync(new dlgCustomVyber(oFiles, "Zálohy", null, oFiles.First()));
 
-					if (oFile!= null && oFile is DbInfo oInfo1) 
+					if (oFile!= null && oFile is DbInfo oInfo) 
 					{
-						var oDbFile = oInfo1.Soubor; 
-						var sText = $"Opravdu obnovit databázi z '{oInfo1.DatumZalohy.ToString("dd.MM.yyyy HH:mm")}'";
-						if (Opravnenka.ToString("D3") + "/" + Technik.ToString("D3") != oInfo1.OpravnenkaTechnik)
-							sText += $" technika {oInfo1.OpravnenkaTechnik}";
+						var oDbFile = oInfo.Soubor; 
+						var sText = $"Opravdu obnovit databázi z '{oInfo.DatumZalohy.ToString("dd.MM.yyyy HH:mm")}'";
+						if (Opravnenka.ToString("D3") + "/" + Technik.ToString("D3") != oInfo.OpravnenkaTechnik)
+							sText += $" technika {oInfo.OpravnenkaTechnik}";
 						sText += "? Aktuální data budou PŘEPSÁNA!";
 						if (await DoLogWarning("Restore", sText) == DialogResult.Ano)
 						{

@@ -88,9 +88,9 @@ public partial class HzopViewModel : cBaseViewModel
                         return;
                     }
                 }
-                catch (Exception el)
+                catch (Exception ex)
                 {
-                    DoLogError(el, nameof(NahratData), "Nastala chyba při čtení spouboru: ", LogMessageType.Toast);
+                    DoLogError(ex, nameof(NahratData), "Nastala chyba při čtení spouboru: ", LogMessageType.Toast);
                     return;
                 }
                 await SaveAllHZOP(aHzop);
@@ -137,12 +137,12 @@ public partial class HzopViewModel : cBaseViewModel
                 }
                 aHzop = (from x in aHzopServer orderby x.DatOteleni, x.ZvireCislo select new dbHzop(Staj.ID, x)).ToList();
             }
-            catch (Exception el)
+            catch (Exception ex)
             {
-                if (el is alnenexSocketConnectionException || el is SocketException)
-                    DoLogError(el, nameof(StahnoutData), "Nastala chyba při komunikaci: ", LogMessageType.Toast);
+                if (ex is alnenexSocketConnectionException || ex is SocketException)
+                    DoLogError(ex, nameof(StahnoutData), "Nastala chyba při komunikaci: ", LogMessageType.Toast);
                 else
-                    DoLogError(el, nameof(StahnoutData), "Nepodařilo se stáhnout data: ", LogMessageType.Toast);
+                    DoLogError(ex, nameof(StahnoutData), "Nepodařilo se stáhnout data: ", LogMessageType.Toast);
                 return;
             }
             //ulozeni dat
@@ -297,7 +297,7 @@ public partial class HzopViewModel : cBaseViewModel
             WorkingText = await MyFuncs.WaitText("Načítám data...", 10, nameof(LoadData));
             DoLogDebug(nameof(LoadData), WorkingText);
             DatumNacteni = Staj.DatumHZOP;
-            //nacteni dat ze stole
+            //nacteni dat z tabulky
             var aData = (await SQLdatabase.Current.GetTableAsync<dbHzop>()).Where(x => x.RefStaj == Staj.ID).ToList();
             DoLogDebug(nameof(LoadData), $"razeni...");
             //razeni

@@ -8,7 +8,6 @@ using QuadeTec.Pages;
 using System.Threading.Tasks;
 using System.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using QuadeTec.ViewModel;
 
 namespace QuadeTec.ViewModel;
 
@@ -119,27 +118,27 @@ public partial class StajeViewModel : cBaseViewModel
             FFilterTimer.Stop();
 			if (VybranaZalozka != 3 && AStaj.JeSpojena)
             {
-                foreach(long AID in AStaj.GetStaje())
+                foreach(long iStaj in AStaj.GetStaje())
                 {
                     DateTime dtNyni = DateTime.Now;
-                    dbStaj Staj = await SQLdatabase.Current.GetRecordAsync<dbStaj>(AID);
-                    if ((dtNyni - (Staj?.DatumSync ?? DateTime.MinValue)).TotalDays > 7)
+                    dbStaj oStaj = await SQLdatabase.Current.GetRecordAsync<dbStaj>(iStaj);
+                    if ((dtNyni - (oStaj?.DatumSync ?? DateTime.MinValue)).TotalDays > 7)
                     {
-                        await this.DoLogError("Vybrat", $"Před otevřením spojených stájí pro sběr vzorků ke kontrole je třeba připravit stáje ({AID}) jednotlivě!", LogMessageType.Dialog);
+                        await this.DoLogError("Vybrat", $"Před otevřením spojených stájí pro sběr vzorků ke kontrole je třeba připravit stáje ({iStaj}) jednotlivě!", LogMessageType.Dialog);
                         return;
                     }
 
-                    if (await SQLdatabase.Current.GetRecordsCountAsync<dbKontrola>($"(RefStaj = {AID}) and (Uzavreno <> 0) and (JeStaraKontrola = 0)") > 0)
+                    if (await SQLdatabase.Current.GetRecordsCountAsync<dbKontrola>($"(RefStaj = {iStaj}) and (Uzavreno <> 0) and (JeStaraKontrola = 0)") > 0)
                     {
-						await this.DoLogError("Vybrat", $"Spojené stáje nelze otevřít, kontrola min jedné stáje ({AID}) je uzavřena!", LogMessageType.Dialog);
+						await this.DoLogError("Vybrat", $"Spojené stáje nelze otevřít, kontrola min jedné stáje ({iStaj}) je uzavřena!", LogMessageType.Dialog);
 						return;
                     }
                 }
             }
             App.DoLogDebug("Vybrat", $"dispose...");
             FFilterTimer.Stop();
-            ((IDisposable)FFilterTimer)?.DisposeAndNull();
-            ((IDisposable)Staje)?.DisposeAndNull();
+            FFilterTimer?.DisposeAndNull();
+            Staje?.DisposeAndNull();
             FClosing = true;
             App.DoLogDebug("Vybrat", $"close...");
             FPopup?.Close(AStaj);

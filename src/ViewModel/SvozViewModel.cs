@@ -130,9 +130,9 @@ public partial class SvozViewModel : cBaseViewModel
 
             if (res != null)
             {
-                if (res is dbSvozovaMista sTemp)
+                if (res is dbSvozovaMista oMisto)
                 {
-                    VybraneMisto = sTemp;
+                    VybraneMisto = oMisto;
                     await LoadData();
                 }
             }

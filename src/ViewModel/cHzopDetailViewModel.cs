@@ -63,9 +63,9 @@ namespace QuadeTec.ViewModel
                 Zeme = "CZ";
             }
         }
-        public void SetEntry(Entry AZmena, Entry AZvize, Entry ADatum, Entry APohlavi, Entry APrubeh, Entry ATele)
+        public void SetEntry(Entry AZmena, Entry AZvire, Entry ADatum, Entry APohlavi, Entry APrubeh, Entry ATele)
         {
-            FEdity = new Entry[] { AZmena, AZvize, ADatum, APohlavi, APrubeh, ATele };
+            FEdity = new Entry[] { AZmena, AZvire, ADatum, APohlavi, APrubeh, ATele };
         }
         [RelayCommand] private void EditovatZmenu()
         {
