@@ -166,8 +166,7 @@ namespace QuadeTec.ViewModel
 		{
 			get
 			{
-				List<int> list = new List<int>() { 1, 2, 3 };
-				return list;
+				return new List<int>() { 1, 2, 3 };
 			}
 		}
 
