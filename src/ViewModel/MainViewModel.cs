@@ -166,8 +166,7 @@ namespace QuadeTec.ViewModel
 		{
 			get
 			{
-				List<int> list = new List<int>() { 1, 2, 3 };
-				return list;
+				return new List<int>() { 1, 2, 3 };
 			}
 		}
 
@@ -399,7 +398,7 @@ namespace QuadeTec.ViewModel
 				}
 
 				TaskCompletionSource<int> tcs = new();
-				await StartAsync(aSeznam, eFormat, tcs);
+				await NajitZvirata(aSeznam, eFormat, tcs);
 				int iNalezeno = await tcs.Task;
 
 				WorkingText = await MyFuncs.WaitText("Zapisuji nádoje...", 10, nameof(ImportNadoju));
