@@ -1,18 +1,10 @@
 using System;
-using System.Dynamic;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using TorteFen;
-using System.Text.Json;
-using System.Text.Json.Nodes;
 using System.Threading.Tasks;
-using System.Runtime.Versioning;
-using Microsoft.Maui.ApplicationModel;
-using System.Xml.XPath;
-using Plugin.Maui.Audio;
 
 namespace ixvaRo
 {
@@ -303,8 +295,7 @@ namespace ixvaRo
             try
             {
                 alnenexSocketData oResp = await GetResponseAsync(CMD_PING, ASettings: null);
-                bool result = oResp.DataState != SocketDataState.Error && oResp.Payload.ParseAsBool(false);
-                return result;
+                return oResp.DataState != SocketDataState.Error && oResp.Payload.ParseAsBool(false);
             }
             catch
             {
@@ -434,9 +425,9 @@ namespace ixvaRo
                         int iRawHdrLen = sReceived.IndexOf("|");
                         string sHdr = sReceived.Substring(0, iRawHdrLen);
                         if (!sHdr.Contains(":")) sHdr += ":";
-                        string[] data1 = sHdr.Substring(COMM_RAWDATA_HEADER.Length).Split(':');
-                        connection.RawDataSize = data1[0].ParseAsInt(-1);
-                        connection.RawDataName = data1[1];
+                        string[] aHdrParts = sHdr.Substring(COMM_RAWDATA_HEADER.Length).Split(':');
+                        connection.RawDataSize = aHdrParts[0].ParseAsInt(-1);
+                        connection.RawDataName = aHdrParts[1];
 
                         if (connection.RawDataSize <= 0) throw new alnenexSocketConnectionException("Chybná struktura RAW dat - neznámá nebo nulová velikost dat!", -18);
 

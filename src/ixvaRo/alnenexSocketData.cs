@@ -77,11 +77,11 @@ namespace ixvaRo
 
         public string GetKnownAttribute(KnownAttributes AAttribute)
         {
-            Dictionary<KnownAttributes, string> xAt = new Dictionary<KnownAttributes, string>();
-            xAt.Add(KnownAttributes.Uloha, "TASK");
-            xAt.Add(KnownAttributes.Komprese, "COMPRESSED");
+            Dictionary<KnownAttributes, string> oAttrNames = new Dictionary<KnownAttributes, string>();
+            oAttrNames.Add(KnownAttributes.Uloha, "TASK");
+            oAttrNames.Add(KnownAttributes.Komprese, "COMPRESSED");
 
-            return GetKnownAttribute(xAt[AAttribute]);
+            return GetKnownAttribute(oAttrNames[AAttribute]);
         }
 
         public string GetKnownAttribute(string AAttribute)
@@ -226,7 +226,7 @@ namespace ixvaRo
                     {
                         XmlNode nData = xData[0];
 
-                        bool osSet = false;
+                        bool bStateOrTaskSet = false;
                         if (nData.Attributes.Count > 0)
                         {
                             foreach (XmlAttribute item in nData.Attributes)
@@ -243,12 +243,12 @@ namespace ixvaRo
                                     {
                                         if (item.Value.ToUpper() == SocketDataState.Warning.ToString().ToUpper()) oData.DataState = SocketDataState.Warning;
                                     }
-                                    osSet = true;
+                                    bStateOrTaskSet = true;
                                 }
 
                                 if (ADataType == SocketDataType.Request && item.Name == "TASK")
                                 {
-                                    osSet = true;
+                                    bStateOrTaskSet = true;
                                     if (oData.DataState == SocketDataState.Error) oData.DataState = SocketDataState.Ok;
                                 }
 
@@ -262,7 +262,7 @@ namespace ixvaRo
                             }
                         }
 
-                        if (!osSet)
+                        if (!bStateOrTaskSet)
                         {
                             errCode = ADataType == SocketDataType.Response ? -15 : -14;                            
                             throw new Exception(ADataType == SocketDataType.Response ? "Odpověď neobsahuje výsledek operace!" : "Požadavek neobsahuje úlohu k provedení!");
