@@ -162,17 +162,17 @@ namespace QuadeTecCommon
         #region LOGOVÁNÍ
         public void DoLog(int ATypUdalosti, string AMethodName, string AText, string ACaption = null)
         {
-            string oCaption = "";
+            string sCaption = "";
 
             if (ATypUdalosti >= 0)
                 switch (ATypUdalosti.ToString().Last())
                 {
-                    case '0': oCaption = "INFO"; break;
-                    case '1': oCaption = "WARN"; break;
-                    default: oCaption = "ERR"; break;
+                    case '0': sCaption = "INFO"; break;
+                    case '1': sCaption = "WARN"; break;
+                    default: sCaption = "ERR"; break;
                 }
 
-            FLog?.logEvent(ATypUdalosti, ACaption ?? oCaption, AMethodName, AText);
+            FLog?.logEvent(ATypUdalosti, ACaption ?? sCaption, AMethodName, AText);
         }
         public void LogInfo(string AMethodName, string AText) => DoLog(0, AMethodName, AText);
         public void LogErr(string AMethodName, string AText) => DoLog(2, AMethodName, AText);
@@ -216,7 +216,7 @@ namespace QuadeTecCommon
 
 
             //### Pokus o odeslání data
-            //timer pro zabiti prub1092enu po 25s
+            //timer pro zabiti prubehu po 25s
             t = new Timer(
                 stateInfo =>
                 {
@@ -240,24 +240,24 @@ namespace QuadeTecCommon
                 oSoc.Connect(FConf.MLServer, FConf.MLPort);
                 oSoc.Send(Encoding.UTF8.GetBytes(sClientData));
 
-                Byte[] iBytesData = new Byte[262144];  //max. 256kB pro XML
-                int iDataLength = oSoc.Receive(iBytesData);
+                Byte[] aBytesData = new Byte[262144];  //max. 256kB pro XML
+                int iDataLength = oSoc.Receive(aBytesData);
                 Decoder oDecoder = Encoding.UTF8.GetDecoder();  //znak rozdělený mezi dva příjmy se složí
-                char[] aZnaky = new char[Encoding.UTF8.GetMaxCharCount(iBytesData.Length)];
+                char[] aZnaky = new char[Encoding.UTF8.GetMaxCharCount(aBytesData.Length)];
 
-                sServerData += new string(aZnaky, 0, oDecoder.GetChars(iBytesData, 0, iDataLength, aZnaky, 0));
+                sServerData += new string(aZnaky, 0, oDecoder.GetChars(aBytesData, 0, iDataLength, aZnaky, 0));
 
-                int oLengthTotal = int.Parse(sServerData.Substring(0, sServerData.IndexOf('|')));
+                int iLengthTotal = int.Parse(sServerData.Substring(0, sServerData.IndexOf('|')));
                 sServerData = sServerData.Substring(sServerData.IndexOf('|') + 1);
 
                 int iEmptyPackets = 0;
                 Thread.Sleep(20); //1ms u pevneho disku staci, nesmi se dat 0ms !!!
 
-                while (sServerData.Length < oLengthTotal && iEmptyPackets < 60)
+                while (sServerData.Length < iLengthTotal && iEmptyPackets < 60)
                 {
-                    iBytesData = new Byte[262144];  //max. 256kB pro XML
-                    iDataLength = oSoc.Receive(iBytesData);
-                    sServerData += new string(aZnaky, 0, oDecoder.GetChars(iBytesData, 0, iDataLength, aZnaky, 0));
+                    aBytesData = new Byte[262144];  //max. 256kB pro XML
+                    iDataLength = oSoc.Receive(aBytesData);
+                    sServerData += new string(aZnaky, 0, oDecoder.GetChars(aBytesData, 0, iDataLength, aZnaky, 0));
 
                     if (iDataLength == 0)
                     {
@@ -267,7 +267,7 @@ namespace QuadeTecCommon
                     }
                 }
 
-                if (sServerData.Length == 0 || sServerData.Length < oLengthTotal)
+                if (sServerData.Length == 0 || sServerData.Length < iLengthTotal)
                     throw new MLException(MLExceptionType.Comm_ResponseCorrupted, null);
 
                 //### Zpracování stažených dat
