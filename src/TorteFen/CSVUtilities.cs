@@ -3,7 +3,7 @@ using System.Text;
 namespace TorteFen
 {
     /// <summary>
-    /// struct defins export settings options
+    /// struct defines export settings options
     /// </summary>
     public struct CSVExportSettings
     {

@@ -40,7 +40,7 @@ namespace TorteFen
 
         public void SaveLogs()
         {
-            if ((log.Count == 0) || FIsWorking) return; ;
+            if ((log.Count == 0) || FIsWorking) return;
 
             try
             {
@@ -80,11 +80,11 @@ namespace TorteFen
             DateTime d = DateTime.Now;
             string h = ((d.Hour < 10) ? "0" : "") + d.Hour.ToString();
             string m = ((d.Minute < 10) ? "0" : "") + d.Minute.ToString();
-            string dy = ((d.Second < 10) ? "0" : "") + d.Second.ToString();
+            string s = ((d.Second < 10) ? "0" : "") + d.Second.ToString();
             string ms = d.Millisecond.ToString();
             while (ms.Length < 3)
                 ms = "0" + ms;
-            return h + ":" + m + ":" + dy + "." + ms;
+            return h + ":" + m + ":" + s + "." + ms;
         }
 
         public void logEvent(int typ, string aktivita, string zdroj, string text)

@@ -183,7 +183,7 @@ namespace TorteFen
             var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
             using (var streamReader = new StreamReader(httpResponse.GetResponseStream()))
             {
-                return streamReader.ReadToEnd().ToString();
+                return streamReader.ReadToEnd();
             }
         }
     }

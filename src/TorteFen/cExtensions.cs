@@ -272,13 +272,13 @@ public static class cExtensions
                 gs.Write(bytes, 0, bytes.Length);
             }
             msi.Position = 0;
-            byte[] ArData = new byte[msi.Length];
-            msi.Read(ArData, 0, ArData.Length);
-            byte[] bb = new byte[ArData.Length + 4];
-            Buffer.BlockCopy(ArData, 0, bb, 4, ArData.Length);
-            Buffer.BlockCopy(BitConverter.GetBytes(bytes.Length), 0, bb, 0, 4);
+            byte[] compressed = new byte[msi.Length];
+            msi.Read(compressed, 0, compressed.Length);
+            byte[] buffer = new byte[compressed.Length + 4];
+            Buffer.BlockCopy(compressed, 0, buffer, 4, compressed.Length);
+            Buffer.BlockCopy(BitConverter.GetBytes(bytes.Length), 0, buffer, 0, 4);
             bytes = null;
-            return Convert.ToBase64String(bb);
+            return Convert.ToBase64String(buffer);
         }
     }
     public static string DecompressFromBase64(this string str)
@@ -354,9 +354,9 @@ public static class cExtensions
         {
             return str;
         }
-        string sFormKD = str.Normalize(NormalizationForm.FormD);
+        string sFormD = str.Normalize(NormalizationForm.FormD);
         StringBuilder sb = new();
-        foreach (char c in sFormKD)
+        foreach (char c in sFormD)
         {
             if (CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark)
             {
@@ -433,7 +433,7 @@ public static class cExtensions
     }
     public static bool GetBit(this byte AByte, int APos)
     {
-        return (AByte & (1 << (int)APos)) != 0;
+        return (AByte & (1 << APos)) != 0;
     }
     public static T Convert2Enum<T>(this int i)
     {
