@@ -14,7 +14,7 @@ using QuadeTecCommon;
 
 /**************
 
-  Databáze SQLLite
+  Databáze SQLite
   ================
 
 ***************/

@@ -158,16 +158,16 @@ public class dbKontrolaPol : cBaseSqlTable
     public string? NovaZmena => FZvire != null ? FZvire.NovaZmena : "!!!";
 
 	[Ignore, JsonIgnore]
-	public string? ZemeKontrola => FZvire != null ? FZvire.KodZeme : (Vazba == 0 ? KodZeme : null);
+	public string? ZemeKontrola => FZvire != null ? FZvire.KodZeme : (Vazba == (int)VazbaZvirete.PodleCisla ? KodZeme : null);
 	
 	[Ignore, JsonIgnore]
-    public string? ZvireKontrola => FZvire != null ? FZvire.FormatovaneCislo : (Vazba != 0 ? $"OBO{OboCislo}" : ZvireCislo);
+    public string? ZvireKontrola => FZvire != null ? FZvire.FormatovaneCislo : (Vazba != (int)VazbaZvirete.PodleCisla ? $"OBO{OboCislo}" : ZvireCislo);
     
     [Ignore]
-    public string? ZvireKontrolaProDB => FZvire != null ? FZvire.CisloProDB : (Vazba != 0 ? $"OBO{OboCislo}" : ZvireCislo);
+    public string? ZvireKontrolaProDB => FZvire != null ? FZvire.CisloProDB : (Vazba != (int)VazbaZvirete.PodleCisla ? $"OBO{OboCislo}" : ZvireCislo);
 
     [Ignore]
-    public int? OboKontrola => FZvire != null ? FZvire.Obojek : (Vazba != 0 ? OboCislo : null);
+    public int? OboKontrola => FZvire != null ? FZvire.Obojek : (Vazba != (int)VazbaZvirete.PodleCisla ? OboCislo : null);
 
     [Ignore, JsonIgnore]
     public double? NadojCelkem => GetNadoj(0);
@@ -196,7 +196,7 @@ public class dbKontrolaPol : cBaseSqlTable
     {
         if (AZvirata is null)
             return false;
-        if (Vazba == 1 && OboCislo != null)
+        if (Vazba == (int)VazbaZvirete.PodleObojku && OboCislo != null)
         {
             FZvire = AZvirata.FirstOrDefault(x => (x.Obojek ?? -2) == OboCislo);
         }

@@ -17,7 +17,7 @@ public class dbNastaveni : cBaseSqlTable, IConfigML
 	[Ignore]
 	public bool MLIsNewServer => true;
 	[Ignore]
-	public string MLServerVersion => "1.1";
+	public string MLServerVersion => MLConstants.SRV_VER;
 
 	public DateTime? LastSync { get; set; }
 	public static async Task<dbNastaveni> LoadNastaveni()
@@ -27,7 +27,7 @@ public class dbNastaveni : cBaseSqlTable, IConfigML
 
 	//Tyhle dva jsou defaultní
 	public string MLServer { get; set; } = "server.example";
-	public int MLPort { get; set; } = 3310;
+	public int MLPort { get; set; } = MLConstants.AndroidServerPort;
 
 	public bool Logovani { get; set; } = true;
 }

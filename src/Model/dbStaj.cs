@@ -131,7 +131,7 @@ namespace QuadeTec.Model
 			{
 				int iObo = AZvire.Obojek ?? -2;
 				string sKrava = AZvire.Cislo;
-				if (AVazba == 1) //obojek
+				if (AVazba == (int)dbKontrolaPol.VazbaZvirete.PodleObojku)
 				{
 					oOrder = x => (x.OboCislo ?? 99999).ToString("D5");
 				}

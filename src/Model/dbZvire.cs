@@ -20,7 +20,7 @@ namespace QuadeTec.Model
 		[SQLite.Indexed]
 		public int? Obojek { get; set; } //else has NULL value when empty
 		[SQLite.MaxLength(4)]
-		public string Zmena { get; set; } // NULL ak neexistuje
+		public string Zmena { get; set; } // NULL, pokud neexistuje
 		public double? PosledniNadoj { get; set; } = null;
 		public int? LaktacniDny { get; set; } = null;
 		[SQLite.MaxLength(4)]
