@@ -1,5 +1,4 @@
 // Stand-in for the Android platform (Mono.Android, AndroidX, Material): renders nothing, the host is the device.
-using System.Collections.Concurrent;
 using Microsoft.Maui.Storage;
 
 namespace Android.Runtime
@@ -15,10 +14,8 @@ namespace Android.Util
     public enum LogPriority { Verbose = 2, Debug = 3, Info = 4, Warn = 5, Error = 6, Assert = 7 }
     public static class Log
     {
-        public static event Action<LogPriority, string, string> Written;
         public static int WriteLine(LogPriority APriority, string ATag, string AMsg)
         {
-            Written?.Invoke(APriority, ATag, AMsg);
             if (APriority >= LogPriority.Info || Environment.GetEnvironmentVariable("QUADETEC_DEBUG") == "1") Console.WriteLine($"[log {APriority}] {ATag}: {AMsg}");
             return 0;
         }
@@ -342,9 +339,7 @@ namespace Android.App
         public Android.Views.Window Window { get; } = new();
 
         public virtual bool OnKeyDown(Android.Views.Keycode keyCode, Android.Views.KeyEvent e) => false;
-        public virtual void OnBackPressed() => OnBackPressedStandIn?.Invoke();
-        /// <summary> What the framework does on back (MAUI: Shell's back navigation) </summary>
-        public static Action OnBackPressedStandIn;
+        public virtual void OnBackPressed() { }
         protected virtual void OnCreate(Android.OS.Bundle ABundle) { }
         protected virtual void OnResume() { }
         protected virtual void OnPause() { }

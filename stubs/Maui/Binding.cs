@@ -59,7 +59,6 @@ namespace Microsoft.Maui.Controls
 
         public event PropertyChangedEventHandler PropertyChanged;
         public event PropertyChangingEventHandler PropertyChanging;
-        public event EventHandler BindingContextChanged;
 
         public object BindingContext
         {
@@ -89,8 +88,6 @@ namespace Microsoft.Maui.Controls
             Pull(AProperty);
         }
 
-        public void ClearValue(BindableProperty AProperty) => FValues.Remove(AProperty);
-
         protected virtual void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string APropertyName = null) =>
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(APropertyName));
 
@@ -101,7 +98,6 @@ namespace Microsoft.Maui.Controls
         {
             Subscribe();
             foreach (var oProperty in FBindings.Keys.ToList()) Pull(oProperty);
-            BindingContextChanged?.Invoke(this, EventArgs.Empty);
         }
 
         static bool IsToSource(BindableProperty AProperty, Binding ABinding)

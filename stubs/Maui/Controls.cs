@@ -95,7 +95,6 @@ namespace Microsoft.Maui.Controls
 
         public Guid Id { get; } = Guid.NewGuid();
         public string AutomationId { get => (string)GetValue(AutomationIdProperty); set => SetValue(AutomationIdProperty, value); }
-        public string StyleId { get; set; }
 
         public Element Parent
         {
@@ -191,7 +190,6 @@ namespace Microsoft.Maui.Controls
         public static readonly BindableProperty CommandProperty = BindableProperty.Create(nameof(Command), typeof(ICommand), typeof(TapGestureRecognizer));
         public ICommand Command { get => (ICommand)GetValue(CommandProperty); set => SetValue(CommandProperty, value); }
         public object CommandParameter { get; set; }
-        public int NumberOfTapsRequired { get; set; } = 1;
     }
 
     /// <summary> Children are kept as a list; setting their parent gives them the layout's binding context </summary>
@@ -219,7 +217,6 @@ namespace Microsoft.Maui.Controls
         public void Add(IView view, int column = 0, int row = 0) { Children.Add(view); if (view is BindableObject b) { SetColumn(b, column); SetRow(b, row); } }
         public static void SetRow(BindableObject bindable, int value) => bindable.SetValue(RowProperty, value);
         public static void SetColumn(BindableObject bindable, int value) => bindable.SetValue(ColumnProperty, value);
-        public static void SetRowSpan(BindableObject bindable, int value) { }
         public static void SetColumnSpan(BindableObject bindable, int value) { }
     }
 
@@ -281,14 +278,6 @@ namespace Microsoft.Maui.Controls
         public Color TextColor { get; set; }
         public double FontSize { get; set; }
         public Thickness Padding { get; set; }
-        public event EventHandler Clicked;
-
-        /// <summary> What a tap does </summary>
-        public void SendClicked()
-        {
-            Clicked?.Invoke(this, EventArgs.Empty);
-            if (Command?.CanExecute(CommandParameter) == true) Command.Execute(CommandParameter);
-        }
 
         public class ButtonContentLayout
         {
@@ -351,17 +340,13 @@ namespace Microsoft.Maui.Controls
         public int SelectionLength { get; set; }
         public bool IsPassword { get; set; }
         public ClearButtonVisibility ClearButtonVisibility { get; set; }
-        public event EventHandler Completed;
 
         /// <summary> What the Enter key of the soft keyboard does </summary>
         public void SendCompleted()
         {
-            Completed?.Invoke(this, EventArgs.Empty);
             if (ReturnCommand?.CanExecute(ReturnCommandParameter) == true) ReturnCommand.Execute(ReturnCommandParameter);
         }
     }
-
-    public class SearchBar : InputView { public new static readonly BindableProperty TextProperty = InputView.TextProperty; }
 
     public class Picker : View
     {
@@ -378,7 +363,6 @@ namespace Microsoft.Maui.Controls
         public static readonly BindableProperty ItemsSourceProperty = BindableProperty.Create(nameof(ItemsSource), typeof(IEnumerable), typeof(ItemsView));
         public IEnumerable ItemsSource { get => (IEnumerable)GetValue(ItemsSourceProperty); set => SetValue(ItemsSourceProperty, value); }
         public DataTemplate ItemTemplate { get; set; }
-        public void ScrollTo(object item, object group = null, ScrollToPosition position = ScrollToPosition.MakeVisible, bool animate = true) { }
     }
 
     public class CollectionView : ItemsView
@@ -400,7 +384,6 @@ namespace Microsoft.Maui.Controls
     public class SwipeView : ContentView
     {
         public SwipeItems LeftItems { get; set; } = new();
-        public SwipeItems RightItems { get; set; } = new();
         public double Threshold { get; set; }
     }
 
@@ -436,7 +419,6 @@ namespace Microsoft.Maui.Controls
     public class ResourceDictionary : Dictionary<string, object>
     {
         public void Add(Style implicitStyle) => this[implicitStyle.TargetType.FullName] = implicitStyle;
-        public ICollection<ResourceDictionary> MergedDictionaries { get; } = new List<ResourceDictionary>();
     }
 }
 

@@ -28,7 +28,6 @@ namespace Microsoft.Maui.Storage
     {
         public static ISecureStorage Default { get; } = new Store("secure_storage.json");
         public static Task SetAsync(string AKey, string AValue) => Default.SetAsync(AKey, AValue);
-        public static Task<string> GetAsync(string AKey) => Default.GetAsync(AKey);
 
         internal class Store(string AFile) : ISecureStorage
         {
@@ -53,7 +52,6 @@ namespace Microsoft.Maui.Storage
         public FileResult(string AFullPath) { FullPath = AFullPath; }
         public string FullPath { get; }
         public string FileName => Path.GetFileName(FullPath);
-        public Task<Stream> OpenReadAsync() => Task.FromResult<Stream>(File.OpenRead(FullPath));
     }
 
     public class FilePickerFileType
@@ -74,13 +72,11 @@ namespace Microsoft.Maui.Storage
         static TaskCompletionSource<string> FPending;
         internal static bool IsOpen => FPending != null;
         internal static void ResetStandIn() => FPending = null;
-        public static event Action<PickOptions> Opened;
 
         public static async Task<FileResult> PickAsync(PickOptions AOptions = null)
         {
             FPending = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
             Console.WriteLine($"[file picker] {AOptions?.PickerTitle}: waiting for 'pick PATH'");
-            Opened?.Invoke(AOptions);
             string sPath = await FPending.Task;
             FPending = null;
             return string.IsNullOrEmpty(sPath) ? null : new FileResult(Path.GetFullPath(sPath));
@@ -100,12 +96,12 @@ namespace Microsoft.Maui.ApplicationModel
 {
     public static class AppInfo
     {
-        static System.Reflection.Assembly App => System.Reflection.Assembly.GetEntryAssembly() is { } a && a.GetName().Name == "QuadeTec" ? a
+        static System.Reflection.Assembly AppAssembly => System.Reflection.Assembly.GetEntryAssembly() is { } a && a.GetName().Name == "QuadeTec" ? a
             : AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(x => x.GetName().Name == "QuadeTec");
         public static string Name => "QuadeTec";
         public static string PackageName => "cz.quadetec.skot";
         /// <summary> The version of the app assembly </summary>
-        public static string VersionString => App?.GetName().Version?.ToString(3) ?? "1.0.0";
+        public static string VersionString => AppAssembly?.GetName().Version?.ToString(3) ?? "1.0.0";
     }
 
     public enum PermissionStatus { Unknown, Denied, Disabled, Granted, Restricted, Limited }
@@ -170,14 +166,13 @@ namespace Microsoft.Maui.Devices
 
     public static class DeviceInfo { public static DevicePlatform Platform => DevicePlatform.Android; }
 
-    public interface IVibration { void Vibrate(double AMilliseconds); void Vibrate(TimeSpan ADuration); }
+    public interface IVibration { void Vibrate(double AMilliseconds); }
     public static class Vibration
     {
         public static IVibration Default { get; } = new Implementation();
         class Implementation : IVibration
         {
             public void Vibrate(double AMilliseconds) => Console.WriteLine($"[vibrate] {AMilliseconds} ms");
-            public void Vibrate(TimeSpan ADuration) => Vibrate(ADuration.TotalMilliseconds);
         }
     }
 }

@@ -17,7 +17,6 @@ namespace Microsoft.Maui.Hosting
 
     public class MauiAppBuilder
     {
-        internal Type ApplicationType;
         internal readonly Dictionary<string, string> Fonts = new();
         internal readonly AndroidLifecycleBuilder Lifecycle = new();
         public IServiceCollection Services { get; } = new ServiceCollection();
@@ -49,7 +48,6 @@ namespace Microsoft.Maui.Controls.Hosting
     {
         public static MauiAppBuilder UseMauiApp<TApp>(this MauiAppBuilder builder) where TApp : class, IApplication
         {
-            builder.ApplicationType = typeof(TApp);
             builder.Services.AddSingleton<IApplication, TApp>();
             return builder;
         }

@@ -15,7 +15,6 @@ namespace Microsoft.Maui.Controls
     {
         public static readonly BindableProperty TitleProperty = BindableProperty.Create(nameof(Title), typeof(string), typeof(Page));
         public string Title { get => (string)GetValue(TitleProperty); set => SetValue(TitleProperty, value); }
-        public bool IsBusy { get; set; }
         protected virtual void OnAppearing() { }
         protected virtual void OnDisappearing() { }
         protected virtual bool OnBackButtonPressed() => false;
@@ -58,7 +57,6 @@ namespace Microsoft.Maui.Controls
         public static Shell Current => Application.Current?.MainPage as Shell;
         public IList<ShellContent> Items { get; } = new List<ShellContent>();
         public Page CurrentPage => FStack.Count > 0 ? FStack[^1] : null;
-        internal IReadOnlyList<Page> StackStandIn => FStack;
 
         public static void SetNavBarIsVisible(BindableObject obj, bool value) { }
 

@@ -15,7 +15,6 @@ namespace Microsoft.Maui.Storage
         }
 
         public static string AppDataDirectory => CreatedDir(Path.Combine(DeviceDirectory, "files"));
-        public static string CacheDirectory => CreatedDir(Path.Combine(DeviceDirectory, "cache"));
 
         static string CreatedDir(string APath)
         {

@@ -1,5 +1,4 @@
 // Stand-in for CommunityToolkit.Maui (v1 Popup API): popups, toasts, the converters and behaviours the app names.
-using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Windows.Input;
 using CommunityToolkit.Maui.Core;
@@ -14,15 +13,12 @@ namespace CommunityToolkit.Maui.Core
         public object Result { get; } = result;
         public bool WasDismissedByTappingOutsideOfPopup { get; } = wasDismissedByTappingOutsideOfPopup;
     }
-    public interface IToast { Task Show(CancellationToken token = default); Task Dismiss(CancellationToken token = default); }
+    public interface IToast { Task Show(CancellationToken token = default); }
 }
 
 namespace CommunityToolkit.Maui.Core.Extensions
 {
-    public static class ObservableCollectionExtensions
-    {
-        public static ObservableCollection<T> ToObservableCollection<T>(this IEnumerable<T> source) => new(source);
-    }
+    public static class ObservableCollectionExtensions { }
 }
 
 namespace CommunityToolkit.Maui.Core.Primitives { public enum MediaElementState { None } }
@@ -45,7 +41,6 @@ namespace CommunityToolkit.Maui.Alerts
             ShownStandIn?.Invoke(Text);
             return Task.CompletedTask;
         }
-        public Task Dismiss(CancellationToken token = default) => Task.CompletedTask;
     }
 }
 
@@ -84,12 +79,6 @@ namespace CommunityToolkit.Maui.Views
 
         public void Close(object result = null) => Finish(result, false);
 
-        public Task CloseAsync(object result = null, CancellationToken token = default)
-        {
-            Close(result);
-            return Task.CompletedTask;
-        }
-
         /// <summary> A tap outside the popup </summary>
         public void DismissStandIn()
         {
@@ -107,8 +96,6 @@ namespace CommunityToolkit.Maui.Views
 
     public static class PopupExtensions
     {
-        public static void ShowPopup<TPopup>(this Page page, TPopup popup) where TPopup : Popup => _ = popup.Open(page);
-
         public static Task<object> ShowPopupAsync<TPopup>(this Page page, TPopup popup, CancellationToken token = default) where TPopup : Popup =>
             Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(() => popup.Open(page));
     }
