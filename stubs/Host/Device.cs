@@ -7,7 +7,6 @@ using System.Windows.Input;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
-using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Storage;
@@ -128,7 +127,7 @@ namespace QuadeTec.Host
             .Where(x => x.FieldType == typeof(System.Timers.Timer)).Select(x => x.GetValue(AContext) as System.Timers.Timer)
             .Any(x => x != null && x.Enabled && x.Interval <= 1000);
 
-        /// <summary> Runs one user action and returns what it prints </summary>
+        /// <summary> Runs one user action and waits until the app has settled </summary>
         public void Run(string ALine)
         {
             string sLine = ALine.Trim();
