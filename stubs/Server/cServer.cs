@@ -31,7 +31,7 @@ namespace QuadeTec.Server
 {
     public static class cServer
     {
-        public const int cDefaultPort = 3310;
+        public const int cDefaultPort = QuadeTecCommon.MLConstants.AndroidServerPort;
         public const string cVerze = "1.1";
 
         /// <summary>The seed data that the build puts beside this assembly.</summary>
@@ -43,7 +43,7 @@ namespace QuadeTec.Server
         public static alnenexSocketConnection Start(int APort, string ADataDir)
         {
             PripravitData(ADataDir);
-            ObsaditPort(APort);
+            OveritVolnyPort(APort);
             var oUlohy = new cUlohy(ADataDir);
             alnenexSocketConnection oServer = alnenexSocketConnection.CreateServer("127.0.0.1", APort, cVerze);
             oServer.DataReceivedAsync += oUlohy.Zpracovat;
@@ -86,7 +86,7 @@ namespace QuadeTec.Server
         }
 
         // find out first whether the port is free, to say so in plain words
-        static void ObsaditPort(int APort)
+        static void OveritVolnyPort(int APort)
         {
             var oListener = new TcpListener(IPAddress.Loopback, APort);
             try { oListener.Start(); }
