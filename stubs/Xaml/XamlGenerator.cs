@@ -2,8 +2,9 @@
 // with x:Class it gives the code-behind what the real compiler gives it: the partial class (with the root
 // element's type as base), a field per x:Name (none inside a DataTemplate/ControlTemplate) and
 // InitializeComponent(), which creates the named elements, wires the event attributes whose handlers the
-// class declares, and (for an Application root) puts the keyed resources into Resources.
-// It does not lay out or bind, and creates no unnamed element. It reports no errors: a file it cannot read
+// class declares, gives the named elements their {Binding} attributes, adds a Shell's ShellContent items,
+// and (for an Application root) puts the keyed resources into Resources.
+// It does not lay out, and creates no unnamed element. It reports no errors: a file it cannot read
 // becomes a generated comment.
 using System;
 using System.Collections.Generic;
@@ -12,7 +13,6 @@ using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Xml;
 using System.Xml.Linq;
 using Microsoft.CodeAnalysis;
 using Microsoft.CodeAnalysis.CSharp;
@@ -78,7 +78,7 @@ namespace QuadeTec.XamlStandIn
                 : "global::" + FullName;
         }
 
-        /// <summary>What one XAML file asks of the code: used by the generator and by anyone listing the needs.</summary>
+        /// <summary>What one XAML file asks of the code.</summary>
         public sealed class XamlClass
         {
             public string Path, ClassName, Modifier;
@@ -220,12 +220,12 @@ namespace QuadeTec.XamlStandIn
             foreach (var a in e.Attributes())
             {
                 if (a.IsNamespaceDeclaration || a.Name.Namespace != XNamespace.None || a.Name.LocalName.Contains(".")) continue;
-                var r = Regex.Match(a.Value.Trim(), @"^\{Binding\s+Source=\{x:Reference\s+(\w+)\}\s*,\s*Path=([\w.]+)\s*\}$");
-                var field0 = r.Success ? FindBindable(type.Symbol, a.Name.LocalName) : null;
-                if (field0 != null)
+                var refMatch = Regex.Match(a.Value.Trim(), @"^\{Binding\s+Source=\{x:Reference\s+(\w+)\}\s*,\s*Path=([\w.]+)\s*\}$");
+                var refField = refMatch.Success ? FindBindable(type.Symbol, a.Name.LocalName) : null;
+                if (refField != null)
                 {
-                    cls.Statements.Add(target + ".SetBinding(" + field0.ContainingType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + "." + field0.Name
-                        + ", new global::Microsoft.Maui.Controls.Binding(" + SymbolDisplay.FormatLiteral(r.Groups[2].Value, true) + ", source: " + Identifier(r.Groups[1].Value) + "));");
+                    cls.Statements.Add(target + ".SetBinding(" + refField.ContainingType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + "." + refField.Name
+                        + ", new global::Microsoft.Maui.Controls.Binding(" + SymbolDisplay.FormatLiteral(refMatch.Groups[2].Value, true) + ", source: " + Identifier(refMatch.Groups[1].Value) + "));");
                     continue;
                 }
                 var m = Regex.Match(a.Value.Trim(), @"^\{Binding\s*(?:Path=)?([\w.]*)\s*(?:,(.*))?\}$");
