@@ -1,4 +1,3 @@
-using CommunityToolkit.Maui.Core.Extensions;
 using CommunityToolkit.Maui.Views;
 using TorteFen;
 using Microsoft.Maui.Handlers;
@@ -7,7 +6,6 @@ using QuadeTec.Pages;
 using Newtonsoft.Json;
 using Plugin.Maui.Audio;
 using SQLite;
-using System.Timers;
 
 namespace QuadeTec
 {

@@ -1,6 +1,4 @@
 using Microsoft.Maui.Controls;
-using QuadeTec.ViewModel;
-using QuadeTec.Pages;
 
 namespace QuadeTec;
 

@@ -1,7 +1,3 @@
-using CommunityToolkit.Maui.Core;
-using QuadeTec.ViewModel;
-using static QuadeTec.ViewModel.DojirnaViewModel;
-
 namespace QuadeTec.Pages;
 
 public partial class Dojirna : ContentPage

@@ -1,7 +1,5 @@
-using CommunityToolkit.Mvvm.Input;
 using QuadeTec.ViewModel;
 using CommunityToolkit.Mvvm.Messaging;
-using Font = Microsoft.Maui.Font;
 using System;
 using Android.Views;
 using Microsoft.Maui.Platform;

@@ -1,4 +1,3 @@
-using QuadeTec.Model;
 using QuadeTec.ViewModel;
 namespace QuadeTec.Pages
 {

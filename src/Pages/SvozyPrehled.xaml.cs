@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using QuadeTec.Model;
 using QuadeTec.ViewModel;
 
 namespace QuadeTec.Pages;

@@ -1,8 +1,5 @@
 using CommunityToolkit.Maui.Views;
-using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using Microsoft.Maui;
-using Microsoft.Maui.Storage;
 namespace QuadeTec.Pages;
 
 public partial class dlgImportNadoju : Popup

@@ -1,13 +1,9 @@
-using QuadeTec.ViewModel;
 using System.Linq;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Graphics;
-using Microsoft.Maui.Layouts;
 using QuadeTecCommon;
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.Generic;
-using Microsoft.Extensions.Logging;
 
 
 namespace QuadeTec.Pages;

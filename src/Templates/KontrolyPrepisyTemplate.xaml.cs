@@ -1,5 +1,4 @@
 using Microsoft.Maui.Controls;
-using QuadeTec.ViewModel;
 
 namespace QuadeTec.Templates;
 

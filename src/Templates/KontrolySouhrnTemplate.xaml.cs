@@ -1,7 +1,4 @@
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Layouts;
-using QuadeTec.ViewModel;
-using CommunityToolkit.Maui.Core.Primitives;
 
 
 namespace QuadeTec.Templates

@@ -1,5 +1,3 @@
-using QuadeTec.Model;
-
 namespace QuadeTec.Templates;
 
 public partial class KontrolyZadaneTemplate : Grid

@@ -1,6 +1,3 @@
-using QuadeTec.Model;
-using QuadeTec.ViewModel;
-
 namespace QuadeTec.Templates;
 
 public partial class KontrolyZadaneVyrazeneTemplate : Grid
