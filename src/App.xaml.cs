@@ -156,7 +156,7 @@ namespace QuadeTec
         {
             if (!AChybna) return Microsoft.Maui.Graphics.Colors.Transparent;
 
-            return Microsoft.Maui.Graphics.Color.FromArgb(cChybaColor); ;
+            return Microsoft.Maui.Graphics.Color.FromArgb(cChybaColor);
         }
 
         public App()
@@ -408,15 +408,15 @@ namespace QuadeTec
             bool bDoLogging = Nastaveni == null ? true : (Nastaveni.Logovani || !AIsDebug);
             if (bDoLogging)
             {
-                var perLog = Android.Util.LogPriority.Info;
+                var oPriority = Android.Util.LogPriority.Info;
                 if (ATypUdalosti < 200)
-                    perLog = Android.Util.LogPriority.Debug;
+                    oPriority = Android.Util.LogPriority.Debug;
                 else if (ATypUdalosti.ToString().EndsWith("1"))
-                    perLog = Android.Util.LogPriority.Warn;
+                    oPriority = Android.Util.LogPriority.Warn;
                 else if (ATypUdalosti.ToString().EndsWith("2"))
-                    perLog = Android.Util.LogPriority.Error;
+                    oPriority = Android.Util.LogPriority.Error;
 
-                Android.Util.Log.WriteLine(perLog, AppInfo.Name, $"{ACaption} --> {AMethodName}: '{AText}'");
+                Android.Util.Log.WriteLine(oPriority, AppInfo.Name, $"{ACaption} --> {AMethodName}: '{AText}'");
                 Logger?.logEvent(ATypUdalosti, ACaption, AMethodName, AText);
             }
             try

@@ -121,8 +121,8 @@ namespace QuadeTec
         {
           WeakReferenceMessenger.Default.Register<FullScreenMessage>(activity, async (r, m) => { SetFullscreen(activity, m.Value); });
         }).
-        OnResume(e => FBarcodeReceiver?.Register(e, "com.scanner.broadcast", "data")).
-        OnPause(f => FBarcodeReceiver?.Unregister(f));
+        OnResume(activity => FBarcodeReceiver?.Register(activity, "com.scanner.broadcast", "data")).
+        OnPause(activity => FBarcodeReceiver?.Unregister(activity));
         });
 #endif
       });

@@ -79,21 +79,21 @@ public partial class Dojirna : ContentPage
                 try
                 {
                     AppCompatEditText native = edtFilter.Handler.PlatformView as AppCompatEditText;
-                    native.KeyPress += (d, f) =>
+                    native.KeyPress += (ASender, AArgs) =>
                     {
                         try
                         {
-                            if (f.KeyCode == Keycode.Tab)
+                            if (AArgs.KeyCode == Keycode.Tab)
                             {
-                                f.Handled = true;
-                                if (f.Event.Action == KeyEventActions.Up)
+                                AArgs.Handled = true;
+                                if (AArgs.Event.Action == KeyEventActions.Up)
                                 {
                                     (BindingContext as DojirnaViewModel).ZmenitKurzorRadyCommand.Execute(null);
                                 }
                             }
                             else
                             {
-                                f.Handled = false;
+                                AArgs.Handled = false;
                             }
                         }
                         catch (Exception ex)
@@ -125,8 +125,7 @@ public partial class Dojirna : ContentPage
     private void edtNadojVzorkovnice_Focused(object sender, FocusEventArgs e)
     {
         App.DoLogDebug("edtNadojVzorkovnice_Focused", "start...");
-        DojirnaViewModel VM = (DojirnaViewModel)BindingContext;
-        VM.DialogFocusedControl = e.IsFocused ? e.VisualElement.Id : Guid.Empty;
+        ((DojirnaViewModel)BindingContext).DialogFocusedControl = e.IsFocused ? e.VisualElement.Id : Guid.Empty;
         if (e.IsFocused)
         {
             (sender as Entry).CursorPosition = 0;

@@ -21,7 +21,7 @@ public partial class Kontroly : ContentPage
 	{
 		base.OnAppearing();
 
-        WeakReferenceMessenger.Default.Register<object, KeyPressMessage>(this, (W, AChar) =>
+        WeakReferenceMessenger.Default.Register<object, KeyPressMessage>(this, (ARecipient, AChar) =>
         {
             edtFilter.Focus();
             edtFilter.Text = AChar.Value.ToString();

@@ -19,11 +19,11 @@ namespace QuadeTec.Templates
 
 			if (item is dbKontrolaPol)
 			{
-				int iAsJ = 0;
-				View oV = container as View;
-				if (oV != null)
-					iAsJ = oV.AutomationId.ParseAsInt(-1);
-				if (iAsJ == 3)
+				int iZalozka = 0;
+				View oView = container as View;
+				if (oView != null)
+					iZalozka = oView.AutomationId.ParseAsInt(-1);
+				if (iZalozka == 3)
 				{
 					if ((item as dbKontrolaPol).JeVyrazena())
 					{

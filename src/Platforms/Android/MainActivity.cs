@@ -205,9 +205,9 @@ namespace QuadeTec;
     GC.WaitForPendingFinalizers();
     GC.Collect();
     //создание и запуск сессии установщика с передачей событий в данное приложение
-    var i = new Intent(MainActivity.Current.ApplicationContext, typeof(MainActivity));
-    i.SetAction(PACKAGE_INSTALLED_ACTION);
-    var intentsender = PendingIntent.GetActivity(MainActivity.Current.ApplicationContext, 0, i, PendingIntentFlags.Mutable | PendingIntentFlags.UpdateCurrent).IntentSender;
+    var intent = new Intent(MainActivity.Current.ApplicationContext, typeof(MainActivity));
+    intent.SetAction(PACKAGE_INSTALLED_ACTION);
+    var intentsender = PendingIntent.GetActivity(MainActivity.Current.ApplicationContext, 0, intent, PendingIntentFlags.Mutable | PendingIntentFlags.UpdateCurrent).IntentSender;
     session.Commit(intentsender);
 	}
 	#endregion
