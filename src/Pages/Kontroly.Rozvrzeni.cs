@@ -1,6 +1,5 @@
 using CommunityToolkit.Maui.Converters;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.Xaml;
 using Microsoft.Maui.Graphics;
 using QuadeTec.Templates;
 
@@ -9,7 +8,6 @@ namespace QuadeTec.Pages;
 /// <summary>
 /// Stránka pro kontroly
 /// </summary>
-[XamlFilePath(".View\\Kontroly.xaml")]
 public partial class Kontroly : ContentPage
 {
 	private Grid panZalozky;

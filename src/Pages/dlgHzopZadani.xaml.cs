@@ -4,9 +4,9 @@ using QuadeTec.ViewModel;
 
 namespace QuadeTec.Pages;
 
-public partial class HzopZadani : Popup
+public partial class dlgHzopZadani : Popup
 {
-	public HzopZadani(cHzopDetailViewModel AModel)
+	public dlgHzopZadani(cHzopDetailViewModel AModel)
 	{
 		InitializeComponent();
 		AModel.SetEntry(edtZmena, edtZvire,edtDatum,edtPohlavi,edtPrubeh, edtTeleStaj);

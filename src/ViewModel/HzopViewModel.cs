@@ -184,7 +184,7 @@ public partial class HzopViewModel : cBaseViewModel
         {
             DoLogDebug(nameof(UpravitNovy), "otviram dialog...");
             var oHzop = new cHzopDetailViewModel(AHzop);
-            var oDialog = await Shell.Current.CurrentPage.ShowPopupAsync(new HzopZadani(oHzop));
+            var oDialog = await Shell.Current.CurrentPage.ShowPopupAsync(new dlgHzopZadani(oHzop));
             //testujeme navratovou hodnotu
             DoLogDebug(nameof(UpravitNovy), "vyhodnoceni...");
             if (oDialog != null)
