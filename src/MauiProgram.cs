@@ -1,13 +1,9 @@
-using Microsoft.Extensions.Logging;
 using QuadeTec.ViewModel;
 using QuadeTec.Pages;
 using CommunityToolkit.Maui;
 using Microsoft.Maui.LifecycleEvents;
 #if ANDROID
-using Android.Graphics;
-using Android.OS;using Android.Views;using Android.Widget;using Java.Lang.Invoke;using AndroidX.CoordinatorLayout.Widget;using AndroidX.Core.View;
-
-using Google.Android.Material.BottomSheet;using Microsoft.Maui; using Application = Android.App.Application; using Color = Android.Graphics.Color; using View = Android.Views.View;
+using Android.Views;
 #endif
 using CommunityToolkit.Mvvm.Messaging;
 namespace QuadeTec

@@ -1,24 +1,16 @@
 using Android.App;
 using Android.Content;
 using Android.Content.PM;
-using Android.Graphics;
 using Android.OS;
 using Android.Runtime;
 using Android.Views;
-using Android.Widget;
-using AndroidX.Core.View;
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Mvvm.Messaging;
 
-using Google.Android.Material.BottomSheet; 
 using Microsoft.Maui;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
-using Microsoft.Maui.Controls.PlatformConfiguration;
 using TorteFen;
-using Java.Lang.Invoke;
-using AndroidX.CoordinatorLayout.Widget;
-using Android.App;
 
 namespace QuadeTec;
 
