@@ -71,10 +71,10 @@ namespace QuadeTec;
   {
     base.OnNewIntent(intent);
 
-    // Получаем данные от усановщика, чтобы проверить результат работы сессионной установки
+    // údaje od instalátoru, podle nich se ověří výsledek instalace
     var extras = intent.Extras;
 
-    // Если получили такие данные значит пришли с усановщика и нужно проверить результат
+    // takové údaje přicházejí od instalátoru, ověří se výsledek
     if (DeviceServices.PACKAGE_INSTALLED_ACTION.Equals(intent.Action))
     {
       var status = extras.GetInt(PackageInstaller.ExtraStatus);
@@ -82,7 +82,7 @@ namespace QuadeTec;
       switch (status)
       {
         case (int)PackageInstallStatus.PendingUserAction: //-1
-          // данная ситуация бывает когда нужно подтвердить обновление пользователем
+          // nastává, když musí aktualizaci potvrdit uživatel
           // https://developer.android.com/reference/android/content/pm/PackageInstaller#STATUS_PENDING_USER_ACTION
           // this handles the user action being required
           // jen potvrzení mimo tuto aplikaci a bez předání práv k URI
@@ -92,7 +92,7 @@ namespace QuadeTec;
             base.StartActivity(confirmIntent);
           }
           break;
-        // если все прошло успешно 
+        // vše proběhlo úspěšně
         case (int)PackageInstallStatus.Success: //0
           {
             CommunityToolkit.Maui.Alerts.Toast.Make("Aktualizace proběhla úspěšně.", ToastDuration.Short).Show();
@@ -123,8 +123,8 @@ namespace QuadeTec;
   #region Constants
 
   /// <summary>
-  /// Слушатель событий от установщика
-  /// Вначале нужно написать имя пакета + добавить суффикс используем при его создании 
+  /// Akce, se kterou instalátor posílá události této aplikaci
+  /// Na začátku je název balíčku, za ním přípona použitá při vytvoření
   /// </summary>
   public const string PACKAGE_INSTALLED_ACTION = "QuadeTecSkot.SESSION_API_PACKAGE_INSTALLED";
 
@@ -135,7 +135,7 @@ namespace QuadeTec;
   /// Check permission to install unknown apps
   /// 
   /// <para>
-  /// Проверка разрешения на установку приложения
+  /// Kontrola oprávnění k instalaci aplikace
   /// </para>
   /// 
   /// </summary>
@@ -149,7 +149,7 @@ namespace QuadeTec;
   /// Request permission to install unknown apps
   /// 
   /// <para>
-  /// Запрос разрешения на установку приложения
+  /// Žádost o oprávnění k instalaci aplikace
   /// </para>
   /// 
   /// </summary>
@@ -165,7 +165,7 @@ namespace QuadeTec;
 	/// <summary>
 	/// Method for installing update on androud Q (10) and above
 	/// <para>
-	/// Метод для установки обновления на андроид версии Q (10) и выше
+	/// Instalace aktualizace na Androidu Q (10) a vyšším
 	/// </para>
 	/// </summary>
 	/// <param name="filePath"></param>
@@ -176,27 +176,27 @@ namespace QuadeTec;
       RequestInstallPremissions();
       return;
     }
-    //получение установщика
+    //získání instalátoru
     var packageInstaller = MainActivity.Current?.PackageManager?.PackageInstaller;
     var sessionInt = packageInstaller.CreateSession(new PackageInstaller.SessionParams(PackageInstallMode.FullInstall));
-    var session = packageInstaller.OpenSession(sessionInt);//получение сессии установщика
-                                                           //Создание потока передачи
+    var session = packageInstaller.OpenSession(sessionInt);//získání relace instalátoru
+                                                           //vytvoření proudu pro přenos
                                                            //Create a stream to transfer
     using var packageInSession = session.OpenWrite("package", 0, -1);
-    using var apkStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);//открытие файла
+    using var apkStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);//otevření souboru
     if (apkStream != null)
     {
-			apkStream.CopyTo(packageInSession);//чтение и отправка потока чтения в поток передачи в сессию
+			apkStream.CopyTo(packageInSession);//čtení souboru a zápis do proudu relace
         }
 			  else throw new Exception("Inputstream is null");
     packageInSession?.Close();
     apkStream?.Close();
 
-    //попытаться вызвать GC, чтобы освободить файл который занят, чтобы избежать ошибки установки
+    //pokus uvolnit obsazený soubor přes GC, aby instalace neselhala
     GC.Collect();
     GC.WaitForPendingFinalizers();
     GC.Collect();
-    //создание и запуск сессии установщика с передачей событий в данное приложение
+    //vytvoření a spuštění relace instalátoru, události půjdou do této aplikace
     var intent = new Intent(MainActivity.Current.ApplicationContext, typeof(MainActivity));
     intent.SetAction(PACKAGE_INSTALLED_ACTION);
     var intentsender = PendingIntent.GetActivity(MainActivity.Current.ApplicationContext, 0, intent, PendingIntentFlags.Mutable | PendingIntentFlags.UpdateCurrent).IntentSender;
