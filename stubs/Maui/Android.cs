@@ -86,11 +86,7 @@ namespace Java.IO
 }
 
 namespace Java.Lang { public class Object { } }
-namespace Java.Lang.Invoke { public class MethodHandle : Java.Lang.Object { } }
-namespace AndroidX.Core.View { public class WindowInsetsCompat { } }
-namespace AndroidX.CoordinatorLayout.Widget { public class CoordinatorLayout : Android.Views.View { } }
 namespace AndroidX.AppCompat.Widget { public class AppCompatEditText : Android.Widget.EditText { } }
-namespace Google.Android.Material.BottomSheet { public class BottomSheetDialog { } }
 namespace _Microsoft.Android.Resource.Designer { public class ResourceConstant { } }
 
 namespace Android.Widget

@@ -427,6 +427,4 @@ namespace Microsoft.Maui.Controls.Xaml
     public enum XamlCompilationOptions { Skip = 1, Compile = 2 }
     [AttributeUsage(AttributeTargets.Assembly | AttributeTargets.Module | AttributeTargets.Class)]
     public class XamlCompilationAttribute(XamlCompilationOptions xamlCompilationOptions) : Attribute { }
-    [AttributeUsage(AttributeTargets.Class)]
-    public class XamlFilePathAttribute(string filePath = "") : Attribute { }
 }

@@ -134,7 +134,6 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer { public static class Cli
 namespace Microsoft.Maui.Authentication { public static class WebAuthenticator { } }
 namespace Microsoft.Maui.Devices.Sensors { public static class Geolocation { } }
 namespace Microsoft.Maui.Media { public static class MediaPicker { } }
-namespace Microsoft.Maui.Accessibility { public static class SemanticScreenReader { } }
 
 namespace Microsoft.Maui.Networking
 {

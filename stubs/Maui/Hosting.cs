@@ -175,4 +175,3 @@ namespace Microsoft.Maui.Handlers
 
 namespace Microsoft.Maui.Platform { public static class ElementExtensions { } }
 namespace Microsoft.Maui.Layouts { public enum FlexDirection { Row, Column } }
-namespace Microsoft.Maui.Controls.PlatformConfiguration { public sealed class AndroidSpecific { } }
